@@ -1,0 +1,9 @@
+namespace CODE.Framework.Wpf.Theme.Metro.Controls
+{
+    /// <summary>
+    /// Simple alias for the older "CircularProgressAnimation" class
+    /// </summary>
+    public class ProgressRing : CircularProgressAnimation
+    {
+    }
+}

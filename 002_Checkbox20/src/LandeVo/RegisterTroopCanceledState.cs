@@ -1,0 +1,14 @@
+using EM.LandeVo;
+
+namespace Checkbox20.LandeVo
+{
+    /// <summary>
+    /// State within main statemachine, responsible for checking and registering troop
+    /// </summary>
+    internal class RegisterTroopCanceledState : State
+    {
+        #region Internal State Overrides
+
+        #endregion
+    }
+}

@@ -1,0 +1,6 @@
+namespace Checkbox20.Engine {
+    /// <summary>
+    /// Numbering starts at 1, so 0 is not a defined type.
+    /// </summary>
+    public enum TroopType { Default = 1, Safety = 2, Chemical = 3, LongTerm = 4, Special = 5};
+}
