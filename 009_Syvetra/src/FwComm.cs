@@ -314,7 +314,7 @@ namespace Syvetra
             }
 
             // last bin block
-            if (alignedAddr + blockSize >= endAddr)
+            if (alignedAddr + blockSize > endAddr)
             {
                 CreateBinBlock(ref binBlock, "*BINLAST", alignedAddr, data, blockSize);
                 lastProgrammedBlock = true;

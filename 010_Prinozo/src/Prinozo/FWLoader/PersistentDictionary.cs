@@ -82,6 +82,9 @@ namespace Prinozo.FWLoader
                 {
                     using (XmlReader xmlReader = XmlReader.Create(fs, settings))
                     {
+                        // An empty dictionary is written as <PersistentDict />, which has no end element.
+                        xmlReader.MoveToContent();
+                        bool isEmptyDict = xmlReader.IsEmptyElement;
                         xmlReader.ReadStartElement("PersistentDict");
                         while (xmlReader.NodeType != XmlNodeType.EndElement && xmlReader.NodeType != XmlNodeType.None)
                         {
@@ -121,7 +124,8 @@ namespace Prinozo.FWLoader
                             xmlReader.ReadEndElement();
                             xmlReader.MoveToContent();
                         }
-                        xmlReader.ReadEndElement();
+                        if (!isEmptyDict)
+                            xmlReader.ReadEndElement();
                     }
                 }
             }
