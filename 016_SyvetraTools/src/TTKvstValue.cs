@@ -87,15 +87,18 @@ namespace Syvetra.Tools
 
         public TTKvstValue(int value)
         {
-            // Stored as uppercase two's-complement hex without padding. For example, -1 becomes
-            // "FFFFFFFF" as an int and "FFFFFFFFFFFFFFFF" as a long.
+            // Stored as uppercase two's-complement hex. For example, -1 becomes "FFFFFFFF" as an
+            // int and "FFFFFFFFFFFFFFFF" as a long. A positive value whose first digit has its top
+            // bit set gets a leading zero, so the readers don't take it for a negative one.
             strValue = value.ToString("X", CultureInfo.InvariantCulture);
+            if (value >= 0 && strValue[0] >= '8') strValue = "0" + strValue;
             BackFieldType = value.GetType();
         }
 
         public TTKvstValue(long value)
         {
             strValue = value.ToString("X", CultureInfo.InvariantCulture);
+            if (value >= 0 && strValue[0] >= '8') strValue = "0" + strValue;
             BackFieldType = value.GetType();
         }
 
