@@ -110,12 +110,12 @@ def user_request(frame):
             uid = f"uid={tag['uid']}," if tag.get("uid") else ""
             reply(req, f"name={tag.get('name', '')},expire={exp},serial={tag.get('serial', '')},{uid}")
         else:
-            reply(req, "status=NO_TAG")
+            reply(req, "NO_TAG")  # shorter than a tag record: no tag
     elif req == 0x02:
         if tag and tag.get("type") == "nfc":
             reply(req, f"SERIAL={tag.get('serial', '')},NAME={tag.get('name', '')},EXPIRY={tag.get('expire', '')}")
         else:
-            reply(req, "status=NO_TAG")
+            reply(req, "NO_TAG")  # shorter than a tag record: no tag
     elif req in (0x03, 0x04):
         want = "rfid" if req == 0x03 else "nfc"
         if not tag or tag.get("type", "rfid") != want:

@@ -7,6 +7,7 @@
 # sysfs trees /sys/{class,bus,devices,power} are overlays whose writes stay in memory; /bin/ash = dash; machine commands
 # are shims (shim.sh); /dev/ttymxc1 is the simulated MCU (mcu.py). $DEVICE_SANDBOX (= /run/device-sandbox) holds
 # shims.log, mail/ (one file per sendmail message), state/ (shim state) and mcu/ (MCU control, see mcu.py).
+# More files of the device image go under stubs/device/rootfs/{etc,opt,mnt/userdata,media}/ (copied in at start).
 set -euo pipefail
 here=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
 
@@ -52,6 +53,8 @@ echo Checkbox20-00000 > /etc/hostname
 printf 'interface=wlan0\nssid=Checkbox20-00000\nwpa_passphrase=Checkbox20\ncountry_code=AT\n' > /etc/hostapd.conf
 mkdir -p /opt/Checkbox20/audio /opt/Checkbox20/translations /opt/Checkbox20/mail \
   /mnt/userdata/rtdata /mnt/userdata/logs /mnt/userdata/db /mnt/userdata/bluetooth
+# programs the image ships, from the repository's build output when built: FwLoaderConsole as the daemon starts it
+for exe in "$here/../../010_Prinozo/bin/Debug/net10.0/FwLoaderConsole"; do [ -x "$exe" ] && ln -sf "$(realpath "$exe")" /usr/bin/; done
 [ -d "$here/rootfs" ] && for d in etc opt mnt/userdata media; do [ -d "$here/rootfs/$d" ] && cp -a "$here/rootfs/$d/." /$d/; done
 
 # --- sysfs as plain files, values of a healthy device (battery ~70 %, 25 °C, on battery) ---
