@@ -27,7 +27,10 @@ overlay() {  # overlay <dir>: writes go to $L/<name>/u
   mkdir -p "$L/$n/u" "$L/$n/w"
   mount -t overlay "sandbox$n" -o "lowerdir=$1,upperdir=$L/$n/u,workdir=$L/$n/w" "$1"
 }
+# name resolution files that a container runtime mounts into /etc stay visible (read-only) above the overlay
+keep=""; for f in resolv.conf hosts; do mountpoint -q /etc/$f 2>/dev/null && { touch $L/$f; mount --bind /etc/$f $L/$f; keep="$keep $f"; }; done
 for d in /etc /opt /usr/bin /usr/sbin /var /home /sys/class /sys/bus /sys/devices /sys/power; do [ -d $d ] && overlay $d; done
+for f in $keep; do mount --bind $L/$f /etc/$f; mount -o remount,bind,ro /etc/$f; done
 mount -t tmpfs -o mode=1777 sandbox-tmp /tmp
 mount -t tmpfs -o mode=755 sandbox-mnt /mnt && mkdir /mnt/userdata && mount -t tmpfs sandbox-userdata /mnt/userdata
 mount -t tmpfs -o mode=755 sandbox-media /media
