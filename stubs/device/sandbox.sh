@@ -31,9 +31,12 @@ overlay() {  # overlay <dir>: writes go to $L/<name>/u
 keep=""; for f in resolv.conf hosts; do mountpoint -q /etc/$f 2>/dev/null && { touch $L/$f; mount --bind /etc/$f $L/$f; keep="$keep $f"; }; done
 for d in /etc /opt /usr/bin /usr/sbin /var /home /sys/class /sys/bus /sys/devices /sys/power; do [ -d $d ] && overlay $d; done
 for f in $keep; do mount --bind $L/$f /etc/$f; mount -o remount,bind,ro /etc/$f; done
+# the repository stays reachable where it is, also when its clone lies under /tmp, /mnt or /media
+root=$(cd "$here/../.." && pwd); mkdir -p $L/repo && mount --bind "$root" $L/repo
 mount -t tmpfs -o mode=1777 sandbox-tmp /tmp
 mount -t tmpfs -o mode=755 sandbox-mnt /mnt && mkdir /mnt/userdata && mount -t tmpfs sandbox-userdata /mnt/userdata
 mount -t tmpfs -o mode=755 sandbox-media /media
+[ -e "$root/stubs/device/sandbox.sh" ] || { mkdir -p "$root" && mount --bind $L/repo "$root"; }
 # /dev: fresh tmpfs with the usual nodes, an own pty instance and /dev/input
 mkdir -p $L/dev && mount --rbind /dev $L/dev
 mount -t tmpfs -o mode=755 sandbox-dev /dev
