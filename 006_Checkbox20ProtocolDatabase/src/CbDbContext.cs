@@ -60,7 +60,7 @@ namespace Checkbox20_ProtocolDatabase
             optionsBuilder.UseSqlite("Data Source=" + 
                 this.DbFilename)
                 .LogTo(
-                    Logger.Instance.WriteLine,
+                    msg => Checkbox20_CommonTypes.CbLogger.Info(typeof(CbDbContext), msg),
                     Microsoft.Extensions.Logging.LogLevel.Information);
         }       
     }

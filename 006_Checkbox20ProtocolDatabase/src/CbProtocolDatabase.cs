@@ -1601,7 +1601,7 @@ namespace Checkbox20_ProtocolDatabase
                     command.ExecuteNonQuery();
 
                     // Fill the table's again
-                    List<TTKeyValueStr> attributeDefsList = data["ATTRIBUTES"].ToKeyValueStrArray();
+                    List<TTKeyValueStr> attributeDefsList = data["ATTRIBUTES"].ToKeyValueStrArray().ToList();
                     foreach (TTKeyValueStr anAttriDefs in attributeDefsList)
                     {
                         command = connection.CreateCommand();
@@ -1638,7 +1638,7 @@ namespace Checkbox20_ProtocolDatabase
                             throw new InvalidOperationException("No attribute-definition found to which list texts can be added!");
                         }
 
-                        List<TTKeyValueStr> attributListTexts = anAttriDefs["TEXTS"].ToKeyValueStrArray();
+                        List<TTKeyValueStr> attributListTexts = anAttriDefs["TEXTS"].ToKeyValueStrArray().ToList();
                         foreach (TTKeyValueStr aText in attributListTexts)
                         {
                             command = connection.CreateCommand();
