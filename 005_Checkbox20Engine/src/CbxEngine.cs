@@ -149,9 +149,10 @@ namespace Checkbox20.Engine
                             troop?.StartDrawback(DrawbackReason.None);
                             troop?.Operate(action.TimeStamp);
                             break;
+                        case CbxEventType.Alarm:
                         case CbxEventType.StopDrawback:
-                            // The replayed StopDrawback only advances time and changes no troop
-                            // state.
+                            // A replayed alarm or StopDrawback only advances time (which raises the
+                            // alarm again, so that a later AlarmConfirm finds it).
                             troop?.Operate(action.TimeStamp);
                             break;
                         case CbxEventType.AlarmConfirm:

@@ -368,10 +368,10 @@ public class Troop : ICloneable
 					{
 						if (troopMember.GetActualAlarm() is { } alarm)
 						{
-							if (alarm.Id == AlarmId.StandbyAlarm)
+							if (alarm.Id == AlarmId.ZeroAlarm)
 							{
-								// A member standby alarm restarts the overtime interval, delaying
-								// the next overtime alarm.
+								// A member zero alarm (duty time used up) starts the overtime
+								// interval; the first overtime alarm follows one interval later.
 								overTimeIntervalAlarm.Start(actTime);
 							}
 							// Only the first alarm of a level is queued and reported; repeats are

@@ -40,11 +40,11 @@ namespace Checkbox20.Engine
         protected PressureCalculator pressureCalculator;
         protected LevelAlarm levelAlarm;
         /// <summary>
-        /// Only the latest Tune call's value and event type are kept, so two Tune calls before one
-        /// Operate apply the second value twice.
+        /// Value and event type of each Tune call, applied in call order by Operate.
         /// </summary>
         protected decimal tuneValue;
         protected CbxEventType tuneEventType;
+        protected Queue<(decimal value, CbxEventType eventType)> tuneQueue = new Queue<(decimal value, CbxEventType eventType)>();
 
         #endregion ~=~=~=~=~=~=~=~=~=~=~=~=~=~=~=~=~=~=~=~=~=~=~=~=~=~=~=~=~
 
@@ -347,6 +347,7 @@ namespace Checkbox20.Engine
                             break;
 
                         case Commands.Tune:
+                            (tuneValue, tuneEventType) = tuneQueue.Dequeue();
                             // Sets the pressure calculator to the tuned pressure at the current
                             // remaining time, then uses the resulting duty time in the time
                             // calculator so both stay consistent.
@@ -513,8 +514,7 @@ namespace Checkbox20.Engine
         public void Tune(decimal value, CbxEventType tuneEventType = CbxEventType.Unknown)
         {
             lock (syncRoot) {
-                this.tuneValue = value;
-                this.tuneEventType = tuneEventType;
+                tuneQueue.Enqueue((value, tuneEventType));
                 cmdQueue.Enqueue(Commands.Tune);
             }
         }

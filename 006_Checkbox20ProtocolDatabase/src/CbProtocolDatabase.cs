@@ -623,8 +623,8 @@ namespace Checkbox20_ProtocolDatabase
         }
 
         /// <summary>
-        /// Returns one item per operation, with its unique id under "ID", in operation-number
-        /// order.
+        /// Returns one item per operation started at or after startTime, with its unique id under
+        /// "ID", in operation-number order.
         /// </summary>
         public IEnumerable<TTKeyValueStr> GetAllUniqeOperationIdsFrom(DateTime startTime)
         {
@@ -638,9 +638,12 @@ namespace Checkbox20_ProtocolDatabase
                 {
                     while (reader.Read())
                     {
-                        TTKeyValueStr item = new TTKeyValueStr();
-                        item.Add("ID", reader.GetString(2));
-                        retVal.Add(item);
+                        if (reader.GetDateTimeOffset(1) >= startTime)
+                        {
+                            TTKeyValueStr item = new TTKeyValueStr();
+                            item.Add("ID", reader.GetString(2));
+                            retVal.Add(item);
+                        }
                     }
                 }
 
@@ -690,8 +693,11 @@ namespace Checkbox20_ProtocolDatabase
                             //<--- Ende
                         }
 
-                        // zähle anzahl Truepps
-                        troops++;
+                        // zähle anzahl Truepps (an operation without troops gives one row with NULL)
+                        if (!reader.IsDBNull(3))
+                        {
+                            troops++;
+                        }
                     }
 
                     if (kvSubData != null)
@@ -762,6 +768,7 @@ namespace Checkbox20_ProtocolDatabase
                         {
                             troop = reader.GetInt32(5);
                             member = 0;
+                            mbox = 0;
 
                             if ((memberListItems != null) && (memberListItems.Count > 0))
                             {
@@ -849,7 +856,7 @@ namespace Checkbox20_ProtocolDatabase
                         troopListItems!.Add(dataItem);
                     }
 
-                    rstValue.Add("TROOPS", troopListItems);
+                    rstValue.Add("TROOPS", troopListItems ?? new List<TTKeyValueStr>());
                 }
 
                 return rstValue;
