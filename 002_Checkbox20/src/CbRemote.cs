@@ -1,3 +1,6 @@
+// The UI types are nested in Checkbox20.CbRemote; this and namespace CbRemote (end of file) let
+// `using CbRemote;` and `CbRemote.UI...` both resolve.
+global using static Checkbox20.CbRemote;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -5,7 +8,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using Checkbox20.CbFunctions;
-using Checkbox20.DeviceHandling;
 using Checkbox20.Engine;
 using Checkbox20_CommonTypes;
 using Checkbox20_ProtocolDatabase;
@@ -1212,15 +1214,15 @@ namespace Checkbox20
             /// wrongly typed arguments, is caught and only logged, so a bad call never reaches the
             /// caller and no telegram is sent for it.
             /// </summary>
-            public void SendRequest(UiReq req, object arg1 = null, object arg2 = null, object arg3 = null, object arg4 = null, object arg5 = null, object arg6 = null, object arg7 = null, object arg8 = null, object arg9 = null)
+            public void SendRequest(UiReq requestId, object param1 = null, object param2 = null, object param3 = null, object param4 = null, object param5 = null, object param6 = null, object param7 = null, object param8 = null, object param9 = null)
             {
                 try
                 {
-                    TTKeyValueStr result = GetUiData(req, arg1, arg2, arg3, arg4, arg5, arg6, arg7, arg8, arg9);
+                    TTKeyValueStr result = GetUiData(requestId, param1, param2, param3, param4, param5, param6, param7, param8, param9);
 
                     // "X2" pads to two uppercase hex digits, so Set_MainStatus (3) is sent as
                     // "03".
-                    string reqTypeString = ((int)req).ToString("X2");
+                    string reqTypeString = ((int)requestId).ToString("X2");
 
                     // GetUiData returns null only for an unregister view without a troop. This
                     // turns that case into an exception, which the catch below logs.
@@ -1233,15 +1235,15 @@ namespace Checkbox20
                     // body ';' ETX. For example, Set_View gives STX;02;view_id=...;ETX. The
                     // display side splits on these separators, so their order must not change.
                     StringBuilder str = new StringBuilder();
-                    str.Append((char)CbCommon.CbSpecials.STX); // STX
+                    str.Append((char)CbCommon.Remote.STX); // STX
                     str.Append(";");
                     str.Append(reqTypeString);
                     str.Append(";");
                     str.Append(result.ToString());
                     str.Append(";");
-                    str.Append((char)CbCommon.CbSpecials.ETX);
+                    str.Append((char)CbCommon.Remote.ETX);
 
-                    this.sendProcessor.SendRequest(req, str.ToString());
+                    this.sendProcessor.SendRequest(requestId, str.ToString());
                 }
                 catch (Exception e)
                 {
@@ -1255,3 +1257,5 @@ namespace Checkbox20
         #endregion UI Remote Control
     }
 }
+
+namespace CbRemote { }

@@ -57,10 +57,10 @@ namespace Checkbox20
             if (fields.Length < 4)
                 return false;
 
-            if (char.Parse(fields[0]) != CbIpcDefs.STX)
+            if (char.Parse(fields[0]) != (char)CbCommon.Remote.STX)
                 return false;
 
-            if (char.Parse(fields[3]) != CbIpcDefs.ETX)
+            if (char.Parse(fields[3]) != (char)CbCommon.Remote.ETX)
                 return false;
 
             if (int.Parse(fields[1]) != reqNr)

@@ -60,7 +60,15 @@ public static class CbCommon
     {
         LOW = 0,
         HIGH = 1,
-        UNKNOWN = 2
+        UNKNOWN = 2,
+
+        // device app (002) names: On/Off are written, Closed/Opened compared with the name the
+        // daemon replies for a read
+        On = HIGH,
+        Off = LOW,
+        Closed = HIGH,
+        Opened = LOW,
+        NotSupported = UNKNOWN
     }
 
     /// <summary>
@@ -75,7 +83,10 @@ public static class CbCommon
         Super = 3,
         Ok = 2,
         Bad = 1,
-        VeryBad = 0
+        VeryBad = 0,
+
+        // device app (002): no answer from the daemon
+        NotAvailable = 12
     }
 
     public enum BluetoothCmd
@@ -84,7 +95,10 @@ public static class CbCommon
         Disable = 2,
         ScanOn = 3,
         ScanOff = 4,
-        PlayFile = 5
+        PlayFile = 5,
+
+        // device app (002) name: plays the prompt file named by the argument
+        ConnectDeviceName = PlayFile
     }
 
     public enum WifiCmd
@@ -92,7 +106,11 @@ public static class CbCommon
         Enable = 1,
         Disable = 2,
         Connect = 5,
-        Disconnect = 6
+        Disconnect = 6,
+
+        // device app (002) names
+        Start = Enable,
+        Stop = Disable
     }
 
     public enum GpioDirection
@@ -132,14 +150,27 @@ public static class CbCommon
         Undefined = 0,
         Pressed = 1,
         Clicked = 2,
-        Released = 3
+        Released = 3,
+
+        // device app (002) names: the interpreter reads the daemon's Released as a short release
+        // and its Clicked (004 Initial, sent after each release) as the end of a hold; the key
+        // emulation and the settings menu use Down/Up
+        Down = Pressed,
+        DOWN = Pressed,
+        Up = Released,
+        UP = Released,
+        ShortReleased = Released,
+        LongReleased = Clicked
     }
 
     public enum PwmList
     {
         DISP_BL = 0,
         LED_PWR = 1,
-        PIEPS = 2
+        PIEPS = 2,
+
+        // device app (002) name: LED brightness in the LED test
+        HeadlightMainBeam = LED_PWR
     }
 
     public enum REQ_DeviceControl
@@ -212,6 +243,62 @@ public static class CbCommon
         EnableWarnPieps,
         GetDisplayBrightness,
         FwUpdateUsbStickAvailable,
+
+        // device app (002) names
+        REQ_DEVICECONTROL_GET_GPIO = GetIoValue,
+        REQ_DEVICECONTROL_SET_GPIO = SetIoValue,
+        REQ_DEVICECONTROL_GET_PWM = GetPwmValue,
+        REQ_DEVICECONTROL_SET_PWM = SetPwmValue,
+        REQ_DEVICECONTROL_GET_ADC = GetAdcValue,
+        REQ_DEVICECONTROL_GET_RFID_TRANSPONDER = GetRfidTransponder,
+        REQ_DEVICECONTROL_GET_NFC_TRANSPONDER = GetNfcTransponder,
+        REQ_DEVICECONTROL_SET_BLUETOOTH_CMD = SetBluetoothCmd,
+        REQ_DEVICECONTROL_GET_BLUETOOTH_DEVICE_LIST = GetBluetoothDevices,
+        REQ_DEVICECONTROL_SET_WIFI_CMD = SetWifiCmd,
+        REQ_DEVICECONTROL_GET_WIFI_CONNECTION_INFO = GetWifiDeviceConnInfo,
+        REQ_DEVICECONTROL_SET_ALARM = EnableAlarmSignal,
+        REQ_DEVICECONTROL_SET_STANDBY_MODE = SetStandbyMode,
+        REQ_DEVICECONTROL_ENABLE_PIEPS = EnablePiepsSignal,
+        REQ_DEVICECONTROL_GET_FIRMWARE_VERSION = FwUpdateGetVersion,
+        REQ_DEVICECONTROL_START_FIRMWARE_UPDATE = FwUpdateStart,
+        REQ_DEVICECONTROL_GET_FIRMWARE_PROGRESS = FwUpdateProgress,
+        REQ_DEVICECONTROL_REBOOT_DEVICE = RebootCheckbox20,
+        REQ_DEVICECONTROL_BLINK_BLUE_LED = BlinkBlueLed,
+        REQ_DEVICECONTROL_BLINK_GREEN_LED = BlinkGreenLed,
+        REQ_DEVICECONTROL_GET_BARCODE = GetBarcode,
+        REQ_DEVICECONTROL_STOP_READ_BARCODE = StopBarcodeReader,
+        REQ_DEVICECONTROL_START_READ_BARCODE = StartBarcodeReader,
+        REQ_DEVICECONTROL_IS_BARCODE_READY = IsBarcodeReady,
+        REQ_DEVICECONTROL_SET_RESET_STANDBY_TIMER = RefreshStandbyTimer,
+        REQ_DEVICECONTROL_DISABLE_ALARM_PIEPS = DisableAlarmPieps,
+        REQ_DEVICECONTROL_SET_WIFI_AP = SetWifiAp,
+        REQ_DEVICECONTROL_PLAY_SPEECH_SEQUENCE = PlaySpeechSequence,
+        REQ_DEVICECONTROL_STOP_SPEECH_SEQUENCE = StopSpeechSequence,
+        REQ_DEVICECONTROL_GET_WIFI_METRIC = GetWifiMetrics,
+        REQ_DEVICECONTROL_GET_BATTERY_LEVEL = GetBatteryLevel,
+        REQ_DEVICECONTROL_GET_BATTERY_CHARGING = IsBatteryCharging,
+        REQ_DEVICECONTROL_GET_REMOTE_CONNECTION_STATE = GetUsbConnectionStatus,
+        REQ_DEVICECONTROL_ENABLE_BARCODE_SERVER = EnableRemote,
+        REQ_DEVICECONTROL_DISABLE_BARCODE_SERVER = DisableRemote,
+        REQ_DEVICECONTROL_SHUT_DOWN_DEVICE = ShutdownCheckbox20,
+        REQ_DEVICECONTROL_BLINK_RED_LED = BlinkRedLed,
+        REQ_DEVICECONTROL_BLINK_ALL_LED = BlinkAllLed,
+        REQ_DEVICECONTROL_FORCE_RELOAD_PARAMETER = ReloadParameter,
+        REQ_DEVICECONTROL_ENABLE_INACTIVITY_ALARM = EnableInactivityAlarm,
+        REQ_DEVICECONTROL_DISABLE_INACTIVITY_ALARM = DisableInactivityAlarm,
+        REQ_DEVICECONTROL_GET_LANGUAGE_PACK_LANGUAGE_NAMES = GetLanguagePackLanguageNames,
+        REQ_DEVICECONTROL_INSTALL_LANGUAGE_PACK = InstallLanguagePack,
+        REQ_DEVICECONTROL_IS_LANGUAGE_PACK_USB_STICK_AVAILABLE = IsLanguagePackUSBStickAvailable,
+        REQ_DEVICECONTROL_GET_TIME_ZONE_NAMES = GetTimezonesNames,
+        REQ_DEVICECONTROL_GET_CURRENT_TIMEZONE_ID = GetCurrentTimezoneId,
+        REQ_DEVICECONTROL_SET_TIMEZONE = SetTimezone,
+        REQ_DEVICECONTROL_SET_COUNTRY_CODE = SetCountryCode,
+        REQ_DEVICECONTROL_GET_POWER_SUPPLY_STATE = GetPowerSupplyState,
+        REQ_DEVICECONTROL_GET_BATTERY_WARNING = IsBatteryWarning,
+        REQ_DEVICECONTROL_ENABLE_OPERATION_END_PIEPS = EnableOperationEndPieps,
+        REQ_DEVICECONTROL_ENABLE_WARN_PIEPS = EnableWarnPieps,
+        REQ_DEVICECONTROL_GET_DISPLAY_BRIGHTNESS = GetDisplayBrightness,
+        REQ_DEVICECONTROL_IS_FIRMWARE_USB_STICK_AVAILABLE = FwUpdateUsbStickAvailable,
     }
 
     public enum REQ_Keyboard
@@ -244,7 +331,33 @@ public static class CbCommon
 
         WPS_CHARGE = 34, // Watchdog for WPS (TWI - I2C)
 
-        USB_VBUS_DETECT = 130 // 0: PowerOff, 1: USB power connected
+        USB_VBUS_DETECT = 130, // 0: PowerOff, 1: USB power connected
+
+        // device app (002) names: keys as the interpreter, the key emulation and the settings
+        // menu call them; TRPKEY1..4 are the keys the tag test view reports
+        KEY_CANCEL = KEY_NO,
+        KEY_TRANSPONDER = KEY_TALLY,
+        UpKey = KEY_UP,
+        DownKey = KEY_DOWN,
+        OkKey = KEY_OK,
+        LeftKey = KEY_NO,
+        RightKey = KEY_TALLY,
+        UsersButton4 = KEY_UP,
+        UsersButton3 = KEY_DOWN,
+        SpareInput1 = KEY_OK,
+        UsersButton5 = KEY_NO,
+        SpareInput2 = KEY_TALLY,
+        TRPKEY1 = KEY_UP,
+        TRPKEY2 = KEY_DOWN,
+        TRPKEY3 = KEY_OK,
+        TRPKEY4 = KEY_TALLY,
+        // the three outputs of the LED test are the board's three LEDs
+        HeadlightMainBeam = LED_BLUE,
+        StatusLed = LED_GREEN,
+        HeadlightPower = LED_RED,
+        // app-running lights set at start; their pins are not in the code (placeholders)
+        DiagnosisLed = 150,
+        NetworkLed = 151
     }
     
     public enum PowerInLines
@@ -253,6 +366,11 @@ public static class CbCommon
         AuxIn = 30,
         WpsIn = 17,
         USBIn = -1,
+
+        // device app (002) names
+        AUX = AuxIn,
+        WPS = WpsIn,
+        USB = USBIn,
     }
 
     public enum LanguageId

@@ -11,12 +11,30 @@ namespace Checkbox20_CommonTypes
         Default,
         DisableStandby,
         Demo,
-        Debug
+        Debug,
+
+        // device app (002) names: the start modes, and the status the states pass to
+        // CbSystem.GetInstance (used only when no mode created it first)
+        NORMAL = Default,
+        NOSLEEP = DisableStandby,
+        DEBUG = Debug,
+        systemstatus_development = Debug,
+        Operation = Default,
+        Operational = Default,
+        Standby = Default,
+        Master = Default,
+        Functions = Default
     }
 
     public enum SpeechCommand
     {
-        None,
+        // device app (002) names
+        MemberLeftPoolAlarm = Alarm,
+        TransponderActive = PutTransponder,
+        RegisterTroopDataDialogDutyTimeRequired = SelectDutyTimeFirst,
+        RegisterTroopDataDialogPressureRequired = SelectAirTankPressure,
+
+        None = 0,
         Alarm,
         DrawbackAlarm,
         StandbyAlarm,
@@ -37,7 +55,19 @@ namespace Checkbox20_CommonTypes
     {
         None,
         Display,
-        All
+        All,
+
+        // device app (002) names: None = no standby, Display = the display may blank, All = the
+        // display may blank and the device may sleep
+        Disabled = None,
+        DisableOnlyPowerSave = Display,
+        ActiveOperation = Display,
+        Active = Display,
+        Enabled = Display,
+        Idle = Display,
+        Disable = All,
+        Sleep = All,
+        InactivityAlert = All
     }
 
     public enum PressureCaptureScope

@@ -14,10 +14,7 @@ namespace Checkbox20.LandeVo
     {
         private const int SignalStatusUpdateInterval = 5000;
 
-        /// <summary>
-        /// No initializer is shown for stopwatch, so it must be assigned before Entry runs.
-        /// </summary>
-        private readonly Stopwatch stopwatch;
+        private readonly Stopwatch stopwatch = new();
 
         protected override string? Entry()
         {

@@ -19,6 +19,27 @@ namespace Checkbox20.LandeVo
         CancelKeyPressed,
         TransponderKeyPressed,
         OperationAbortComboPressed,
-        Refresh
+        Refresh,
+        Completed,
+        Canceled
+    }
+
+    /// <summary>
+    /// Transition names that states return as ToString().
+    /// </summary>
+    internal enum ViewState
+    {
+        SelectLocationRequested,
+        ShowEulaRequested,
+        TroopToOperationRequested,
+        TargetReachedViewRequest,
+        StartDrawbackViewRequest,
+        TuningRequested,
+        EditAttributesRequested,
+        TroopDetailViewRequested,
+        MemberDetailViewRequested,
+        Canceled,
+        AllMembersMarked,
+        MemberMarked
     }
 }

@@ -14,7 +14,7 @@ namespace Checkbox20.LandeVo
     {
         #region Internal State Overrides
 
-        private readonly Stopwatch inactivityWarnStopWatch;
+        private readonly Stopwatch inactivityWarnStopWatch = new();
 
         private bool isInactivityAlarmActive;
 

@@ -13,7 +13,7 @@ namespace Checkbox20.LandeVo
     internal class UnregisterTroopState : EM.LandeVo.State
     {
         private Troop troop;
-        private readonly Stopwatch inactivityWarnStopWatch;
+        private readonly Stopwatch inactivityWarnStopWatch = new();
         private bool isInactivityAlarmActive;
 
         protected override string Entry()
