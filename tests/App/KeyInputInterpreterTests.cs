@@ -1,0 +1,85 @@
+using System.Collections.Generic;
+using System.Threading;
+using Checkbox20;
+using Checkbox20.LandeVo;
+using Checkbox20_CommonTypes;
+
+namespace Tests.App
+{
+    /// <summary>
+    /// Key events as the daemon (004 KeyboardControl) sends them: Pressed on press, Released and
+    /// then Initial (003 Clicked) on release.
+    /// </summary>
+    public class KeyInputInterpreterTests
+    {
+        private readonly KeyInputInterpreter interpreter = new KeyInputInterpreter();
+        private readonly List<MainCommands> commands = new List<MainCommands>();
+
+        public KeyInputInterpreterTests()
+        {
+            interpreter.CommandReceived += (sender, e) =>
+            {
+                lock (commands)
+                {
+                    commands.Add((MainCommands)e.Command);
+                }
+            };
+        }
+
+        private void Send(CbCommon.GpioList key, CbCommon.KeyStatus status)
+        {
+            interpreter.ProvideKeyInfo(new KeyboardEventArgs { Key = key, Status = status });
+        }
+
+        private void Press(CbCommon.GpioList key) => Send(key, CbCommon.KeyStatus.Pressed);
+
+        private void Release(CbCommon.GpioList key)
+        {
+            Send(key, CbCommon.KeyStatus.Released);
+            Send(key, CbCommon.KeyStatus.Clicked);
+        }
+
+        [Fact]
+        public void ShortPressesGiveTheCommandsOfTheirKeys()
+        {
+            foreach (CbCommon.GpioList key in new[] { CbCommon.GpioList.KEY_OK, CbCommon.GpioList.KEY_UP, CbCommon.GpioList.KEY_DOWN, CbCommon.GpioList.KEY_NO })
+            {
+                Press(key);
+                Release(key);
+            }
+            Press(CbCommon.GpioList.KEY_TALLY);
+            Thread.Sleep(200);
+            Release(CbCommon.GpioList.KEY_TALLY);
+
+            // No long press follows a short one.
+            Thread.Sleep(1300);
+            lock (commands)
+            {
+                Assert.Equal(new[]
+                {
+                    MainCommands.OkKeyPressed,
+                    MainCommands.UpKeyPressed, MainCommands.UpKeyLongPressedRelease,
+                    MainCommands.DownKeyPressed, MainCommands.DownKeyLongPressedRelease,
+                    MainCommands.CancelKeyPressed,
+                    MainCommands.TransponderKeyPressed
+                }, commands);
+            }
+        }
+
+        [Fact]
+        public void TransponderAndCancelHeldGiveTheAbortComboInsteadOfCancel()
+        {
+            Press(CbCommon.GpioList.KEY_TALLY);
+            Press(CbCommon.GpioList.KEY_NO);
+            Thread.Sleep(2300);
+            Release(CbCommon.GpioList.KEY_NO);
+
+            lock (commands)
+            {
+                Assert.Contains(MainCommands.OperationAbortComboPressed, commands);
+                Assert.DoesNotContain(MainCommands.CancelKeyPressed, commands);
+                Assert.DoesNotContain(MainCommands.TransponderKeyPressed, commands);
+            }
+        }
+    }
+}
