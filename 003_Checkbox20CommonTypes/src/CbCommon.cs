@@ -17,6 +17,10 @@ public static class CbCommon
     public static IPAddress DebugDeviceIpAddress { get; set; } = IPAddress.Parse("192.168.2.12");
     public static bool IsUIMonitoringEnabled { get; set; } = false;
 
+    // Names of the device daemon (004): the app's REQ socket connects to PortDeviceListener.
+    public static IPAddress Localhost => LocalHostIpAddress;
+    public const int RemoteAppInterfacePort = PortDeviceListener;
+
     public static string UserDataDirectory => "/mnt/userdata";
 
     public static string UserDataTmpArchiv => "/tmp/userdata.tar";
@@ -58,6 +62,12 @@ public static class CbCommon
 
     public enum GpioStatus
     {
+        // device daemon (004) names
+        READ_ERROR = UNKNOWN,
+        GPIO_LOW = LOW,
+        Low = LOW,
+        High = HIGH,
+
         LOW = 0,
         HIGH = 1,
         UNKNOWN = 2
@@ -80,6 +90,13 @@ public static class CbCommon
 
     public enum BluetoothCmd
     {
+        // device daemon (004) names
+        ON = Enable,
+        OFF = Disable,
+        SCAN_ON = ScanOn,
+        SCAN_OFF = ScanOff,
+        PLAY_AUDIO = PlayFile,
+
         Enable = 1,
         Disable = 2,
         ScanOn = 3,
@@ -89,6 +106,10 @@ public static class CbCommon
 
     public enum WifiCmd
     {
+        // device daemon (004) names
+        ON = Enable,
+        OFF = Disable,
+
         Enable = 1,
         Disable = 2,
         Connect = 5,
@@ -129,6 +150,10 @@ public static class CbCommon
 
     public enum KeyStatus
     {
+        // device daemon (004) name: sent after every release and on each third Up/Down repeat; it
+        // arrives at the app as the status that ends a hold (LongReleased).
+        Initial = Clicked,
+
         Undefined = 0,
         Pressed = 1,
         Clicked = 2,
@@ -137,6 +162,10 @@ public static class CbCommon
 
     public enum PwmList
     {
+        // device daemon (004) names
+        Display = DISP_BL,
+        BuzzerFrequency = PIEPS,
+
         DISP_BL = 0,
         LED_PWR = 1,
         PIEPS = 2
@@ -144,6 +173,62 @@ public static class CbCommon
 
     public enum REQ_DeviceControl
     {
+        // device daemon (004) names
+        GET_IO = GetIoValue,
+        SET_IO = SetIoValue,
+        GET_PWM = GetPwmValue,
+        SET_PWM = SetPwmValue,
+        GET_ADC = GetAdcValue,
+        READ_RFID_TRANSPONDER = GetRfidTransponder,
+        READ_NFC_TRANSPONDER = GetNfcTransponder,
+        SET_BLUETOOTH_CMD = SetBluetoothCmd,
+        GET_BLUETOOTH_DEVICESTATS = GetBluetoothDevices,
+        SET_WIFI_CMD = SetWifiCmd,
+        GET_WIFI_CONNECTION_INFO = GetWifiDeviceConnInfo,
+        START_ALARM_SIGNAL = EnableAlarmSignal,
+        STANDBY_MODE = SetStandbyMode,
+        START_PIEPS_SIGNAL = EnablePiepsSignal,
+        GET_FIRMWARE_VERSION = FwUpdateGetVersion,
+        START_FIRMWARE_UPDATE = FwUpdateStart,
+        GET_PROGRESS_MESSAGE = FwUpdateProgress,
+        RESTART = RebootCheckbox20,
+        SIGNAL_LED_BL1 = BlinkBlueLed,
+        SIGNAL_LED_IC = BlinkGreenLed,
+        GET_BAR_CODE_SCANNER_VALUE = GetBarcode,
+        STOP_BAR_CODE_SCANNER = StopBarcodeReader,
+        RUN_BAR_CODE_SCANNER = StartBarcodeReader,
+        IS_BAR_CODE_SCANNER_READY = IsBarcodeReady,
+        STANDBY_ALIVE = RefreshStandbyTimer,
+        DISABLE_ALARMPIEPS = DisableAlarmPieps,
+        WIFI_ACCESSPOINT_ENABLE = SetWifiAp,
+        SPEECH_PLAY_FILE = PlaySpeechSequence,
+        SPEECH_STOP_FILE = StopSpeechSequence,
+        GET_WIFI_SIGNAL_METRIC = GetWifiMetrics,
+        GET_BATTERY_LEVEL = GetBatteryLevel,
+        GET_CHARGING_STATE = IsBatteryCharging,
+        GET_REMOTE_STATUS = GetUsbConnectionStatus,
+        ENABLE_REMOTE = EnableRemote,
+        DISABLE_REMOTE = DisableRemote,
+        SHUTDOWN = ShutdownCheckbox20,
+        SIGNAL_LED_CAU_VAM = BlinkRedLed,
+        SIGNAL_LED_ALL = BlinkAllLed,
+        RELOAD_PARAMETER = ReloadParameter,
+        ENABLE_INACTIVITY_ALARM = EnableInactivityAlarm,
+        DISABLE_INACTIVITY_ALARM = DisableInactivityAlarm,
+        GET_LANGUAGE_PACK_LANGUAGES = GetLanguagePackLanguageNames,
+        INSTALL_LANGUAGE_PACK = InstallLanguagePack,
+        GET_LANGUAGE_PACK_UPDATE_AVAILABILITY = IsLanguagePackUSBStickAvailable,
+        GET_TIMEZONE_NAMES = GetTimezonesNames,
+        GET_CURRENT_TIMEZONE = GetCurrentTimezoneId,
+        SET_TIMEZONE = SetTimezone,
+        SET_COUNTRY_CODE = SetCountryCode,
+        GET_POWER_SUPPLY_STATE = GetPowerSupplyState,
+        GET_BATTERY_SAFETY_OFF_FLAG = IsBatteryWarning,
+        START_OPERATION_END_SIGNAL = EnableOperationEndPieps,
+        START_WARNING_SIGNAL = EnableWarnPieps,
+        GET_DISPLAY_BRIGHTNESS = GetDisplayBrightness,
+        GET_FIRMWARE_UPDATE_AVAILABILITY = FwUpdateUsbStickAvailable,
+
         GetIoValue = 1,
         SetIoValue = 2,
         GetPwmValue = 3,
@@ -222,6 +307,33 @@ public static class CbCommon
 
     public enum GpioList
     {
+        // device daemon (004) names
+        NoGpio = NONE,
+        Up = KEY_UP,
+        Down = KEY_DOWN,
+        Yes = KEY_OK,
+        No = KEY_NO,
+        Tally = KEY_TALLY,
+        BuzzerEnable = PIEPS_EN,
+        AlarmLed = LED_RED,
+        LED_1 = LED_RED,            // request BlinkRedLed
+        BL1_LED_1 = LED_BLUE,       // request BlinkBlueLed
+        CHARGING_REQUEST = LED_GREEN, // request BlinkGreenLed
+        ButtonGreenLed = LED_GREEN, // BlinkAllLed blinks the board's three LEDs
+        LineGreenLed = LED_BLUE,
+        BATT_CHRG_EN = BAT1_LOAD_NOT, // active low
+        // device daemon (004) pins outside the list above; their numbers are not in the code
+        // (placeholders, one meaning each).
+        SC3_SEL = 140,
+        FRAM_CS = 141,
+        JackPowerEnable = 142,
+        TestButton = 143,
+        PowerEnableLedWhite = 144,
+        UsbGreenLed = 145,
+        UsbRedLed = 146,
+        AlarmDisable = 147,
+        GPIO_VBUS_OUT_EN = 148,     // USB power output, driven while WPS supplies the device
+
         NONE = 0,
 
         BAT1_LOAD_NOT = 15,
@@ -249,6 +361,12 @@ public static class CbCommon
     
     public enum PowerInLines
     {
+        // device daemon (004) names
+        Unknown = None,
+        Aux = AuxIn,
+        Wps = WpsIn,
+        Usb = USBIn,
+
         None = 0,
         AuxIn = 30,
         WpsIn = 17,

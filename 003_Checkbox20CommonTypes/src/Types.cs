@@ -27,7 +27,20 @@ namespace Checkbox20_CommonTypes
         SelectAirTankPressure,
         SelectTroopForDetailedInfo,
         LowBattery,
-        CanNotStartOperation
+        CanNotStartOperation,
+
+        // device daemon (004) names
+        AlarmOn_FireBrigadeTroops = Alarm,
+        FirebrigadeTroopsRetreat = DrawbackAlarm,
+        EquipmentBoxStandbyControl = StandbyAlarm,
+        EnforceTransponderOnPlate = PutTransponder,
+        EnforceTransponderOnPlateForAddedTroopMember = RegisterAdditionalTruppMember,
+        NavigateWithArrowKeysToSelectOperationTime = SelectDutyTime,
+        SelectOperationTimeFirst = SelectDutyTimeFirst,
+        NavigateWithArrowKeysToSelectCylinderPressure = SelectAirTankPressure,
+        NavigateWithArrowKeysToSelectTroop = SelectTroopForDetailedInfo,
+        BatteryLow = LowBattery,
+        NoStartPossibleWithThisMenuItem = CanNotStartOperation
     }
 
     /// <summary>

@@ -440,9 +440,9 @@ namespace Checkbox20Device
                 case REQ_DeviceControl.GET_POWER_SUPPLY_STATE:
                     {
                         var state = CbBattery.GetInstance().PowerSupplyState;
-                        plRsp.Add("usbIn", state.usbIsActive == true ? 1 : 0);
-                        plRsp.Add("wpsIn", state.wpsIsActive == true ? 1 : 0);
-                        plRsp.Add("auxIn", state.auxIsActive == true ? 1 : 0);
+                        plRsp.Add("usbIn", state.UsbInState == true ? 1 : 0);
+                        plRsp.Add("wpsIn", state.WpsInStateDebounced == true ? 1 : 0);
+                        plRsp.Add("auxIn", state.HomeState == true ? 1 : 0);
                         return plRsp;
                     }
 

@@ -4,6 +4,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Checkbox20_CommonTypes;
+using Checkbox20_Device;
 
 namespace Checkbox20Device
 {
@@ -52,6 +53,7 @@ namespace Checkbox20Device
             InitUart2();
             InitGpio(CbCommon.GpioList.JackPowerEnable, CbCommon.GpioDirection.IN);
             InitGpio(CbCommon.GpioList.TestButton, CbCommon.GpioDirection.IN);
+            InitGpio(CbCommon.GpioList.USB_VBUS_DETECT, CbCommon.GpioDirection.IN);
 
             InitGpio(CbCommon.GpioList.PowerEnableLedWhite, CbCommon.GpioDirection.OUT);
 

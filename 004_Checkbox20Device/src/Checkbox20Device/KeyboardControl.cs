@@ -79,7 +79,7 @@ namespace Checkbox20Device
 							IPEndPoint remoteEP = ((!_isDebug) ? new IPEndPoint(CbCommon.LocalHostIpAddress, 5558) : new IPEndPoint(CbCommon.DebugDevelopmentPcIpAddress, 5558));
                             Socket socket = new Socket(remoteEP.AddressFamily, SocketType.Stream, ProtocolType.Tcp) { SendTimeout = 500, ReceiveTimeout = 500 };
                             socket.Connect(remoteEP);
-							TTKeyValueStr tTKeyValueStr = new TTKeyValueStr();
+							TTKeyValueStr tTKeyValueStr = new TTKeyValueStr(';', '=');
 							tTKeyValueStr.Add("req", 1L);
 							tTKeyValueStr.Add("KEY", (uint)key);
 							tTKeyValueStr.Add("STATUS", (uint)keyStatus);

@@ -107,7 +107,7 @@ namespace Checkbox20Device
             }
 
             //Init type based logger
-            CbLogger.Init(CbLogger.LogLevel.Debug, CbCommon.LogDirectory, $"{hostname}-device");
+            CbLogger.Init(CbLogger.LogLevel.DEBUG, CbCommon.LogDirectory, $"{hostname}-device", null, CbCommon.LogFilesCount);
 
             CbLogger.Info(typeof(Program), $"Startup Checkbox20 DeviceControl V{Assembly.GetExecutingAssembly().GetName().Version}");
 
@@ -194,7 +194,7 @@ namespace Checkbox20Device
                 var usbcSink = CbCommon.Bash("gpioget 3 27").Contains("0");
                 var barrelSink = CbCommon.Bash("gpioget 2 24").Contains("0");
                 var usbPlugIn = UsbPluggedInStateProvider.Instance.IsUsbPluggedIn();
-                CbBattery.GetInstance().PowerSupplyState = (usbPlugIn, usbcSink, usbcSink, barrelSink);
+                CbBattery.GetInstance().PowerSupplyState = new PowerSupplyState(usbPlugIn, barrelSink, usbcSink, barrelSink);
                 CbBattery.GetInstance().StartMonitoring();
 
                 CbCommon.Bash("modprobe gpio_keys");
@@ -243,7 +243,7 @@ namespace Checkbox20Device
                 while (CbBattery.GetInstance().IsLowBattery())
                 {
                     Checkbox20_Device.CbUserInterface.ShowLowBatteryView();
-                    CbUserInterface.ShowBatteryStatus(CbBattery.GetInstance().GetBatteryLevel(), CbBattery.GetInstance().IsChargingActive(), CbBattery.GetInstance().PowerSupplyState.UsbBus || CbBattery.GetInstance().PowerSupplyState.UsbC || CbBattery.GetInstance().PowerSupplyState.Barrel);
+                    CbUserInterface.ShowBatteryStatus(CbBattery.GetInstance().GetBatteryLevel(), CbBattery.GetInstance().IsChargingActive(), CbBattery.GetInstance().IsPowerSupplied());
                     CbBattery.GetInstance().TriggerMonitoring();
                     Thread.Sleep(LowBatteryWaitInterval);
                 }

@@ -37,7 +37,7 @@ internal class CbBattery
         return _instance;
     }
 
-    public (bool, bool, bool, bool) PowerSupplyState { get; set; }
+    public PowerSupplyState PowerSupplyState { get; set; }
     private static CbBattery? _instance = null;
 
     private AutoResetEvent measureThreadWaitHandle = new(false);
@@ -130,7 +130,7 @@ internal class CbBattery
 
     private void LogBatteryLevel()
     {
-        CbLogger.Info(typeof(CbBattery), $"BatLog: {DateTime.Now:dd.MM.yyyy HH:mm:ss};{voltage1};{voltage2};{actualBatteryLevel};{(int)Math.Floor(temperature)};{(IsChargingActive() ? "1" : "0")};{(PowerSupplyState.Item1 ? "1" : "0")};{(PowerSupplyState.Item2 ? "1" : "0")};{(PowerSupplyState.Item4 ? "1" : "0")}");
+        CbLogger.Info(typeof(CbBattery), $"BatLog: {DateTime.Now:dd.MM.yyyy HH:mm:ss};{voltage1};{voltage2};{actualBatteryLevel};{(int)Math.Floor(temperature)};{(IsChargingActive() ? "1" : "0")};{(PowerSupplyState.UsbInState ? "1" : "0")};{(PowerSupplyState.WpsInState ? "1" : "0")};{(PowerSupplyState.WpsInStateDebounced ? "1" : "0")}");
     }
 
 
@@ -259,8 +259,8 @@ internal class CbBattery
 
     public bool IsPowerSupplied()
     {
-        // Item1, Item3 or Item4 count as external power. Item2 does not.
-        return PowerSupplyState.Item1 || PowerSupplyState.Item3 || PowerSupplyState.Item4;
+        // USB, AUX or the debounced WPS input count as external power. The raw WPS input does not.
+        return PowerSupplyState.UsbInState || PowerSupplyState.HomeState || PowerSupplyState.WpsInStateDebounced;
     }
 
     public bool IsBatteryOk() { return GetBatteryLevel() >= BatteryOkLevel; }

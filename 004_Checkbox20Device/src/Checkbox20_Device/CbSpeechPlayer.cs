@@ -39,8 +39,8 @@ namespace Checkbox20_Device
             switch (cmd)
             {
                 case SpeechCommand.AlarmOn_FireBrigadeTroops:
-                    int alarmId = args["alarmId"].ToInt();
-                    int troopId = args["troopId"].ToInt();
+                    int alarmId = (int)args["alarmId"].ToUInt();
+                    int troopId = (int)args["troopId"].ToUInt();
                     // Only alarm ids 1 and 2 have their own prompt; any other id, including 0 or
                     // negative, uses the generic alarm prompt. Example: alarmId 2, troopId 3 gives
                     // "Alarm-2-Trupp-3-Alarm-2".
@@ -54,11 +54,11 @@ namespace Checkbox20_Device
                     }
                     break;
                 case SpeechCommand.FirebrigadeTroopsRetreat:
-                    int retreatTroopId = (int)args["troopId"];
+                    int retreatTroopId = (int)args["troopId"].ToUInt();
                     speechFile = $"Rueckzug-antreten-Trupp-{retreatTroopId}-Rueckzug-antreten";
                     break;
                 case SpeechCommand.EquipmentBoxStandbyControl:
-                    int standByTroopId = (int)args["troopId"];
+                    int standByTroopId = (int)args["troopId"].ToUInt();
                     speechFile = $"Kontrolliere-ob-Bereitschaftstrupp-noch-in-Bereitschaft-ist-Trupp-{standByTroopId}-Kontrolliere-ob-Bereitschaftstrupp-noch-in-Bereitschaft-ist";
                     break;
                 case SpeechCommand.EnforceTransponderOnPlate:

@@ -12,12 +12,12 @@ static class CbTimeDateManager
 
     private static bool IsNtpEnabled()
     {
-        // NTP counts as enabled when any timedatectl line mentions both "NTP service" and
-        // "active".
+        // NTP counts as enabled when a timedatectl line mentions "NTP service" with the value
+        // "active" ("inactive" does not count).
         var lines = CbCommon.Bash("timedatectl", true).Split(Environment.NewLine);
         foreach (var line in lines)
         {
-            if (line.Contains("NTP service") && line.Contains("active"))
+            if (line.Contains("NTP service") && line.Contains(": active"))
             {
                 return true; 
             }

@@ -44,7 +44,7 @@ class CbTransponderFirmwareUpdate
 			var request = new StringBuilder();
 			request.Append("\u0002");
 			request.Append("0B;;E8");
-			request.Append("\u0002");
+			request.Append("\u0003");
 			var response = DeviceControl.GetInstance().SendUartRequest(request.ToString());
 			if (!string.IsNullOrEmpty(response))
 			{

@@ -27,3 +27,11 @@ internal enum Language
     Arabic,
     Chinese
 }
+/// <summary>
+/// Values of the DisplayAutoBrightness parameter.
+/// </summary>
+internal enum DisplayBrightnessAutoActive
+{
+    Off = 0,
+    On = 1
+}
