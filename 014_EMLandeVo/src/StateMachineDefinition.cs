@@ -60,7 +60,7 @@ namespace EM.LandeVo
             }
 
             string rootClass = (string)element.Attribute("class");
-            if (rootClass != null && FindType(assemblies, rootClass) != root.GetType())
+            if (rootClass != null && FindType(assemblies, rootClass, typeof(State)) != root.GetType())
             {
                 throw new LandeVoException($"{fileName}: root class '{rootClass}' is not {root.GetType().FullName}");
             }
@@ -78,12 +78,7 @@ namespace EM.LandeVo
             foreach (XElement childElement in childElements)
             {
                 string className = (string)childElement.Attribute("class");
-                Type type = className == null ? typeof(State) : FindType(assemblies, className);
-                if (!typeof(State).IsAssignableFrom(type))
-                {
-                    throw new LandeVoException($"Class '{className}' of state below '{state.Name}' is no State");
-                }
-
+                Type type = className == null ? typeof(State) : FindType(assemblies, className, typeof(State));
                 State child = (State)Activator.CreateInstance(type, nonPublic: true);
                 child.parent = state;
                 child.Context = state.Context;
@@ -177,9 +172,10 @@ namespace EM.LandeVo
         }
 
         /// <summary>
-        /// Full name (nested types with '.' or '+') or simple name; the root's assembly is searched first.
+        /// Full name (nested types with '.' or '+') or simple name; the root's assembly is searched
+        /// first. A state class must derive from State.
         /// </summary>
-        private static Type FindType(List<Assembly> assemblies, string name)
+        private static Type FindType(List<Assembly> assemblies, string name, Type baseType = null)
         {
             foreach (Assembly assembly in assemblies)
             {
@@ -192,6 +188,10 @@ namespace EM.LandeVo
                 {
                     types = ex.Types.Where(t => t != null).ToArray();
                 }
+                if (baseType != null)
+                {
+                    types = types.Where(baseType.IsAssignableFrom).ToArray();
+                }
 
                 Type type = types.FirstOrDefault(t => t.FullName == name || t.FullName.Replace('+', '.') == name)
                             ?? types.FirstOrDefault(t => t.Name == name);
@@ -200,7 +200,7 @@ namespace EM.LandeVo
                     return type;
                 }
             }
-            throw new LandeVoException($"Type '{name}' not found");
+            throw new LandeVoException($"Type '{name}' not found" + (baseType == null ? "" : $" among the {baseType.Name} classes"));
         }
     }
 }
