@@ -71,7 +71,7 @@ namespace Tests.App
         {
             Press(CbCommon.GpioList.KEY_TALLY);
             Press(CbCommon.GpioList.KEY_NO);
-            Thread.Sleep(2300);
+            Thread.Sleep(3000);
             Release(CbCommon.GpioList.KEY_NO);
 
             lock (commands)
