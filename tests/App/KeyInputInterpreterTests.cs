@@ -17,6 +17,9 @@ namespace Tests.App
 
         public KeyInputInterpreterTests()
         {
+            // the interpreter counts time in thread-pool timer ticks: other tests that block
+            // pool threads must not hold them back
+            ThreadPool.SetMinThreads(64, 64);
             interpreter.CommandReceived += (sender, e) =>
             {
                 lock (commands)
