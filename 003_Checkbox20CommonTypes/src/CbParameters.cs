@@ -88,7 +88,7 @@ public class CbParameters : TTPar
     public CbNumericPar<Int16> PRESS_AIR_BOTTLE_2 { get; set; } = new CbNumericPar<Int16>(81, 300, 50, 9999, 1);
     public CbNumericPar<Int16> RESERVE_PRESSURE { get; set; } = new CbNumericPar<Int16>(82, 50, 10, 9999, 1);
     public CbNumericPar<Int16> BOS_TALLY_SUPPORT { get; set; } = new CbNumericPar<Int16>(87, 0, 0, 1, 1);
-    public CbNumericPar<Int16> LOCK_CHECKBOX { get; set; } = new CbNumericPar<Int16>(88, 0, 0, 10, 10);
+    public CbNumericPar<Int16> LOCK_CHECKBOX { get; set; } = new CbNumericPar<Int16>(88, 0, 0, 255, 10);
     public CbNumericPar<Int16> STRUPP_REVERT_ENABLE { get; set; } = new CbNumericPar<Int16>(89, 1, 0, 1, 1);
     public CbNumericPar<Int16> EnableEquipmentSelection { get; set; } = new CbNumericPar<Int16>(93, 1, 0, 1, 1);
     public CbStringPar FireDepartmentName { get; set; } = new CbStringPar(94, "Feuerwehrname", 0, 1);

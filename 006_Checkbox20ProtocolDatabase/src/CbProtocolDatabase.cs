@@ -1693,5 +1693,27 @@ namespace Checkbox20_ProtocolDatabase
             actualConnection?.Dispose();
             actualConnection = null;
         }
+
+        /// <summary>
+        /// Removes one attribute definition with its list texts (Workbench: remove attribute).
+        /// </summary>
+        public void RemoveAttributeDef(int attributeDefId)
+        {
+            ExecuteSqlCommand("DELETE FROM AttributeDefsListText WHERE CbDbAttributeDefId = @id", new SqliteParameter("@id", attributeDefId));
+            ExecuteSqlCommand("DELETE FROM AttributeDefs WHERE Id = @id", new SqliteParameter("@id", attributeDefId));
+        }
+
+        /// <summary>
+        /// Removes all operations with their troops, members, events and attribute values (Workbench:
+        /// reset protocols).
+        /// </summary>
+        public void RemoveAllOperations()
+        {
+            ExecuteSqlCommand("DELETE FROM Attributes");
+            ExecuteSqlCommand("DELETE FROM Events");
+            ExecuteSqlCommand("DELETE FROM TroopMember");
+            ExecuteSqlCommand("DELETE FROM Troops");
+            ExecuteSqlCommand("DELETE FROM Operations");
+        }
     }
 }
