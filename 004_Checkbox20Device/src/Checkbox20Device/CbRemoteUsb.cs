@@ -508,11 +508,11 @@ internal class CbRemoteUsb
                 return null;
 
             case ReqId.SetEmailAddress:
-                EmailSender.Instance.Address = (string)payload["ADDR"];
+                EmailSender.Instance.EmailAddress = (string)payload["ADDR"];
                 return null;
 
             case ReqId.GetEmailAddress:
-                plRsp.Add("ADDR", EmailSender.Instance.Address);
+                plRsp.Add("ADDR", EmailSender.Instance.EmailAddress);
                 return plRsp;
 
             default:
