@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+// The tests (tests/Device) drive the daemon's classes in their own process.
+[assembly: InternalsVisibleTo("Tests")]

@@ -1,0 +1,150 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Checkbox20_CommonTypes;
+using Checkbox20_Device;
+using Checkbox20Device;
+using NetMQ;
+using NetMQ.Sockets;
+using Syvetra.Communication.Protocol;
+using Syvetra.Tools;
+
+namespace Tests.Device;
+
+/// <summary>
+/// A test that drives the device daemon's classes; it touches the device's paths and so runs only
+/// inside stubs/device/sandbox.sh.
+/// </summary>
+public sealed class DeviceFactAttribute : FactAttribute
+{
+    public DeviceFactAttribute()
+    {
+        if (Environment.GetEnvironmentVariable("DEVICE_SANDBOX") == null)
+        {
+            Skip = "runs only inside stubs/device/sandbox.sh";
+        }
+    }
+}
+
+[CollectionDefinition("Device", DisableParallelization = true)]
+public class DeviceCollection : ICollectionFixture<DaemonRun>
+{
+}
+
+/// <summary>
+/// The daemon's parts started in this process as Program starts them (keyboard, power inputs,
+/// app link on 5557), the board's input devices gpio-keys and gpio-power-ins as FIFOs, and the
+/// app's listeners on 5558 (keys) and 5561 (power inputs), each reading one message per
+/// connection as the app does.
+/// </summary>
+public sealed class DaemonRun
+{
+    const string KeysEvent = "event90", PowerInsEvent = "event91";
+    const int EvKey = 1;
+    readonly Dictionary<string, FileStream> inputWriters = new();
+    public readonly BlockingCollection<string> Keys = new(), PowerIns = new();
+
+    public DaemonRun()
+    {
+        if (Environment.GetEnvironmentVariable("DEVICE_SANDBOX") == null) return;
+        AddInputDevice(KeysEvent, "gpio-keys");
+        AddInputDevice(PowerInsEvent, "gpio-power-ins");
+        // On the board actual_brightness follows brightness.
+        File.Delete("/sys/class/backlight/backlight/actual_brightness");
+        File.CreateSymbolicLink("/sys/class/backlight/backlight/actual_brightness", "brightness");
+        Listen(CbCommon.PortAppKeyboardListener, Keys);
+        Listen(CbCommon.PortAppPowerInsListener, PowerIns);
+
+        KeyboardControl.GetInstance().Init(false);
+        Checkbox20Device.PowerIns.Instance = new PowerIns(false);
+        CbBattery.GetInstance().MeasureBatteryLevel();
+        _ = CbRemoteApp.Instance;
+    }
+
+    static void AddInputDevice(string eventName, string name)
+    {
+        Directory.CreateDirectory($"/sys/class/input/{eventName}/device");
+        File.WriteAllText($"/sys/class/input/{eventName}/device/name", name + "\n");
+        Process.Start("mkfifo", $"/dev/input/{eventName}").WaitForExit();
+    }
+
+    static void Listen(int port, BlockingCollection<string> messages)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, port);
+        listener.Start();
+        new Thread(() =>
+        {
+            var buffer = new byte[1024];
+            while (true)
+            {
+                using var socket = listener.AcceptSocket();
+                messages.Add(Encoding.ASCII.GetString(buffer, 0, socket.Receive(buffer)));
+            }
+        }) { IsBackground = true }.Start();
+    }
+
+    /// <summary>
+    /// One EV_KEY event and its sync marker as the kernel writes struct input_event.
+    /// </summary>
+    void Input(string eventName, int code, int value)
+    {
+        if (!inputWriters.TryGetValue(eventName, out var writer))
+        {
+            // Opening blocks until the daemon opens the device for reading.
+            var open = Task.Run(() => new FileStream($"/dev/input/{eventName}", FileMode.Open, FileAccess.Write));
+            Assert.True(open.Wait(5000), $"nothing reads /dev/input/{eventName}");
+            inputWriters[eventName] = writer = open.Result;
+        }
+        int timeSize = 2 * IntPtr.Size;
+        var ev = new byte[2 * (timeSize + 8)];
+        BitConverter.GetBytes((ushort)EvKey).CopyTo(ev, timeSize);
+        BitConverter.GetBytes((ushort)code).CopyTo(ev, timeSize + 2);
+        BitConverter.GetBytes(value).CopyTo(ev, timeSize + 4);
+        writer.Write(ev);
+        writer.Flush();
+    }
+
+    public void Key(int code, int value) => Input(KeysEvent, code, value);
+
+    public void PowerIn(int code, int value) => Input(PowerInsEvent, code, value);
+
+    /// <summary>
+    /// The next key message as the app's KeyboardControl reads it.
+    /// </summary>
+    public (CbCommon.GpioList Key, CbCommon.KeyStatus Status) NextKey(int timeoutMs = 3000)
+    {
+        Assert.True(Keys.TryTake(out var data, timeoutMs), "no key message");
+        var tts = new TTKeyValueStr(';', '=');
+        tts.FromString(data);
+        return ((CbCommon.GpioList)(int)(uint)tts["KEY"], (CbCommon.KeyStatus)(int)(uint)tts["STATUS"]);
+    }
+
+    /// <summary>
+    /// One request on 5557 as the app's DeviceControl sends it; the reply's payload, or null.
+    /// </summary>
+    public static TTKeyValueStr Request(CbCommon.REQ_DeviceControl req, TTKeyValueStr data = null)
+    {
+        using var client = new RequestSocket($">tcp://{CbCommon.LocalHostIpAddress}:{CbCommon.PortDeviceListener}");
+        var tx = new PrtclFrame((byte)req, data?.ToString());
+        client.SendFrame(tx.FrameBytes);
+        Assert.True(client.TryReceiveFrameBytes(TimeSpan.FromSeconds(5), out var bytes), $"no reply to {req}");
+        var rx = new PrtclFrame();
+        rx.AddBytes(bytes);
+        Assert.Equal(tx.RequestCode, rx.RequestCode);
+        Assert.True(rx.IsChecksumValid);
+        return new TTKeyValueStr(rx.PayLoad);
+    }
+
+    public static bool WaitFor(Func<bool> condition, int timeoutMs)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (sw.ElapsedMilliseconds > timeoutMs) return false;
+            Thread.Sleep(20);
+        }
+        return true;
+    }
+}
