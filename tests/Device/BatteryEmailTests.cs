@@ -1,0 +1,66 @@
+using Checkbox20_CommonTypes;
+using Checkbox20_Device;
+
+namespace Tests.Device;
+
+/// <summary>
+/// The battery e-mail: handed to sendmail (the sandbox keeps each message) once per dip of the
+/// battery level to the warning level without power supply.
+/// </summary>
+[Collection("Device")]
+public class BatteryEmailTests(DaemonRun run)
+{
+    const string Adc = "/sys/bus/iio/devices/iio:device0/in_voltage{0}_raw";
+    static readonly string MailDir = Path.Combine(Environment.GetEnvironmentVariable("DEVICE_SANDBOX") ?? "", "mail");
+
+    static string[] Mails() => Directory.Exists(MailDir) ? Directory.GetFiles(MailDir) : [];
+
+    static void SetBatteryAdc(int raw)
+    {
+        File.WriteAllText(string.Format(Adc, 0), raw.ToString());
+        File.WriteAllText(string.Format(Adc, 1), raw.ToString());
+    }
+
+    static void MeasureUntil(int level)
+    {
+        CbBattery.GetInstance().TriggerMonitoring();
+        Assert.True(DaemonRun.WaitFor(() => CbBattery.GetInstance().GetBatteryLevel() == level, 5000), $"battery level not {level}");
+        Thread.Sleep(300);
+    }
+
+    [DeviceFact]
+    public void WarningLevelWithoutPowerSendsTheMailOnceToTheStoredAddress()
+    {
+        var battery = CbBattery.GetInstance();
+        battery.PowerSupplyState = new PowerSupplyState(false, false, false, false);
+        EmailSender.Instance.EmailAddress = "service@example.org";
+        int before = Mails().Length;
+        try
+        {
+            battery.StartMonitoring();
+            MeasureUntil(70);
+            SetBatteryAdc(1250); // 3.15 V: 15 %
+            MeasureUntil(15);
+            MeasureUntil(15);
+            Assert.True(DaemonRun.WaitFor(() => Mails().Length > before, 5000), "no mail");
+            Thread.Sleep(500);
+            var mails = Mails().Skip(before).ToArray();
+            Assert.Single(mails);
+            Assert.Contains("To: service@example.org", File.ReadAllText(mails[0]));
+        }
+        finally
+        {
+            SetBatteryAdc(1470);
+            MeasureUntil(70);
+        }
+    }
+
+    [DeviceFact]
+    public void WithoutAddressNoMailIsSent()
+    {
+        EmailSender.Instance.EmailAddress = "";
+        int before = Mails().Length;
+        Assert.False(EmailSender.Instance.SendBatteryEmptyEmailAsync().Result);
+        Assert.Equal(before, Mails().Length);
+    }
+}
