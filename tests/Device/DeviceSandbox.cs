@@ -6,10 +6,7 @@ using System.Text;
 using Checkbox20_CommonTypes;
 using Checkbox20_Device;
 using Checkbox20Device;
-using NetMQ;
-using NetMQ.Sockets;
-using Syvetra.Communication.Protocol;
-using Syvetra.Tools;
+using System.Net.NetworkInformation;
 
 namespace Tests.Device;
 
@@ -35,16 +32,17 @@ public class DeviceCollection : ICollectionFixture<DaemonRun>
 
 /// <summary>
 /// The daemon's parts started in this process as Program starts them (keyboard, power inputs,
-/// app link on 5557), the board's input devices gpio-keys and gpio-power-ins as FIFOs, and the
-/// app's listeners on 5558 (keys) and 5561 (power inputs), each reading one message per
-/// connection as the app does.
+/// app link on 5557), the board's input devices gpio-keys and gpio-power-ins as FIFOs, the app's
+/// key listener (002 KeyboardControl, 5558) and a listener on 5561 that reads power-input
+/// messages as the app's PowerInsReceiver does.
 /// </summary>
 public sealed class DaemonRun
 {
     const string KeysEvent = "event90", PowerInsEvent = "event91";
     const int EvKey = 1;
     readonly Dictionary<string, FileStream> inputWriters = new();
-    public readonly BlockingCollection<string> Keys = new(), PowerIns = new();
+    public readonly BlockingCollection<(CbCommon.GpioList Key, CbCommon.KeyStatus Status)> Keys = new();
+    public readonly BlockingCollection<string> PowerIns = new();
 
     public DaemonRun()
     {
@@ -54,7 +52,11 @@ public sealed class DaemonRun
         // On the board actual_brightness follows brightness.
         File.Delete("/sys/class/backlight/backlight/actual_brightness");
         File.CreateSymbolicLink("/sys/class/backlight/backlight/actual_brightness", "brightness");
-        Listen(CbCommon.PortAppKeyboardListener, Keys);
+        var appKeyboard = new Checkbox20.KeyboardControl();
+        appKeyboard.KeyStatusChanged += (_, e) => Keys.Add((e.Key, e.Status));
+        appKeyboard.Init();
+        Assert.True(WaitFor(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners()
+            .Any(l => l.Port == CbCommon.PortAppKeyboardListener), 5000), "app key listener not started");
         Listen(CbCommon.PortAppPowerInsListener, PowerIns);
 
         KeyboardControl.GetInstance().Init(false);
@@ -111,30 +113,12 @@ public sealed class DaemonRun
     public void PowerIn(int code, int value) => Input(PowerInsEvent, code, value);
 
     /// <summary>
-    /// The next key message as the app's KeyboardControl reads it.
+    /// The next key as the app's KeyboardControl reports it.
     /// </summary>
     public (CbCommon.GpioList Key, CbCommon.KeyStatus Status) NextKey(int timeoutMs = 3000)
     {
-        Assert.True(Keys.TryTake(out var data, timeoutMs), "no key message");
-        var tts = new TTKeyValueStr(';', '=');
-        tts.FromString(data);
-        return ((CbCommon.GpioList)(int)(uint)tts["KEY"], (CbCommon.KeyStatus)(int)(uint)tts["STATUS"]);
-    }
-
-    /// <summary>
-    /// One request on 5557 as the app's DeviceControl sends it; the reply's payload, or null.
-    /// </summary>
-    public static TTKeyValueStr Request(CbCommon.REQ_DeviceControl req, TTKeyValueStr data = null)
-    {
-        using var client = new RequestSocket($">tcp://{CbCommon.LocalHostIpAddress}:{CbCommon.PortDeviceListener}");
-        var tx = new PrtclFrame((byte)req, data?.ToString());
-        client.SendFrame(tx.FrameBytes);
-        Assert.True(client.TryReceiveFrameBytes(TimeSpan.FromSeconds(5), out var bytes), $"no reply to {req}");
-        var rx = new PrtclFrame();
-        rx.AddBytes(bytes);
-        Assert.Equal(tx.RequestCode, rx.RequestCode);
-        Assert.True(rx.IsChecksumValid);
-        return new TTKeyValueStr(rx.PayLoad);
+        Assert.True(Keys.TryTake(out var key, timeoutMs), "no key arrived at the app");
+        return key;
     }
 
     public static bool WaitFor(Func<bool> condition, int timeoutMs)

@@ -6,7 +6,8 @@ using static Checkbox20_CommonTypes.CbCommon;
 namespace Tests.Device;
 
 /// <summary>
-/// The daemon's links to the app: keys on 5558, power inputs on 5561, device control on 5557.
+/// The daemon's links to the app: keys on 5558, power inputs on 5561, device control on 5557
+/// (requests sent by the app's DeviceControl).
 /// </summary>
 [Collection("Device")]
 public class LinkTests(DaemonRun run)
@@ -35,25 +36,23 @@ public class LinkTests(DaemonRun run)
         Assert.Equal(PowerInLines.AuxIn, (PowerInLines)tts["line"].ToInt());
         Assert.Equal(1, tts["state"].ToInt());
 
-        var state = DaemonRun.Request(REQ_DeviceControl.GetPowerSupplyState);
-        Assert.Equal((0, 0, 1), (state["usbIn"].ToInt(), state["wpsIn"].ToInt(), state["auxIn"].ToInt()));
+        Assert.Equal((false, false, true), Checkbox20.DeviceControl.GetPowerSupplyState());
 
         run.PowerIn(AuxCode, 0);
         Assert.True(run.PowerIns.TryTake(out data, 3000), "no power-input message");
-        Assert.Equal(0, DaemonRun.Request(REQ_DeviceControl.GetPowerSupplyState)["auxIn"].ToInt());
+        Assert.Equal((false, false, false), Checkbox20.DeviceControl.GetPowerSupplyState());
     }
 
     [DeviceFact]
     public void DeviceControlRequestsAreAnswered()
     {
         File.WriteAllText($"/sys/class/gpio/gpio{(int)GpioList.KEY_OK}/value", "1");
-        var io = new TTKeyValueStr { { "ioNr", ((int)GpioList.KEY_OK).ToString() } };
-        Assert.Equal(GpioStatus.HIGH.ToString(), (string)DaemonRun.Request(REQ_DeviceControl.GetIoValue, io)["data"]);
+        Assert.Equal(GpioStatus.HIGH, Checkbox20.DeviceControl.GetGpioValue(GpioList.KEY_OK));
         File.WriteAllText($"/sys/class/gpio/gpio{(int)GpioList.KEY_OK}/value", "0");
-        Assert.Equal(GpioStatus.LOW.ToString(), (string)DaemonRun.Request(REQ_DeviceControl.GetIoValue, io)["data"]);
+        Assert.Equal(GpioStatus.LOW, Checkbox20.DeviceControl.GetGpioValue(GpioList.KEY_OK));
 
         // The sandbox's ADC values: 3.70 V at 25 °C.
         CbBattery.GetInstance().MeasureBatteryLevel();
-        Assert.Equal("70", (string)DaemonRun.Request(REQ_DeviceControl.GetBatteryLevel)["data"]);
+        Assert.Equal(70, Checkbox20.DeviceControl.GetBatteryLevel());
     }
 }

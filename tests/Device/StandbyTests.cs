@@ -7,7 +7,7 @@ namespace Tests.Device;
 
 /// <summary>
 /// The inactivity standby with a Standby time of one second, the modes set as the app sets them
-/// (request SetStandbyMode on 5557) and keys as keep-alive.
+/// (the app's DeviceControl.ChangeStandbyMode) and keys as keep-alive.
 /// </summary>
 [Collection("Device")]
 public class StandbyTests(DaemonRun run) : IDisposable
@@ -24,8 +24,7 @@ public class StandbyTests(DaemonRun run) : IDisposable
         standby.Value = seconds;
     }
 
-    static void SetMode(StandbyMode mode) =>
-        DaemonRun.Request(REQ_DeviceControl.SetStandbyMode, new TTKeyValueStr { { "mode", (long)mode } });
+    static void SetMode(StandbyMode mode) => Checkbox20.DeviceControl.ChangeStandbyMode(mode);
 
     static bool IsBlanked() => File.ReadAllText(Brightness).Trim() == "0";
 
