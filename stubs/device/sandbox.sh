@@ -8,6 +8,9 @@
 # are shims (shim.sh); /dev/ttymxc1 is the simulated MCU (mcu.py). $DEVICE_SANDBOX (= /run/device-sandbox) holds
 # shims.log, mail/ (one file per sendmail message), state/ (shim state) and mcu/ (MCU control, see mcu.py).
 # More files of the device image go under stubs/device/rootfs/{etc,opt,mnt/userdata,media}/ (copied in at start).
+# Optional: DEVICE_USERDATA=<dir> keeps /mnt/userdata in that host directory across runs (the device's data survives a
+# reboot); DEVICE_ROOTFS=<dir> holds more files laid out as rootfs/ (copied in after it). The daemon, the app and the
+# loader come from the repository's build output; /opt/Checkbox20/checkbox-ui is the UI stand-in (checkbox-ui here).
 set -euo pipefail
 here=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
 
@@ -33,8 +36,11 @@ for d in /etc /opt /usr/bin /usr/sbin /var /home /sys/class /sys/bus /sys/device
 for f in $keep; do mount --bind $L/$f /etc/$f; mount -o remount,bind,ro /etc/$f; done
 # the repository stays reachable where it is, also when its clone lies under /tmp, /mnt or /media
 root=$(cd "$here/../.." && pwd); mkdir -p $L/repo && mount --bind "$root" $L/repo
+# optional host directories (see the top): bound now, as they may lie under /tmp
+for v in DEVICE_USERDATA DEVICE_ROOTFS; do [ -n "${!v:-}" ] && mkdir -p "${!v}" $L/$v && mount --bind "${!v}" $L/$v; done
 mount -t tmpfs -o mode=1777 sandbox-tmp /tmp
 mount -t tmpfs -o mode=755 sandbox-mnt /mnt && mkdir /mnt/userdata && mount -t tmpfs sandbox-userdata /mnt/userdata
+[ -n "${DEVICE_USERDATA:-}" ] && mount --bind $L/DEVICE_USERDATA /mnt/userdata
 mount -t tmpfs -o mode=755 sandbox-media /media
 [ -e "$root/stubs/device/sandbox.sh" ] || { mkdir -p "$root" && mount --bind $L/repo "$root"; }
 # /dev: fresh tmpfs with the usual nodes, an own pty instance and /dev/input
@@ -60,8 +66,14 @@ printf 'interface=wlan0\nssid=Checkbox20-00000\nwpa_passphrase=Checkbox20\ncount
 mkdir -p /opt/Checkbox20/audio /opt/Checkbox20/translations /opt/Checkbox20/mail \
   /mnt/userdata/rtdata /mnt/userdata/logs /mnt/userdata/db /mnt/userdata/bluetooth
 # programs the image ships, from the repository's build output when built: FwLoaderConsole as the daemon starts it
-for exe in "$here/../../010_Prinozo/bin/Debug/net10.0/FwLoaderConsole"; do [ -x "$exe" ] && ln -sf "$(realpath "$exe")" /usr/bin/; done
-[ -d "$here/rootfs" ] && for d in etc opt mnt/userdata media; do [ -d "$here/rootfs/$d" ] && cp -a "$here/rootfs/$d/." /$d/; done
+# and the daemon (Checkbox20_Device) that starts the app (Checkbox20) by name; the app's data ships with its build output
+for exe in "$here/../../010_Prinozo/bin/Debug/net10.0/FwLoaderConsole" "$here/../../004_Checkbox20Device/bin/Debug/net10.0/Checkbox20_Device" \
+  "$here/../../002_Checkbox20/bin/Debug/net10.0/Checkbox20"; do [ -x "$exe" ] && ln -sf "$(realpath "$exe")" /usr/bin/; done
+app=$here/../../002_Checkbox20/bin/Debug/net10.0; [ -f $app/Country-Info.xml ] && cp $app/Country-Info.xml /opt/Checkbox20/
+ln -sf "$here/checkbox-ui" /opt/Checkbox20/checkbox-ui  # stand-in of the native UI program
+for r in "$here/rootfs" ${DEVICE_ROOTFS:+$L/DEVICE_ROOTFS}; do
+  [ -d "$r" ] && for d in etc opt mnt/userdata media; do [ -d "$r/$d" ] && cp -a "$r/$d/." /$d/; done
+done
 
 # --- sysfs as plain files, values of a healthy device (battery ~70 %, 25 °C, on battery) ---
 put() { mkdir -p "$(dirname "$1")"; echo "$2" > "$1"; }

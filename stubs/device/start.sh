@@ -1,0 +1,12 @@
+#!/usr/bin/env bash
+# STAND-IN of the device's boot, run inside the device sandbox:  sudo bash stubs/device/sandbox.sh stubs/device/start.sh [args]
+# Starts the daemon (Checkbox20_Device, with the args the boot gives it: none, "nosleep" or "uimon"), which starts the UI
+# stand-in /opt/Checkbox20/checkbox-ui and the app Checkbox20; the terminal then is the keypad (keypad here), screens
+# are printed by the UI stand-in as "UI ..." lines. The run ends with the keypad (q or end of input), or when the
+# device reboots (exit 190) or powers off (191). Build first: dotnet build Checkbox.slnx.
+here=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
+for p in Checkbox20_Device Checkbox20; do
+  command -v $p >/dev/null || { echo "device start: $p is not built (dotnet build Checkbox.slnx)" >&2; exit 1; }
+done
+Checkbox20_Device "$@" &
+exec python3 "$here/keypad"
