@@ -60,6 +60,7 @@ ln -sf dash /usr/bin/ash
 for c in reboot poweroff systemctl modprobe hwclock timedatectl hostapd_cli connmanctl bluetoothctl aplay rauc gpioget sendmail; do
   for d in /usr/bin /usr/sbin; do cp "$here/shim.sh" $d/$c; chmod 755 $d/$c; done
 done
+ln -sf "$here/usbstick" /usr/bin/udevadm  # stand-in of udev's event monitor, for the USB stick stand-in (usbstick)
 echo $sb > /etc/device-sandbox
 echo Checkbox20-00000 > /etc/hostname
 printf 'interface=wlan0\nssid=Checkbox20-00000\nwpa_passphrase=Checkbox20\ncountry_code=AT\n' > /etc/hostapd.conf

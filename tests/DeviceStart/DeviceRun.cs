@@ -27,7 +27,7 @@ sealed class DeviceRun : IDisposable
     readonly List<string> lines = new();
     int next;
 
-    public DeviceRun(string userData, string rootfs = null)
+    public DeviceRun(string userData, string rootfs = null, string args = "nosleep")
     {
         var psi = new ProcessStartInfo("unshare")
         {
@@ -36,7 +36,7 @@ sealed class DeviceRun : IDisposable
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
-        foreach (var a in new[] { "--net", "bash", "-c", "ip link set lo up && exec bash stubs/device/sandbox.sh stubs/device/start.sh nosleep" })
+        foreach (var a in new[] { "--net", "bash", "-c", "ip link set lo up && exec bash stubs/device/sandbox.sh stubs/device/start.sh " + args })
         {
             psi.ArgumentList.Add(a);
         }

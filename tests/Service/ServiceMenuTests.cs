@@ -1,0 +1,208 @@
+using System.Text;
+using Ionic.Zip;
+using Microsoft.Data.Sqlite;
+using Tests.DeviceStart;
+
+namespace Tests.Service;
+
+/// <summary>
+/// The service menu (OK in Idle) of the started device: keys in through the keypad stand-in, screens, files and the
+/// machine-command log out.
+/// </summary>
+public class ServiceMenuTests : IDisposable
+{
+    readonly string userData = Directory.CreateTempSubdirectory("userdata").FullName;
+
+    public void Dispose() => Directory.Delete(userData, true);
+
+    string Parameter(string name)
+    {
+        string xml = File.ReadAllText(Path.Combine(userData, "rtdata", "parameter"));
+        int at = xml.IndexOf($"<{name}>");
+        return xml.Substring(at, xml.IndexOf($"</{name}>") - at);
+    }
+
+    [DeviceStartFact]
+    public void OperationsListShowsTheStoredOperationsAndCancelLeavesTheMenuToIdle()
+    {
+        using var device = ServiceDevice.BootToIdle(userData);
+        using (var db = new SqliteConnection($"Data Source={Path.Combine(userData, "db", "protocol.db")}"))
+        {
+            db.Open();
+            var insert = new SqliteCommand("INSERT INTO Operations (IsActive, OperationNumber, UniqueOperationId, FirmwareVersion, StartTimeStamp, EndTimeStamp) " +
+                                           "VALUES ('0', 7, @id, '1.0.0.0', '2026-03-01T10:15:00.0000000+00:00', '2026-03-01T11:20:00.0000000+00:00')", db);
+            insert.Parameters.AddWithValue("@id", Guid.NewGuid().ToString());
+            insert.ExecuteNonQuery();
+        }
+
+        device.OpenSettingsEntry(0);
+        string list = device.WaitFor("UI view OperationsMask");
+        Assert.Contains("DUTY_NR=7,DATE=2026-03-01,TSTART=10:15:00,TEND=11:20:00", list);
+        device.Keys("cancel");
+        device.WaitFor("UI view Settings  SELECTED=0");
+        device.Keys("cancel");
+        device.WaitFor("UI view Idle");
+    }
+
+    [DeviceStartFact]
+    public void DisplaySwitchesAutoBrightnessAndTestsAlarmSignalAndLeds()
+    {
+        using var device = ServiceDevice.BootToIdle(userData);
+        device.OpenSettingsEntry(1);
+        device.WaitFor("UI view SettingDisplayMask  SELECTED=0  DISP_ENABLE=0");
+        device.Keys("ok");
+        device.WaitFor("UI view SettingDisplayMask  SELECTED=0  DISP_ENABLE=1");
+        Assert.Contains("<Value>1</Value>", Parameter("DisplayAutoBrightness"));
+
+        device.Keys("down");   // manual brightness is skipped while auto brightness is on
+        device.WaitFor("UI view SettingDisplayMask  SELECTED=2");
+        device.Keys("ok");
+        device.WaitFor("UI view SettingDisplayMask  SELECTED=2  DISP_ENABLE=1  DISP_VALUE=4  ALARM_ENABLE=1");
+        ServiceDevice.Until(() => device.ReadFile("/sys/class/gpio/gpio48/value").Trim() == "1", "buzzer on", device);
+
+        device.Keys("down", "ok");
+        device.WaitFor("UI view SettingDisplayMask  SELECTED=3  DISP_ENABLE=1  DISP_VALUE=4  ALARM_ENABLE=1  LED_ENABLE=1");
+        ServiceDevice.Until(() => device.ReadFile("/sys/class/gpio/gpio50/value").Trim() == "1", "LED on", device);
+
+        device.Keys("cancel");   // leaving ends both tests
+        device.WaitFor("UI view Settings  SELECTED=1");
+        Thread.Sleep(2500);
+        Assert.Equal("0", device.ReadFile("/sys/class/gpio/gpio48/value").Trim());
+        Assert.Equal("0", device.ReadFile("/sys/class/gpio/gpio50/value").Trim());
+    }
+
+    [DeviceStartFact]
+    public void WifiMenuSwitchesTheAccessPointAndBluetoothAndPlaysOnTheSpeaker()
+    {
+        using var device = ServiceDevice.BootToIdle(userData);
+        device.ConnectSpeaker("00:11:22:33:44:55");
+        device.OpenSettingsEntry(2);
+        device.WaitFor("UI view SettingWifiMask  SELECTED=0  WIFI_ENABLED=1");
+        device.Keys("up", "ok");   // up wraps to the speaker
+        device.WaitFor("UI view SettingWifiMask  SELECTED=2");
+        ServiceDevice.Until(() => device.Shims().Contains("aplay -D bluealsa:DEV=00:11:22:33:44:55,PROFILE=a2dp /opt/Checkbox20/audio/Alarm-Trupp-1-Alarm.wav"),
+            "speaker test", device);
+
+        device.Keys("up", "ok");
+        device.WaitFor("UI view SettingWifiMask  SELECTED=1  WIFI_ENABLED=1  WIFI_CONN=");
+        device.WaitFor("BL_ENABLED=0");
+        Assert.Contains("<Value>0</Value>", Parameter("EnableBluetooth"));
+
+        device.Keys("up", "ok");
+        device.WaitFor("UI view SettingWifiMask  SELECTED=0  WIFI_ENABLED=0");
+        Assert.Contains("systemctl stop hostapd", device.Shims());
+        Assert.Equal("inactive", device.ReadFile("/run/device-sandbox/state/svc.hostapd").Trim());
+        Assert.Contains("<Value>0</Value>", Parameter("EnableWifi"));
+    }
+
+    [DeviceStartFact]
+    public void RegionSetsCountryAndTimeZoneThroughTheDaemon()
+    {
+        using var device = ServiceDevice.BootToIdle(userData);
+        device.OpenSettingsEntry(3);
+        device.WaitFor("UI view SettingLanguageMask  VIEW=NoLangPack  SEL=0");
+        device.Keys("ok");   // continent as stored: Europe
+        device.WaitFor("UI view SettingLanguageMask  VIEW=NoLangPack  SEL=1");
+        device.Keys("down");   // Belgium, its capital preselects the zone
+        device.WaitFor("UI view SettingLanguageMask  VIEW=NoLangPack  SEL=1  CONTS_IDX=3  COUNTRIES=[{NAME=Austria,},{NAME=Belgium,}");
+        device.Keys("ok", "ok");
+        device.WaitFor("UI view Settings  SELECTED=3");
+
+        Assert.Contains("<CountryCode>BE</CountryCode>", File.ReadAllText(Path.Combine(userData, "rtdata", "country.info")));
+        Assert.Contains("country_code=BE", device.ReadFile("/etc/hostapd.conf"));
+        Assert.Equal("Europe/Brussels", device.ReadFile("/run/device-sandbox/state/timezone").Trim());
+    }
+
+    [DeviceStartFact]
+    public void LanguagePackFromAUsbStickIsInstalledThenOkReboots()
+    {
+        using var device = ServiceDevice.BootToIdle(userData);
+        device.OpenSettingsEntry(3);
+        device.WaitFor("UI view SettingLanguageMask  VIEW=NoLangPack");
+
+        var pack = new MemoryStream();
+        using (var zip = new ZipFile())
+        {
+            zip.Password = "<LANGUAGE_PACK_ZIP_PASSWORD>";   // the password as the daemon's code holds it
+            zip.AddEntry("lng.info", "English|Italiano");
+            zip.AddEntry("Italiano/lang.id", "it");
+            zip.AddEntry("Italiano/audio/Transponder-auflegen.wav", "RIFF");
+            zip.Save(pack);
+        }
+        device.PlugStick(("lang.lng", pack.ToArray()));
+
+        device.WaitFor("UI view SettingLanguageMask  VIEW=SelectLang  SEL=0  LANGNAMES_IDX=0  LANGNAMES=[{NAME=English,},{NAME=Italiano,},]");
+        device.Keys("down", "ok");
+        device.WaitFor("UI view NotificationForm: Info FwReboot [Ok]");
+        Assert.Equal("it", device.ReadFile("/opt/Checkbox20/lang.id"));
+        Assert.Equal("RIFF", device.ReadFile("/opt/Checkbox20/audio/Transponder-auflegen.wav"));
+        device.Keys("ok");
+        Assert.Equal(190, device.WaitForExit());
+    }
+
+    [DeviceStartFact]
+    public void TransponderTestShowsTheTagOnTheReader()
+    {
+        using var device = ServiceDevice.BootToIdle(userData);
+        device.OpenSettingsEntry(4);
+        device.WaitFor("UI view SettingTransponderMask  SERIAL=  UID=  NAME=");
+        device.Keys("place name=MAX serial=12345678 uid=04A1B2C3 expire=31.12.2027", "transponder");
+        device.WaitFor("UI view SettingTransponderMask  SERIAL=12345678  UID=04A1B2C3  NAME=MAX  EXPIRY=31.12.2027");
+    }
+
+    [DeviceStartFact]
+    public void FirmwareUpdateFromAUsbStickRunsRaucToTheEndThenOkReboots()
+    {
+        using var device = ServiceDevice.BootToIdle(userData);
+        device.OpenSettingsEntry(5);
+        device.WaitFor("UI view FirmwareUpdateMask  STATE=scanning");
+        device.PlugStick(("Checkbox20_update_V2.1.0.rauc", Encoding.ASCII.GetBytes("bundle")));
+        device.WaitFor("UI view FirmwareUpdateMask  STATE=fwfound  VERSION=V1.0.0.0  FIRMWARE=V2.1.0");
+        device.Keys("ok");
+        device.WaitFor("UI view FirmwareUpdateMask  STATE=updating");
+        device.WaitFor("UI view NotificationForm: Info FwReboot [Ok]");
+        Assert.Contains("rauc install /media/sda1/Checkbox20_update_V2.1.0.rauc", device.Shims());
+        device.Keys("ok");
+        Assert.Equal(190, device.WaitForExit());
+    }
+
+    [DeviceStartFact]
+    public void FirmwareUpdateStaysClosedWhileTheLockBitIsSet()
+    {
+        Directory.CreateDirectory(Path.Combine(userData, "rtdata"));
+        File.WriteAllText(Path.Combine(userData, "rtdata", "parameter"),
+            "<CbParameters><LOCK_CHECKBOX><Value>8</Value><ParId>88</ParId></LOCK_CHECKBOX></CbParameters>");
+        using var device = ServiceDevice.BootToIdle(userData);
+        device.OpenSettingsEntry(5);
+        device.Keys("down");
+        device.WaitFor("UI view Settings  SELECTED=6  FW_LOCK=1");
+        Assert.DoesNotContain("FirmwareUpdateMask", device.Output);
+    }
+
+    [DeviceStartTheory]
+    [InlineData(0, 191)]   // shut down
+    [InlineData(1, 190)]   // reboot
+    public void ShutdownMenuPowersOffOrReboots(int line, int exitCode)
+    {
+        using var device = ServiceDevice.BootToIdle(userData);
+        device.OpenSettingsEntry(6);
+        device.WaitFor("UI view ShutDownMask  SELECTED=0");
+        for (int i = 0; i < line; i++)
+        {
+            device.Keys("down");
+        }
+        device.Keys("ok");
+        Assert.Equal(exitCode, device.WaitForExit());
+    }
+}
+
+public sealed class DeviceStartTheoryAttribute : TheoryAttribute
+{
+    public DeviceStartTheoryAttribute()
+    {
+        if (Environment.GetEnvironmentVariable("DEVICE_SANDBOX") == null)
+        {
+            Skip = "runs only inside stubs/device/sandbox.sh";
+        }
+    }
+}
