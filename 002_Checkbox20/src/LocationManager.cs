@@ -110,6 +110,7 @@ internal class LocationManager
 
             case NorthAmericaContinentName:
             case SouthAmericaContinentName:
+                names.AddRange(tzs.Where(tz => tz.Contains("America/")));
                 names.AddRange(tzs.Where(tz => tz.Contains("Atlantic")));
                 names.AddRange(tzs.Where(tz => tz.Contains("Pacific")));
                 break;

@@ -88,6 +88,7 @@ iio=/sys/bus/iio/devices/iio:device0
 put $iio/in_voltage0_raw 1470; put $iio/in_voltage1_raw 1470; put $iio/in_voltage8_raw 1306; put $iio/in_voltage9_raw 1000
 put /sys/class/backlight/backlight/max_brightness 4095
 put /sys/class/backlight/backlight/brightness 2000; put /sys/class/backlight/backlight/actual_brightness 2000
+ln -sf brightness /sys/class/backlight/backlight/actual_brightness  # as on the board, it follows brightness
 put /sys/class/udc/ci_hdrc.1/state "not attached"
 put /sys/devices/soc0/usbc_det/power/wakeup enabled
 [ -d /sys/power ] && put /sys/power/state "freeze mem disk"

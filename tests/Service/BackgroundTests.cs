@@ -37,7 +37,7 @@ public class BackgroundTests : IDisposable
         Assert.True(DateTimeOffset.TryParse(device.Http("/RTC"), System.Globalization.CultureInfo.InvariantCulture, out var clock));
         Assert.InRange(clock, DateTimeOffset.Now.AddMinutes(-1), DateTimeOffset.Now.AddMinutes(1));
         Assert.Contains("MinimalNumberOfMember+2#", device.Http("/Parameter"));
-        Assert.Equal("", device.Http("/Actions?index=0"));
+        Assert.Equal("actions=[],", device.Http("/Actions?index=0"));
         Assert.Equal("", device.Http("/Attributes"));
     }
 

@@ -615,14 +615,14 @@ namespace Checkbox20.CbFunctions
                                     UI.Instance.SendRequest(UiReq.Set_View,
                                         UiViewId.SettingTransponderMask,
                                         null,
-                                        CbCommon.GpioList.UsersButton3);
+                                        CbCommon.GpioList.UsersButton4);
                                     break;
 
                                 case Trigger.Down:
                                     UI.Instance.SendRequest(UiReq.Set_View,
                                         UiViewId.SettingTransponderMask,
                                         null,
-                                        CbCommon.GpioList.UsersButton4);
+                                        CbCommon.GpioList.UsersButton3);
                                     break;
 
                                 case Trigger.Enter:
@@ -776,8 +776,7 @@ namespace Checkbox20.CbFunctions
                                     break;
 
                                 case Trigger.Up:
-                                    selectLists[selectionIndex].SelectIndex--;
-                                    if (selectLists[selectionIndex].SelectIndex < 0)
+                                    if (selectLists[selectionIndex].SelectIndex-- == 0)
                                     {
                                         selectLists[selectionIndex].SelectIndex = selectLists[selectionIndex].Count - 1;
                                     }
@@ -869,8 +868,7 @@ namespace Checkbox20.CbFunctions
                             switch (GetTrigger())
                             {
                                 case Trigger.Up:
-                                    languageNames.SelectIndex--;
-                                    if (languageNames.SelectIndex < 0)
+                                    if (languageNames.SelectIndex-- == 0)
                                     {
                                         languageNames.SelectIndex = languageNames.Count - 1;
                                     }
