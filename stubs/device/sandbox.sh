@@ -77,6 +77,8 @@ done
 
 # --- sysfs as plain files, values of a healthy device (battery ~70 %, 25 °C, on battery) ---
 put() { mkdir -p "$(dirname "$1")"; echo "$2" > "$1"; }
+# input devices: none until their stand-ins add them (keypad: gpio-keys), as /dev/input
+mkdir -p /sys/class/input && mount -t tmpfs sandbox-input-class /sys/class/input
 put /sys/class/gpio/export ""; put /sys/class/gpio/unexport ""
 for n in $(seq 0 159); do put /sys/class/gpio/gpio$n/direction in; put /sys/class/gpio/gpio$n/value 0; done
 for n in 0 1 2; do

@@ -83,7 +83,8 @@ public class DeviceStartTests : IDisposable
         {
             string table = device.WaitFor("UI view TroopTable");
             Assert.Contains("TEAM=[{NAME=1,", table);
-            Assert.Contains("MEIER", table);
+            Assert.Contains("STATE=4,", table);     // Standby, as registered
+            Assert.Contains("MCOUNT=2,", table);
             Assert.DoesNotContain("UI view EulaView", device.Output);
         }
     }
