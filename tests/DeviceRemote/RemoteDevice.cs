@@ -22,7 +22,6 @@ public class RemoteDeviceCollection : ICollectionFixture<RemoteDevice> { }
 public class RemoteDevice : IDisposable
 {
     private const string BusSocket = "/tmp/wpa-stand-in/system_bus_socket";
-    private static readonly Assembly Daemon = Assembly.Load("Checkbox20_Device");
 
     private readonly Process _wpaStandIn;
     private readonly FileStream _workbenchEnd;
@@ -71,19 +70,9 @@ public class RemoteDevice : IDisposable
         }) { IsBackground = true }.Start();
 
         // as Program: DeviceControl.Init (UART, GPIO, PWM, Workbench link), Wi-Fi
-        Call(Call(null, "Checkbox20Device.DeviceControl", "GetInstance"), null, "Init");
-        Wifi("Init");
+        Checkbox20Device.DeviceControl.GetInstance().Init();
+        Checkbox20Device.CbWifi.GetInstance().Init();
     }
-
-    public static object Call(object target, string typeName, string method, params object[] args)
-    {
-        Type type = target?.GetType() ?? Daemon.GetType(typeName, true);
-        return type.GetMethod(method, args.Select(a => a.GetType()).ToArray()).Invoke(target, args);
-    }
-
-    public static object DeviceControl(string method) => Call(Call(null, "Checkbox20Device.DeviceControl", "GetInstance"), null, method);
-
-    public static object Wifi(string method) => Call(Call(null, "Checkbox20Device.CbWifi", "GetInstance"), null, method);
 
     /// <summary>
     /// Protocol database as the daemon creates it.

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Checkbox20Device;
 using Syvetra.Tools;
 using static Checkbox20_CommonTypes.CbCommon;
 using static Tests.DeviceRemote.RemoteDevice;
@@ -41,11 +42,11 @@ public class WifiTests
 
         Assert.Equal("Success", (string)_device.Send(ConnectWifiDevice, Kv("SSID", "Feuerwache", "PASS", "florian112"), 15000)["RESULT"]);
         Assert.Equal(new[] { 1, 1 }, new[] { (int)Network("Feuerwache")["CONNECTED"], (int)Network("Feuerwache")["KNOWN"] });
-        Assert.StartsWith("ssid=Feuerwache\nip_address=", (string)Wifi("GetConnectionInfo"));
-        Assert.Equal(WifiMetric.Best, Wifi("GetActualWifiSignalMetric"));
+        Assert.StartsWith("ssid=Feuerwache\nip_address=", CbWifi.GetInstance().GetConnectionInfo());
+        Assert.Equal(WifiMetric.Best, CbWifi.GetInstance().GetActualWifiSignalMetric());
 
         Assert.Equal("Success", (string)_device.Send(DisconnectWifiDevice, Kv("SSID", "Feuerwache"))["RESULT"]);
-        Assert.Equal(WifiMetric.Unknown, Wifi("GetActualWifiSignalMetric"));
+        Assert.Equal(WifiMetric.Unknown, CbWifi.GetInstance().GetActualWifiSignalMetric());
         Assert.Equal("Success", (string)_device.Send(ForgetWifi, Kv("SSID", "Feuerwache"))["RESULT"]);
         Assert.Equal(0, (int)Network("Feuerwache")["KNOWN"]);
         Assert.Equal("Error", (string)_device.Send(ForgetWifi, Kv("SSID", "Feuerwache"))["RESULT"]);
@@ -66,7 +67,7 @@ public class WifiTests
         _device.Send(DisableWifi);
 
         Assert.Empty(_device.Send(GetWifiDevices, attempts: 1)["DEVICES"].Array);
-        Assert.Equal(WifiMetric.Disabled, Wifi("GetActualWifiSignalMetric"));
+        Assert.Equal(WifiMetric.Disabled, CbWifi.GetInstance().GetActualWifiSignalMetric());
         var getInterface = Process.Start("dbus-send", "--system --print-reply --dest=fi.w1.wpa_supplicant1 /fi/w1/wpa_supplicant1 fi.w1.wpa_supplicant1.GetInterface string:wlan0");
         getInterface.WaitForExit();
         Assert.NotEqual(0, getInterface.ExitCode);

@@ -44,15 +44,15 @@ public class WorkbenchLinkTests
     public void Connect_Disable_Enable()
     {
         _device.Send(Connect);
-        Assert.True((bool)DeviceControl("IsRemoteConnected"));
+        Assert.True(Checkbox20Device.DeviceControl.GetInstance().IsRemoteConnected());
 
-        DeviceControl("DisableRemote");
+        Checkbox20Device.DeviceControl.GetInstance().DisableRemote();
         Assert.Null(_device.Send(GetSerialNumber, attempts: 1));
-        DeviceControl("EnableRemote");
+        Checkbox20Device.DeviceControl.GetInstance().EnableRemote();
         Assert.NotNull(_device.Send(GetSerialNumber));
 
         _device.Send(Disconnect);
-        Assert.False((bool)DeviceControl("IsRemoteConnected"));
+        Assert.False(Checkbox20Device.DeviceControl.GetInstance().IsRemoteConnected());
     }
 
     [Fact]
