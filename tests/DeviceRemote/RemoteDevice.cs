@@ -10,7 +10,7 @@ using Syvetra.Tools;
 
 namespace Tests.DeviceRemote;
 
-[CollectionDefinition("RemoteDevice")]
+[CollectionDefinition("RemoteDevice", DisableParallelization = true)]
 public class RemoteDeviceCollection : ICollectionFixture<RemoteDevice> { }
 
 /// <summary>
