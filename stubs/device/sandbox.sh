@@ -7,6 +7,7 @@
 # sysfs trees /sys/{class,bus,devices,power} are overlays whose writes stay in memory; /bin/ash = dash; machine commands
 # are shims (shim.sh); /dev/ttymxc1 is the simulated MCU (mcu.py). $DEVICE_SANDBOX (= /run/device-sandbox) holds
 # shims.log, mail/ (one file per sendmail message), state/ (shim state) and mcu/ (MCU control, see mcu.py).
+# More files of the device image go under stubs/device/rootfs/{etc,opt,mnt/userdata,media}/ (copied in at start).
 set -euo pipefail
 here=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
 
@@ -26,10 +27,16 @@ overlay() {  # overlay <dir>: writes go to $L/<name>/u
   mkdir -p "$L/$n/u" "$L/$n/w"
   mount -t overlay "sandbox$n" -o "lowerdir=$1,upperdir=$L/$n/u,workdir=$L/$n/w" "$1"
 }
+# name resolution files that a container runtime mounts into /etc stay visible (read-only) above the overlay
+keep=""; for f in resolv.conf hosts; do mountpoint -q /etc/$f 2>/dev/null && { touch $L/$f; mount --bind /etc/$f $L/$f; keep="$keep $f"; }; done
 for d in /etc /opt /usr/bin /usr/sbin /var /home /sys/class /sys/bus /sys/devices /sys/power; do [ -d $d ] && overlay $d; done
+for f in $keep; do mount --bind $L/$f /etc/$f; mount -o remount,bind,ro /etc/$f; done
+# the repository stays reachable where it is, also when its clone lies under /tmp, /mnt or /media
+root=$(cd "$here/../.." && pwd); mkdir -p $L/repo && mount --bind "$root" $L/repo
 mount -t tmpfs -o mode=1777 sandbox-tmp /tmp
 mount -t tmpfs -o mode=755 sandbox-mnt /mnt && mkdir /mnt/userdata && mount -t tmpfs sandbox-userdata /mnt/userdata
 mount -t tmpfs -o mode=755 sandbox-media /media
+[ -e "$root/stubs/device/sandbox.sh" ] || { mkdir -p "$root" && mount --bind $L/repo "$root"; }
 # /dev: fresh tmpfs with the usual nodes, an own pty instance and /dev/input
 mkdir -p $L/dev && mount --rbind /dev $L/dev
 mount -t tmpfs -o mode=755 sandbox-dev /dev
@@ -52,6 +59,8 @@ echo Checkbox20-00000 > /etc/hostname
 printf 'interface=wlan0\nssid=Checkbox20-00000\nwpa_passphrase=Checkbox20\ncountry_code=AT\n' > /etc/hostapd.conf
 mkdir -p /opt/Checkbox20/audio /opt/Checkbox20/translations /opt/Checkbox20/mail \
   /mnt/userdata/rtdata /mnt/userdata/logs /mnt/userdata/db /mnt/userdata/bluetooth
+# programs the image ships, from the repository's build output when built: FwLoaderConsole as the daemon starts it
+for exe in "$here/../../010_Prinozo/bin/Debug/net10.0/FwLoaderConsole"; do [ -x "$exe" ] && ln -sf "$(realpath "$exe")" /usr/bin/; done
 [ -d "$here/rootfs" ] && for d in etc opt mnt/userdata media; do [ -d "$here/rootfs/$d" ] && cp -a "$here/rootfs/$d/." /$d/; done
 
 # --- sysfs as plain files, values of a healthy device (battery ~70 %, 25 °C, on battery) ---

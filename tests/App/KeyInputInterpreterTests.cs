@@ -17,6 +17,9 @@ namespace Tests.App
 
         public KeyInputInterpreterTests()
         {
+            // the interpreter counts time in thread-pool timer ticks: other tests that block
+            // pool threads must not hold them back
+            ThreadPool.SetMinThreads(64, 64);
             interpreter.CommandReceived += (sender, e) =>
             {
                 lock (commands)
@@ -71,7 +74,7 @@ namespace Tests.App
         {
             Press(CbCommon.GpioList.KEY_TALLY);
             Press(CbCommon.GpioList.KEY_NO);
-            Thread.Sleep(2300);
+            Thread.Sleep(3000);
             Release(CbCommon.GpioList.KEY_NO);
 
             lock (commands)
