@@ -139,7 +139,7 @@ internal class CbRemoteUsb
                             if (rxFrame.IsChecksumValid && _isEnabled)
                             {
                                 ReqId reqId = (ReqId)rxFrame.RequestCode;
-                                PrtclFrame txFrame = new PrtclFrame(rxFrame.RequestCode, ProcessRequestSafe(reqId, new TTKeyValueStr(rxFrame.PayLoad))?.ToString());
+                                PrtclFrame txFrame = new PrtclFrame(rxFrame.RequestCode, ProcessRequestSafe(reqId, rxFrame.PayLoad)?.ToString());
                                 fs.Write(txFrame.FrameBytes, 0, txFrame.FrameBytes.Length);
                                 fs.Flush();
 
@@ -168,11 +168,11 @@ internal class CbRemoteUsb
     /// <summary>
     /// A failing request is answered with an empty reply, so the Workbench does not repeat it.
     /// </summary>
-    private TTKeyValueStr ProcessRequestSafe(ReqId reqId, TTKeyValueStr payload)
+    private TTKeyValueStr ProcessRequestSafe(ReqId reqId, string payload)
     {
         try
         {
-            return ProcessRequest(reqId, payload);
+            return ProcessRequest(reqId, new TTKeyValueStr(payload));
         }
         catch (Exception ex)
         {

@@ -304,7 +304,7 @@ internal class CbWifi
 
     /// <summary>
     /// Networks of the last scan, one entry per SSID, and starts the next scan. Hidden networks
-    /// (empty SSID) are left out.
+    /// (SSID empty or all zero bytes) are left out.
     /// </summary>
     public List<CbWifiNetwork> GetNetworkList()
     {
@@ -327,7 +327,7 @@ internal class CbWifi
             int signal = bss.GetSignalAsync().GetAwaiter().GetResult();
             var isConnected = isCompleted && bssPath.Equals(currentBss);
 
-            if (string.IsNullOrEmpty(ssid))
+            if (ssid.Trim('\0').Length == 0)
             {
                 continue;
             }
