@@ -4,6 +4,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 
 namespace CheckBox5_1_Workbench.Data
 {
+    [Table("Cbx20AttributeListText")]
     public class Cbx20AttributeListText
     {
         public int Id { get; set; }
@@ -13,6 +14,7 @@ namespace CheckBox5_1_Workbench.Data
         {
         }
     }
+    [Table("Cbx20Attribute")]
     public class Cbx20Attribute
     {
         public int Id { get; set; }
