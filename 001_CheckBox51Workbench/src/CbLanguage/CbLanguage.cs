@@ -10,7 +10,7 @@ using System.Windows.Data;
 
 namespace CheckBox5_1_Workbench.CbLanguage
 {
-    class CbLanguage
+    public partial class CbLanguage
     {
         private static XmlDocument _languageXml;
 
