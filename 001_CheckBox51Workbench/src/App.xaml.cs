@@ -117,6 +117,7 @@ namespace CheckBox5_1_Workbench
                         if (initStatus == DB_INIT_STATUS.INIT_FAILED)
                         {
                             Current.Shutdown(-2);
+                            return;
                         }
                         if (initStatus == DB_INIT_STATUS.RESTART)
                         {
@@ -143,6 +144,7 @@ namespace CheckBox5_1_Workbench
                             if (!File.Exists(importModul))
                             {
                                 Current.Shutdown(-4);
+                                return;
                             }
 
                             // The loaded type must implement ICbExportInterface, or the cast below
@@ -216,12 +218,14 @@ namespace CheckBox5_1_Workbench
                         // A failed init relaunches the program with /settings so the user lands in
                         // the settings window.
                         System.Diagnostics.Process.Start(System.Windows.Application.ResourceAssembly.Location, "/settings");
+                        Current.Shutdown();
                         break;
                     case DB_INIT_STATUS.RESTART:
                         if (System.Windows.Forms.MessageBox.Show(CbLanguage.CbLanguage.GetText("InfoRestartRequired"), string.Empty, MessageBoxButtons.YesNo, MessageBoxIcon.Information) == System.Windows.Forms.DialogResult.Yes)
                         {
                             System.Diagnostics.Process.Start(System.Windows.Application.ResourceAssembly.Location);
                         }
+                        Current.Shutdown();
                         break;
                     case DB_INIT_STATUS.INIT_COMPLETED:
                         // 2,500,000 ticks is a 0.25 second fade-out.
@@ -313,8 +317,8 @@ namespace CheckBox5_1_Workbench
                                 // Once /i is seen, every argument containing "/" becomes a key
                                 // without its slashes, valued by the next argument unless that one
                                 // also contains "/". Example: "/i lorvonor /x" gives i=lorvonor and
-                                // x="". Arguments before /i are included, and keys keep their
-                                // original case.
+                                // x="". Arguments before /i are included; keys are lower-cased
+                                // like the switches, so "/I" is read as "i".
                                 for (int j = 0; j < e.Args.Count(); j++)
                                 {
                                     if (!e.Args[j].Contains("/"))
@@ -322,7 +326,7 @@ namespace CheckBox5_1_Workbench
                                         continue;
                                     }
 
-                                    var key = e.Args[j].Replace("/", string.Empty);
+                                    var key = e.Args[j].Replace("/", string.Empty).ToLower();
                                     var value = string.Empty;
                                     if (j + 1 < e.Args.Count() && !e.Args[j + 1].Contains("/"))
                                     {

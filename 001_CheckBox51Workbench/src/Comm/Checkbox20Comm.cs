@@ -1497,7 +1497,7 @@ namespace CheckBox5_1_Workbench.Comm
                                         {
                                             req3 = new TTKeyValueStr();
                                             req3.Add("FILENAME", destPath);
-                                            req3.Add("CONTENT", Convert.ToBase64String(data));
+                                            req3.Add("CONTENT", Convert.ToBase64String(data, pos, Math.Min(chunk, data.Length - pos)));
                                             this.SendRequest(ReqId.FileWrite, req3);
                                             pos += chunk;
                                         }

@@ -920,9 +920,7 @@ namespace CheckBox5_1_Workbench.Comm
             catch (CBCommException comex)
             {
                 parList += comex.ToString();
-                // log.InfoFormat treats the message as a format string that has no placeholder, so
-                // the exception argument does not appear in the log.
-                log.InfoFormat("error connecting", comex);
+                log.Info("error connecting", comex);
             }
             finally
             {

@@ -1016,7 +1016,7 @@ namespace CheckBox5_1_Workbench.Data
                                     new DbTableMigrationInfo{TableName = "DeviceTypes", Columns = new string[] { "Id", "Name", "WizardTriggerTransitionBackfield" }, Type = "Organisation", Message = "transfer devices..."},
                                     new DbTableMigrationInfo{TableName = "Devices", Columns = new string[] { "Id", "Name", "Manufacturer", "Serial", "MaintenanceDate", "Organisation_Id", "DbDeviceTypeModel_Id" }, Type = "Organisation", Message = "transfer devices..."},
                                     new DbTableMigrationInfo{TableName = "Tallies", Columns = new string[] { "Id", "Name", "ExpiryDate", "SerialNr", "Uid", "LastSeen", "AddToUserTimeStamp", "RemoveFromUserTimeStamp", "UserGuid" }, Type = "Persons", Message = "transfer tallies..."},
-                                    new DbTableMigrationInfo{TableName = "Users", Columns = new string[] { "Id", "Title", "FirstName", "SecondName", "LastName", "Grade", "Department", "Role", "Street", "LDKZ", "PLZ", "City", "IsMale", "Sex", "Phone1", "Phone2", "Phone3", "Email", "BOS", "DutyNr", "Guard", "ProgrIndex", "GeoInformation", "PassNr", "DrivingLicense", "HasAbility1", "HasAbility2", "IsRespiratoryCarrier", "LastExploration", "NextExploration", "LastDrill", "NextDrill", "LastBriefing", "NextBriefing", "LastStressDuty", "NextStressDuty", "Family", "Insurance", "InsuranceNr", "CanLogin", "Userlevel", "PwHash", "DispUserData", "TallyId", "OrganisationId" }, Type = "Persons", Message = "transfer persons...", CompletedType = "PersonsCompleted"},
+                                    new DbTableMigrationInfo{TableName = "Users", Columns = new string[] { "Id", "Title", "FirstName", "SecondName", "LastName", "Grade", "Department", "Role", "Street", "LDKZ", "PLZ", "City", "IsMale", "Sex", "Phone1", "Phone2", "Phone3", "Email", "BOS", "DutyNr", "Guard", "ProgrIndex", "GeoInformation", "PassNr", "DrivingLicence", "HasAbility1", "HasAbility2", "IsRespiratoryCarrier", "LastExploration", "NextExploration", "LastDrill", "NextDrill", "LastBriefing", "NextBriefing", "LastStressDuty", "NextStressDuty", "Family", "Insurance", "InsuranceNr", "CanLogin", "Userlevel", "PwHash", "DispUserData", "TallyId", "OrganisationId" }, Type = "Persons", Message = "transfer persons...", CompletedType = "PersonsCompleted"},
                                     new DbTableMigrationInfo{TableName = "CountryCode", Columns = new string[] { "Id", "CountryCode" }, Type = "Organisation", Message = "transfer country codes..."},
                                     new DbTableMigrationInfo{TableName = "Address", Columns = new string[] { "Id", "PostCode", "Site", "CountryCode_Id" }, Type = "Organisation", Message = "transfer addresses...", CompletedType = "OrganisationCompleted"},
                                   };
@@ -2124,9 +2124,9 @@ namespace CheckBox5_1_Workbench.Data
 
                 if (!addAll)
                 {
-                    if (addDrill)
+                    if (addDrill && !addDuty)
                         models = models.Where(f => f.DutyType == (int)PROTOCOL_TYPE.DRILL);
-                    if (addDuty)
+                    if (addDuty && !addDrill)
                         models = models.Where(f => f.DutyType == (int)PROTOCOL_TYPE.DUTY);
                     if (addDrill & addDuty)
                         models = models.Where(f => f.DutyType == (int)PROTOCOL_TYPE.DRILL || f.DutyType == (int)PROTOCOL_TYPE.DUTY);
@@ -2189,9 +2189,9 @@ namespace CheckBox5_1_Workbench.Data
 
                 if (!isAll)
                 {
-                    if (isDrill)
+                    if (isDrill && !isDuty)
                         models = models.Where(f => f.DutyType == (int)PROTOCOL_TYPE.DRILL);
-                    if (isDuty)
+                    if (isDuty && !isDrill)
                         models = models.Where(f => f.DutyType == (int)PROTOCOL_TYPE.DUTY);
                     if (isDrill & isDuty)
                         models = models.Where(f => f.DutyType == (int)PROTOCOL_TYPE.DRILL || f.DutyType == (int)PROTOCOL_TYPE.DUTY);

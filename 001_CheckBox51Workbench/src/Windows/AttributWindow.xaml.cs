@@ -543,12 +543,12 @@ namespace CheckBox5_1_Workbench.Windows
 
         private void SaveToCheckBox_OnClick(object sender, RoutedEventArgs e)
         {
-            // Only the first top-level Type 2 attribute receives the checked serial numbers as new
-            // children. Existing log-keeper children stay in the list, so saving again adds the
-            // same serial numbers once more.
+            // Only the first top-level Type 2 attribute receives the checked serial numbers as
+            // its children; its earlier children are replaced, so each serial is sent once.
             var list = _checkBoxAttributList.FirstOrDefault(f => f.Type == 2 && f.ParentId == Guid.Empty);
             if (list != null)
             {
+                _checkBoxAttributList.RemoveAll(f => f.ParentId == list.Id);
                 foreach (var t in _logKeeperTallyList)
                 {
                     var item = new DbAttributModel();

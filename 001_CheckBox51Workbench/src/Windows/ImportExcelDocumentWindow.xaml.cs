@@ -40,6 +40,7 @@ namespace CheckBox5_1_Workbench.Windows
         /// </summary>
         private List<Object> _userComboBoxItems = new List<Object>();
         private String _fileName = String.Empty;
+        private List<DbParameterModel> _importedParameters;
         List<String> _errorList = new List<String>();
 
         /// <summary>
@@ -266,7 +267,7 @@ namespace CheckBox5_1_Workbench.Windows
                                                     continue;
                                                 }
 
-                                                DateTime.FromOADate(test);
+                                                currentUser.Tally.AddToUserTimeStamp = DateTime.FromOADate(test);
                                                 continue;
                                             case "TallyNr":
                                                 if (cellValueObj == null)
@@ -449,7 +450,7 @@ namespace CheckBox5_1_Workbench.Windows
             {
                 this.startImportButton.IsEnabled = true;
                 Forms.MessageBox.Show(CbLanguage.GetText("InfoDataImportCompleted"));
-                MainWindow._controller.PublishUpdate(typeof(DbParameterModel));
+                MainWindow._controller.PublishUpdate(new Type[] { typeof(Controls.CbParameterControl) }, _importedParameters);
 
                 Close();
             }));
@@ -500,6 +501,7 @@ namespace CheckBox5_1_Workbench.Windows
                     }
                 }
             }
+            _importedParameters = parameter;
         }
 
         private void InitParameterComboBoxItems()

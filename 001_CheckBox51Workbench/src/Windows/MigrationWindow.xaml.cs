@@ -192,7 +192,7 @@ namespace CheckBox5_1_Workbench.Windows
         private void ComboBox_SelectionChanged(Object sender, SelectionChangedEventArgs e)
         {
             // SelectionChanged can fire while XAML is still loading, before the grids exist.
-            if (grid_torvedexImport == null || grid_torvedexImport == null)
+            if (grid_torvedexImport == null || grid_sqlCompactImport == null)
                 return;
 
             // Index 0 is the "-" placeholder, 1 the TORVEDEX file import, 2 the local compact database.
