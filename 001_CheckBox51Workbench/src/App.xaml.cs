@@ -15,11 +15,10 @@ using System.Windows.Forms;
 using System.Windows.Media;
 using System.Windows.Threading;
 using CheckBox5_1_Workbench.Comm;
-using CheckBox5_1_Workbench.Context;
+using CheckBox5_1_Workbench;
 using CheckBox5_1_Workbench.CbLanguage;
 using CheckBox5_1_Workbench.Data;
 using EvteNex;
-using CheckBox5_1_Workbench.GlobalEvents;
 using CheckBox5_1_Workbench.Windows;
 
 namespace CheckBox5_1_Workbench
@@ -45,9 +44,9 @@ namespace CheckBox5_1_Workbench
 
             // The log directory must exist and ErrorLogPath must be set before Configure, so that
             // a log4net configuration referring to that property resolves it.
-            Util.Utils.EnsurePathExists(RuntimeContext.LogFilePath);
-            GlobalContext.Properties["ErrorLogPath"] = RuntimeContext.LogFilePath;
-            XmlConfigurator.Configure(new FileInfo(RuntimeContext.LogConfig));
+            Util.Utils.EnsurePathExists(Context.RuntimeContext.LogFilePath);
+            GlobalContext.Properties["ErrorLogPath"] = Context.RuntimeContext.LogFilePath;
+            XmlConfigurator.Configure(new FileInfo(Context.RuntimeContext.LogConfig));
 
             //Setup application exception if exception is not handeld
             DispatcherUnhandledException += App_DispatcherUnhandledException;
@@ -107,7 +106,7 @@ namespace CheckBox5_1_Workbench
                 // The codes are -2 for database init failure, -1 for no protocol data, -4 for a
                 // missing module, -5 when the export throws, -3 for an unknown interface, -9 for
                 // any other exception, and 0 otherwise.
-                if (RuntimeContext.Export.IsExport)
+                if (Context.RuntimeContext.Export.IsExport)
                 {
                     try
                     {
@@ -138,7 +137,7 @@ namespace CheckBox5_1_Workbench
 
                         // The value given after /i selects the interface module, compared
                         // case-insensitively.
-                        if (RuntimeContext.Export.ExportSettings["i"].ToLower() == "lorvonor")
+                        if (Context.RuntimeContext.Export.ExportSettings["i"].ToLower() == "lorvonor")
                         {
                             var importModul = string.Format(@"{0}\Interface\lorvonor.dll", Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
                             if (!File.Exists(importModul))
@@ -154,7 +153,7 @@ namespace CheckBox5_1_Workbench
 
                             try
                             {
-                                instance.ExportProtocol(exportProtocolList, RuntimeContext.Export.ExportSettings);
+                                instance.ExportProtocol(exportProtocolList, Context.RuntimeContext.Export.ExportSettings);
                             }
                             catch (Exception)
                             {
@@ -163,7 +162,7 @@ namespace CheckBox5_1_Workbench
                         }
                         else
                         {
-                            ErrorHandler.ShowException(new InvalidDataException(string.Format("Unknown interface:{0}", RuntimeContext.Export.ExportSettings["i"].ToLower())));
+                            ErrorHandler.ShowException(new InvalidDataException(string.Format("Unknown interface:{0}", Context.RuntimeContext.Export.ExportSettings["i"].ToLower())));
                             Current.Shutdown(-3);
                         }
                         Current.Shutdown(0);
@@ -252,10 +251,10 @@ namespace CheckBox5_1_Workbench
                 {
                     if (DbInterface.GetAppSettings()[Appsettings.AdminLogin] != true.ToString())
                     {
-                        RuntimeContext.Authorization.DispUserData = DISP_USERDATA.ALL;
-                        if (RuntimeContext.Authorization.Userlevel < USERLEVEL.PLANNER)
+                        Context.RuntimeContext.Authorization.DispUserData = DISP_USERDATA.ALL;
+                        if (Context.RuntimeContext.Authorization.Userlevel < USERLEVEL.PLANNER)
                         {
-                            RuntimeContext.Authorization.Userlevel = USERLEVEL.ADMIN;
+                            Context.RuntimeContext.Authorization.Userlevel = USERLEVEL.ADMIN;
                         }
                         new MainWindow().Show();
                         return;
@@ -299,8 +298,8 @@ namespace CheckBox5_1_Workbench
                                 _startAppSettingsWindow = true;
                                 break;
                             case "/torvedex_service":
-                                RuntimeContext.Authorization.Userlevel = USERLEVEL.TORVEDEX;
-                                RuntimeContext.Authorization.DispUserData = DISP_USERDATA.ALL;
+                                Context.RuntimeContext.Authorization.Userlevel = USERLEVEL.TORVEDEX;
+                                Context.RuntimeContext.Authorization.DispUserData = DISP_USERDATA.ALL;
                                 break;
                             case "/trace":
                                 // Pre-increment consumes the directory argument so the outer loop
@@ -313,7 +312,7 @@ namespace CheckBox5_1_Workbench
 
                                 break;
                             case "/i":
-                                RuntimeContext.Export.IsExport = true;
+                                Context.RuntimeContext.Export.IsExport = true;
                                 // Once /i is seen, every argument containing "/" becomes a key
                                 // without its slashes, valued by the next argument unless that one
                                 // also contains "/". Example: "/i lorvonor /x" gives i=lorvonor and
@@ -333,7 +332,7 @@ namespace CheckBox5_1_Workbench
                                         value = e.Args[j + 1];
                                     }
 
-                                    RuntimeContext.Export.ExportSettings.Add(key, value);
+                                    Context.RuntimeContext.Export.ExportSettings.Add(key, value);
                                 }
                                 break;
                             case "/portname":

@@ -144,11 +144,15 @@ namespace System.Data.SqlServerCe
 
         public SqlCeCommand() : this(string.Empty, null) { }
 
-        public SqlCeCommand(string commandText, SqlCeConnection connection)
+        public SqlCeCommand(string commandText, SqlCeConnection connection) : this(new SQLiteCommand(commandText))
         {
-            Inner = new SQLiteCommand(commandText);
-            Parameters = new SqlCeParameterCollection(Inner.Parameters);
             Connection = connection;
+        }
+
+        internal SqlCeCommand(SQLiteCommand inner)
+        {
+            Inner = inner;
+            Parameters = new SqlCeParameterCollection(Inner.Parameters);
         }
 
         internal SQLiteCommand Inner { get; }

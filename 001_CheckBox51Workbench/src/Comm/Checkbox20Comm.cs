@@ -24,7 +24,6 @@ using System.Net.Sockets;
 using System.Net;
 using System.Diagnostics.Eventing;
 using System.Management;
-using CheckBox5_1_Workbench.Views;
 using Microsoft.VisualBasic.Devices;
 using System.Linq.Expressions;
 using static IExport.CbExportAction;

@@ -8,7 +8,7 @@ using System.Windows.Input;
 using CheckBox5_1_Workbench.CbLanguage;
 using CheckBox5_1_Workbench.Data;
 using CheckBox5_1_Workbench.Windows;
-using Context;
+using CheckBox5_1_Workbench;
 using Infragistics.Windows.DataPresenter;
 using Infragistics.Windows.DataPresenter.Events;
 using EvteNex;
@@ -28,7 +28,7 @@ namespace CheckBox5_1_Workbench.Controls
 
             // FileMode.OpenOrCreate makes an empty settings file on first run, so the length check
             // below skips LoadCustomizations when there is no saved layout yet.
-            using (FileStream fs = new FileStream(Path.Combine(RuntimeContext.UserSettingsPath, XamDataGridOrganization.Name + ".xml"), FileMode.OpenOrCreate, FileAccess.Read))
+            using (FileStream fs = new FileStream(Path.Combine(Context.RuntimeContext.UserSettingsPath, XamDataGridOrganization.Name + ".xml"), FileMode.OpenOrCreate, FileAccess.Read))
             {
                 if(fs.Length > 0) XamDataGridOrganization.LoadCustomizations(fs);
             }
@@ -181,7 +181,7 @@ namespace CheckBox5_1_Workbench.Controls
         {
             // FileMode.Create truncates the old file, so each save replaces the stored layout
             // instead of appending to it; the constructor reads this same path back.
-            using (FileStream fs = new FileStream(Path.Combine(RuntimeContext.UserSettingsPath, XamDataGridOrganization.Name + ".xml"), FileMode.Create, FileAccess.Write))
+            using (FileStream fs = new FileStream(Path.Combine(Context.RuntimeContext.UserSettingsPath, XamDataGridOrganization.Name + ".xml"), FileMode.Create, FileAccess.Write))
                 XamDataGridOrganization.SaveCustomizations(fs);
         }
         #endregion

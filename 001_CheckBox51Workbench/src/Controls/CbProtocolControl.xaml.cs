@@ -1,5 +1,5 @@
 using CheckBox5_1_Workbench.CbLanguage;
-using CheckBox5_1_Workbench.Context;
+using CheckBox5_1_Workbench;
 using CheckBox5_1_Workbench.Data;
 using CheckBox5_1_Workbench.Reports;
 using CheckBox5_1_Workbench.Windows;
@@ -34,13 +34,13 @@ namespace CheckBox5_1_Workbench.Controls
         {
             InitializeComponent();
             // Merge, divide, print and the hide toggles stay disabled for user levels below 3.
-            if ((int)RuntimeContext.Authorization.Userlevel >= 3)
+            if ((int)Context.RuntimeContext.Authorization.Userlevel >= 3)
             {
                 toolsPanel.IsEnabled = true;
             }
             //#################.NET und Infragistics: XamGrid Editor Name: Layout speichern und laden
             using (FileStream reader =
-                new FileStream(Path.Combine(RuntimeContext.UserSettingsPath, XamDataGridProtocol.Name + ".xml"),
+                new FileStream(Path.Combine(Context.RuntimeContext.UserSettingsPath, XamDataGridProtocol.Name + ".xml"),
                             FileMode.OpenOrCreate, FileAccess.Read))
 
             {
@@ -454,7 +454,7 @@ namespace CheckBox5_1_Workbench.Controls
             // FileMode.Create truncates the file, so each column move replaces the saved layout
             // completely.
             using (FileStream writer =
-                new FileStream(Path.Combine(RuntimeContext.UserSettingsPath, XamDataGridProtocol.Name + ".xml"),
+                new FileStream(Path.Combine(Context.RuntimeContext.UserSettingsPath, XamDataGridProtocol.Name + ".xml"),
                     FileMode.Create, FileAccess.Write))
             {
                 //save XamGrid Layout

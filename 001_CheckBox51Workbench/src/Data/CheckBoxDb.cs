@@ -1,5 +1,4 @@
 using System.Data.Entity;
-using CheckBox5_1_Workbench.Services;
 using System.Data.SqlServerCe;
 using System.Windows;
 using CheckBox5_1_Workbench.Configs;

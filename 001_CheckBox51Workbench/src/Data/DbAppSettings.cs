@@ -1,4 +1,4 @@
-using CheckBox5_1_Workbench.Context;
+using CheckBox5_1_Workbench;
 using System;
 using System.Security;
 using System.ComponentModel.DataAnnotations;

@@ -1,4 +1,4 @@
-using CheckBox5_1_Workbench.Context;
+using CheckBox5_1_Workbench;
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
@@ -32,7 +32,7 @@ namespace CheckBox5_1_Workbench.Data
             get
             {
                 // An unset LastSeen shows as an empty cell rather than the sentinel date.
-                if (LastSeen == RuntimeContext.DefaultTimeStamp)
+                if (LastSeen == Context.RuntimeContext.DefaultTimeStamp)
                     return string.Empty;
 
                 return LastSeen.ToShortDateString();
@@ -46,7 +46,7 @@ namespace CheckBox5_1_Workbench.Data
         {
             get
             {
-                if (ExpiryDate == RuntimeContext.DefaultTimeStamp)
+                if (ExpiryDate == Context.RuntimeContext.DefaultTimeStamp)
                     return string.Empty;
 
                 return ExpiryDate.ToShortDateString();
@@ -58,7 +58,7 @@ namespace CheckBox5_1_Workbench.Data
         {
             get
             {
-                if (AddToUserTimeStamp == RuntimeContext.DefaultTimeStamp)
+                if (AddToUserTimeStamp == Context.RuntimeContext.DefaultTimeStamp)
                     return string.Empty;
 
                 return AddToUserTimeStamp.ToShortDateString();
@@ -70,7 +70,7 @@ namespace CheckBox5_1_Workbench.Data
         {
             get
             {
-                if (RemoveFromUserTimeStamp == RuntimeContext.DefaultTimeStamp)
+                if (RemoveFromUserTimeStamp == Context.RuntimeContext.DefaultTimeStamp)
                     return string.Empty;
 
                 return RemoveFromUserTimeStamp.ToShortDateString();
@@ -83,10 +83,10 @@ namespace CheckBox5_1_Workbench.Data
         /// </summary>
         public DbTallyModel()
         {
-            ExpiryDate = RuntimeContext.DefaultTimeStamp;
-            LastSeen = RuntimeContext.DefaultTimeStamp;
-            AddToUserTimeStamp = RuntimeContext.DefaultTimeStamp;
-            RemoveFromUserTimeStamp = RuntimeContext.DefaultTimeStamp;
+            ExpiryDate = Context.RuntimeContext.DefaultTimeStamp;
+            LastSeen = Context.RuntimeContext.DefaultTimeStamp;
+            AddToUserTimeStamp = Context.RuntimeContext.DefaultTimeStamp;
+            RemoveFromUserTimeStamp = Context.RuntimeContext.DefaultTimeStamp;
         }
 
         /// <summary>
@@ -95,7 +95,7 @@ namespace CheckBox5_1_Workbench.Data
         /// </summary>
         public bool IsActive()
         {
-            if ((AddToUserTimeStamp != RuntimeContext.DefaultTimeStamp) && (RemoveFromUserTimeStamp == RuntimeContext.DefaultTimeStamp))
+            if ((AddToUserTimeStamp != Context.RuntimeContext.DefaultTimeStamp) && (RemoveFromUserTimeStamp == Context.RuntimeContext.DefaultTimeStamp))
                 return true;
 
             return false;

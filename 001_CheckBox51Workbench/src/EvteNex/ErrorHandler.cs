@@ -6,7 +6,7 @@ using CheckBox5_1_Workbench;
 
 namespace EvteNex
 {
-    using CheckBox5_1_Workbench.Context;
+    using CheckBox5_1_Workbench;
     using System.CodeDom.Compiler;
     using log4net;
 
@@ -98,7 +98,7 @@ namespace EvteNex
             }
             // During an export the error is still logged above, but no modal dialog is shown, so
             // the export is not held up.
-            if (!RuntimeContext.Export.IsExport)
+            if (!Context.RuntimeContext.Export.IsExport)
             {
                 win.ShowDialog();                                                                                                                          
             }

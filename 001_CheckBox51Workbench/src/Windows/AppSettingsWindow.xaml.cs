@@ -11,7 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms;
 using MessageBox = System.Windows.Forms.MessageBox;
-using Context;
+using CheckBox5_1_Workbench;
 using System.Diagnostics;
 using System.IO;
 

@@ -7,9 +7,7 @@ using System.Collections.Generic;
 
 using CheckBox5_1_Workbench.Util;
 using CheckBox5_1_Workbench.CbLanguage;
-using CheckBox5_1_Workbench.CbDataTypes;
 using CheckBox5_1_Workbench.Comm;
-using CheckBox5_1_Workbench.Dbi;
 using CheckBox5_1_Workbench.Data;
 using EvteNex;
 

@@ -7,9 +7,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using CheckBox5_1_Workbench.Data;
-using CheckBox5_1_Workbench.Data.Sqlite;
 using CheckBox5_1_Workbench.Reports;
-using Context;
+using CheckBox5_1_Workbench;
 using Microsoft.Win32;
 using EvteNex;
 
@@ -32,7 +31,7 @@ namespace CheckBox5_1_Workbench.Windows
             var db = DbInterface.GetAppSettings();
             _logoName = db[Appsettings.ReportImageName];
             // The setting stores only a file name, resolved against the reports image folder.
-            var imageFile = RuntimeContext.ReportsImagePath + "\\" + _logoName;
+            var imageFile = Context.RuntimeContext.ReportsImagePath + "\\" + _logoName;
             // A missing logo file leaves the preview empty without an error.
             if (File.Exists(imageFile))
             {
@@ -43,7 +42,7 @@ namespace CheckBox5_1_Workbench.Windows
                 this.logoImagePreview.Source = src;
             }
             this.reportTitleTextBox.Text = db[Appsettings.ReportTitle];
-            if ((int)RuntimeContext.Authorization.Userlevel < 10)
+            if ((int)Context.RuntimeContext.Authorization.Userlevel < 10)
             {
                 this.ReportDesignTab.Visibility = Visibility.Hidden;
             }
@@ -70,7 +69,7 @@ namespace CheckBox5_1_Workbench.Windows
                     src.EndInit();
                     this.logoImagePreview.Source = src;
                     var fileName = dlg.FileName.Split('\\').Last();
-                    var destPath = RuntimeContext.ReportsImagePath + "\\" + fileName;
+                    var destPath = Context.RuntimeContext.ReportsImagePath + "\\" + fileName;
                     File.Copy(dlg.FileName, destPath, true);
                     // The name is kept only after a successful copy; it is persisted by OK, while
                     // the copied file stays even on Cancel.
