@@ -252,7 +252,7 @@ namespace CheckBox5_1_Workbench
                     if (DbInterface.GetAppSettings()[Appsettings.AdminLogin] != true.ToString())
                     {
                         Context.RuntimeContext.Authorization.DispUserData = DISP_USERDATA.ALL;
-                        if (Context.RuntimeContext.Authorization.Userlevel < USERLEVEL.PLANNER)
+                        if (Context.RuntimeContext.Authorization.Userlevel < USERLEVEL.ADMIN)
                         {
                             Context.RuntimeContext.Authorization.Userlevel = USERLEVEL.ADMIN;
                         }
@@ -307,7 +307,7 @@ namespace CheckBox5_1_Workbench
                                 var arg2 = e.Args[++i];
                                 if (Directory.Exists(arg2))
                                 {
-                                    Garmerio.CBComm.CBComm.TraceInit(arg2);
+                                    Poelz.CBComm.CBComm.TraceInit(arg2);
                                 }
 
                                 break;

@@ -6,6 +6,7 @@ namespace CheckBox5_1_Workbench.CbLanguage
     public enum CB_LANGUAGE
     {
         GERMAN,
+        DE = GERMAN,
         ENGLISH,
         CHINESE_ZH,
         ARABIC,

@@ -171,7 +171,7 @@ namespace CheckBox5_1_Workbench.Comm
             }
         }
 
-        public static void ProcessDataCommAsync(DC_REQ req, object[] args)
+        public static void ProcessDataCommAsync(DC_REQ req, params object[] args)
         {
             ProcessDataCommAsync(req, args, null);
         }

@@ -34,7 +34,7 @@ namespace CheckBox5_1_Workbench.Controls
             {
                 // Only Display, List and Transponder attributes get tiles; other types are never
                 // shown or edited here.
-                if ((attribut.Type == AttributType.Display) ||
+                if ((attribut.Type == AttributType.Numeric) ||
                     (attribut.Type == AttributType.List) ||
                     (attribut.Type == AttributType.Transponder))
                 {

@@ -2095,7 +2095,7 @@ namespace CheckBox5_1_Workbench.Data
                         dbContext.DbParameterModel.Where(f => f.OrganisationId == organisationId).ToList();
             }
 
-            if (pGroup != PARGROUP.NONE)
+            if (pGroup != PARGROUP.ALL)
                 parameterModel = parameterModel.Where(f => f.ParameterGroup == (int)pGroup).ToList();
 
             return parameterModel;
@@ -2268,7 +2268,7 @@ namespace CheckBox5_1_Workbench.Data
 
             foreach (DbProtocolAttributesModel attribute in protocol.Attributes)
             {
-                if (attribute.Scope == AttributeScope.Dutytype)
+                if (attribute.Scope == AttributeScope.Operation)
                 {
                     root.DataItems.Add(new AttributeItem(attribute));
                 }

@@ -176,6 +176,15 @@ namespace CheckBox5_1_Workbench.Data
         ADMIN
     }
 
+    /// <summary>
+    /// Action code of the protocol entries read from a Checkbox 2.0. The reports treat every
+    /// action from 1000 on as a Checkbox 2.0 event.
+    /// </summary>
+    public enum ProtocolEntryType
+    {
+        Checkbox20Event = 1000
+    }
+
     public enum PRESSURE_UNIT
     {
         NONE = 0,
@@ -206,11 +215,11 @@ namespace CheckBox5_1_Workbench.Data
         Developer=10
     }
 
-    public enum Sex
+    public enum SEX
     {
-        Male = 0,
-        Female,
-        Diverse 
+        MALE = 0,
+        FEMALE,
+        DIVERSE 
     }
 
     public enum TEAM_TYPE
@@ -219,7 +228,8 @@ namespace CheckBox5_1_Workbench.Data
         PROTECTION_TEAM = 1,
         CHEMICAL_TEAM = 2,
         LONG_TERM_TEAM = 3,
-        ANM = 4
+        ANM = 4,
+        FIRE_DRILL = 5
     }
 
     public enum TallyEvent

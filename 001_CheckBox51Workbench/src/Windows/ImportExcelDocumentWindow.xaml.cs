@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using CbLanguage = CheckBox5_1_Workbench.CbLanguage.CbLanguage;
 using DbInterface = CheckBox5_1_Workbench.Data.DbInterface;
 using CheckBox5_1_Workbench.Util;
 using Forms = System.Windows.Forms;
@@ -16,6 +15,7 @@ using EvteNex;
 
 namespace CheckBox5_1_Workbench.Windows
 {
+    using CbLanguage = CheckBox5_1_Workbench.CbLanguage.CbLanguage;
     /// <summary>
     /// Interaction logic for ImportExceldocumentWindow.xaml
     /// </summary>

@@ -32,7 +32,7 @@ namespace CheckBox5_1_Workbench.Windows
             LastName = CbLanguage.CbLanguage.GetText("CommonAdmin"),
          };
          admin.PwHash = Utils.GetBytes(DbInterface.GetAppSettings(Appsettings.AdminPw));
-         admin.DispUserData = (int)DISP_USERDATA.EDIT_ALL;
+         admin.DispUserData = (int)DISP_USERDATA.ALL;
          admin.Userlevel = (int)USERLEVEL.ADMIN;
          users.Add(admin);
 
