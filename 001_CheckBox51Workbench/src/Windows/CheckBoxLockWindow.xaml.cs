@@ -65,7 +65,7 @@ namespace CheckBox5_1_Workbench.Windows
             // Every child of cbList is cast to CheckBox; a non-checkbox child would throw here.
             foreach(var item in cbList.Children)
             {
-                CheckBox cb = (CheckBox)item;
+                System.Windows.Controls.CheckBox cb = (System.Windows.Controls.CheckBox)item;
                 if (cb.IsChecked.Value)
                 {
                     switch (cb.Name)
