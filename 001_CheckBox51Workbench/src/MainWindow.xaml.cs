@@ -32,6 +32,8 @@ namespace CheckBox5_1_Workbench
         {
             InitializeComponent();
             mainWindow = this;
+            // After a login the login window was the application's main window.
+            Application.Current.MainWindow = this;
             _controller = new ControlController(contentPanel.Children, this);
             new Progress(this);
 
