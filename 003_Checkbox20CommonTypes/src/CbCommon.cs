@@ -17,6 +17,10 @@ public static class CbCommon
     public static IPAddress DebugDeviceIpAddress { get; set; } = IPAddress.Parse("192.168.2.12");
     public static bool IsUIMonitoringEnabled { get; set; } = false;
 
+    // Names of the device daemon (004): the app's REQ socket connects to PortDeviceListener.
+    public static IPAddress Localhost => LocalHostIpAddress;
+    public const int RemoteAppInterfacePort = PortDeviceListener;
+
     public static string UserDataDirectory => "/mnt/userdata";
 
     public static string UserDataTmpArchiv => "/tmp/userdata.tar";
@@ -58,9 +62,23 @@ public static class CbCommon
 
     public enum GpioStatus
     {
+        // device daemon (004) names
+        READ_ERROR = UNKNOWN,
+        GPIO_LOW = LOW,
+        Low = LOW,
+        High = HIGH,
+
         LOW = 0,
         HIGH = 1,
-        UNKNOWN = 2
+        UNKNOWN = 2,
+
+        // device app (002) names: On/Off are written, Closed/Opened compared with the name the
+        // daemon replies for a read
+        On = HIGH,
+        Off = LOW,
+        Closed = HIGH,
+        Opened = LOW,
+        NotSupported = UNKNOWN
     }
 
     /// <summary>
@@ -75,24 +93,45 @@ public static class CbCommon
         Super = 3,
         Ok = 2,
         Bad = 1,
-        VeryBad = 0
+        VeryBad = 0,
+
+        // device app (002): no answer from the daemon
+        NotAvailable = 12
     }
 
     public enum BluetoothCmd
     {
+        // device daemon (004) names
+        ON = Enable,
+        OFF = Disable,
+        SCAN_ON = ScanOn,
+        SCAN_OFF = ScanOff,
+        PLAY_AUDIO = PlayFile,
+
         Enable = 1,
         Disable = 2,
         ScanOn = 3,
         ScanOff = 4,
-        PlayFile = 5
+        PlayFile = 5,
+
+        // device app (002) name: plays the prompt file named by the argument
+        ConnectDeviceName = PlayFile
     }
 
     public enum WifiCmd
     {
+        // device daemon (004) names
+        ON = Enable,
+        OFF = Disable,
+
         Enable = 1,
         Disable = 2,
         Connect = 5,
-        Disconnect = 6
+        Disconnect = 6,
+
+        // device app (002) names
+        Start = Enable,
+        Stop = Disable
     }
 
     public enum GpioDirection
@@ -129,21 +168,98 @@ public static class CbCommon
 
     public enum KeyStatus
     {
+        // device daemon (004) name: sent after every release and on each third Up/Down repeat; it
+        // arrives at the app as the status that ends a hold (LongReleased).
+        Initial = Clicked,
+
         Undefined = 0,
         Pressed = 1,
         Clicked = 2,
-        Released = 3
+        Released = 3,
+
+        // device app (002) names: the interpreter reads the daemon's Released as a short release
+        // and its Clicked (004 Initial, sent after each release) as the end of a hold; the key
+        // emulation and the settings menu use Down/Up
+        Down = Pressed,
+        DOWN = Pressed,
+        Up = Released,
+        UP = Released,
+        ShortReleased = Released,
+        LongReleased = Clicked
     }
 
     public enum PwmList
     {
+        // device daemon (004) names
+        Display = DISP_BL,
+        BuzzerFrequency = PIEPS,
+
         DISP_BL = 0,
         LED_PWR = 1,
-        PIEPS = 2
+        PIEPS = 2,
+
+        // device app (002) name: LED brightness in the LED test
+        HeadlightMainBeam = LED_PWR
     }
 
     public enum REQ_DeviceControl
     {
+        // device daemon (004) names
+        GET_IO = GetIoValue,
+        SET_IO = SetIoValue,
+        GET_PWM = GetPwmValue,
+        SET_PWM = SetPwmValue,
+        GET_ADC = GetAdcValue,
+        READ_RFID_TRANSPONDER = GetRfidTransponder,
+        READ_NFC_TRANSPONDER = GetNfcTransponder,
+        SET_BLUETOOTH_CMD = SetBluetoothCmd,
+        GET_BLUETOOTH_DEVICESTATS = GetBluetoothDevices,
+        SET_WIFI_CMD = SetWifiCmd,
+        GET_WIFI_CONNECTION_INFO = GetWifiDeviceConnInfo,
+        START_ALARM_SIGNAL = EnableAlarmSignal,
+        STANDBY_MODE = SetStandbyMode,
+        START_PIEPS_SIGNAL = EnablePiepsSignal,
+        GET_FIRMWARE_VERSION = FwUpdateGetVersion,
+        START_FIRMWARE_UPDATE = FwUpdateStart,
+        GET_PROGRESS_MESSAGE = FwUpdateProgress,
+        RESTART = RebootCheckbox20,
+        SIGNAL_LED_BL1 = BlinkBlueLed,
+        SIGNAL_LED_IC = BlinkGreenLed,
+        GET_BAR_CODE_SCANNER_VALUE = GetBarcode,
+        STOP_BAR_CODE_SCANNER = StopBarcodeReader,
+        RUN_BAR_CODE_SCANNER = StartBarcodeReader,
+        IS_BAR_CODE_SCANNER_READY = IsBarcodeReady,
+        STANDBY_ALIVE = RefreshStandbyTimer,
+        DISABLE_ALARMPIEPS = DisableAlarmPieps,
+        WIFI_ACCESSPOINT_ENABLE = SetWifiAp,
+        SPEECH_PLAY_FILE = PlaySpeechSequence,
+        SPEECH_STOP_FILE = StopSpeechSequence,
+        GET_WIFI_SIGNAL_METRIC = GetWifiMetrics,
+        GET_BATTERY_LEVEL = GetBatteryLevel,
+        GET_CHARGING_STATE = IsBatteryCharging,
+        GET_REMOTE_STATUS = GetUsbConnectionStatus,
+        ENABLE_REMOTE = EnableRemote,
+        DISABLE_REMOTE = DisableRemote,
+        SHUTDOWN = ShutdownCheckbox20,
+        SIGNAL_LED_CAU_VAM = BlinkRedLed,
+        SIGNAL_LED_ALL = BlinkAllLed,
+        RELOAD_PARAMETER = ReloadParameter,
+        ENABLE_INACTIVITY_ALARM = EnableInactivityAlarm,
+        DISABLE_INACTIVITY_ALARM = DisableInactivityAlarm,
+        GET_LANGUAGE_PACK_LANGUAGES = GetLanguagePackLanguageNames,
+        INSTALL_LANGUAGE_PACK = InstallLanguagePack,
+        GET_LANGUAGE_PACK_UPDATE_AVAILABILITY = IsLanguagePackUSBStickAvailable,
+        GET_TIMEZONE_NAMES = GetTimezonesNames,
+        GET_CURRENT_TIMEZONE = GetCurrentTimezoneId,
+        SET_TIMEZONE = SetTimezone,
+        SET_COUNTRY_CODE = SetCountryCode,
+        GET_POWER_SUPPLY_STATE = GetPowerSupplyState,
+        GET_BATTERY_SAFETY_OFF_FLAG = IsBatteryWarning,
+        START_OPERATION_END_SIGNAL = EnableOperationEndPieps,
+        START_WARNING_SIGNAL = EnableWarnPieps,
+        GET_DISPLAY_BRIGHTNESS = GetDisplayBrightness,
+        GET_FIRMWARE_UPDATE_AVAILABILITY = FwUpdateUsbStickAvailable,
+
         GetIoValue = 1,
         SetIoValue = 2,
         GetPwmValue = 3,
@@ -212,6 +328,62 @@ public static class CbCommon
         EnableWarnPieps,
         GetDisplayBrightness,
         FwUpdateUsbStickAvailable,
+
+        // device app (002) names
+        REQ_DEVICECONTROL_GET_GPIO = GetIoValue,
+        REQ_DEVICECONTROL_SET_GPIO = SetIoValue,
+        REQ_DEVICECONTROL_GET_PWM = GetPwmValue,
+        REQ_DEVICECONTROL_SET_PWM = SetPwmValue,
+        REQ_DEVICECONTROL_GET_ADC = GetAdcValue,
+        REQ_DEVICECONTROL_GET_RFID_TRANSPONDER = GetRfidTransponder,
+        REQ_DEVICECONTROL_GET_NFC_TRANSPONDER = GetNfcTransponder,
+        REQ_DEVICECONTROL_SET_BLUETOOTH_CMD = SetBluetoothCmd,
+        REQ_DEVICECONTROL_GET_BLUETOOTH_DEVICE_LIST = GetBluetoothDevices,
+        REQ_DEVICECONTROL_SET_WIFI_CMD = SetWifiCmd,
+        REQ_DEVICECONTROL_GET_WIFI_CONNECTION_INFO = GetWifiDeviceConnInfo,
+        REQ_DEVICECONTROL_SET_ALARM = EnableAlarmSignal,
+        REQ_DEVICECONTROL_SET_STANDBY_MODE = SetStandbyMode,
+        REQ_DEVICECONTROL_ENABLE_PIEPS = EnablePiepsSignal,
+        REQ_DEVICECONTROL_GET_FIRMWARE_VERSION = FwUpdateGetVersion,
+        REQ_DEVICECONTROL_START_FIRMWARE_UPDATE = FwUpdateStart,
+        REQ_DEVICECONTROL_GET_FIRMWARE_PROGRESS = FwUpdateProgress,
+        REQ_DEVICECONTROL_REBOOT_DEVICE = RebootCheckbox20,
+        REQ_DEVICECONTROL_BLINK_BLUE_LED = BlinkBlueLed,
+        REQ_DEVICECONTROL_BLINK_GREEN_LED = BlinkGreenLed,
+        REQ_DEVICECONTROL_GET_BARCODE = GetBarcode,
+        REQ_DEVICECONTROL_STOP_READ_BARCODE = StopBarcodeReader,
+        REQ_DEVICECONTROL_START_READ_BARCODE = StartBarcodeReader,
+        REQ_DEVICECONTROL_IS_BARCODE_READY = IsBarcodeReady,
+        REQ_DEVICECONTROL_SET_RESET_STANDBY_TIMER = RefreshStandbyTimer,
+        REQ_DEVICECONTROL_DISABLE_ALARM_PIEPS = DisableAlarmPieps,
+        REQ_DEVICECONTROL_SET_WIFI_AP = SetWifiAp,
+        REQ_DEVICECONTROL_PLAY_SPEECH_SEQUENCE = PlaySpeechSequence,
+        REQ_DEVICECONTROL_STOP_SPEECH_SEQUENCE = StopSpeechSequence,
+        REQ_DEVICECONTROL_GET_WIFI_METRIC = GetWifiMetrics,
+        REQ_DEVICECONTROL_GET_BATTERY_LEVEL = GetBatteryLevel,
+        REQ_DEVICECONTROL_GET_BATTERY_CHARGING = IsBatteryCharging,
+        REQ_DEVICECONTROL_GET_REMOTE_CONNECTION_STATE = GetUsbConnectionStatus,
+        REQ_DEVICECONTROL_ENABLE_BARCODE_SERVER = EnableRemote,
+        REQ_DEVICECONTROL_DISABLE_BARCODE_SERVER = DisableRemote,
+        REQ_DEVICECONTROL_SHUT_DOWN_DEVICE = ShutdownCheckbox20,
+        REQ_DEVICECONTROL_BLINK_RED_LED = BlinkRedLed,
+        REQ_DEVICECONTROL_BLINK_ALL_LED = BlinkAllLed,
+        REQ_DEVICECONTROL_FORCE_RELOAD_PARAMETER = ReloadParameter,
+        REQ_DEVICECONTROL_ENABLE_INACTIVITY_ALARM = EnableInactivityAlarm,
+        REQ_DEVICECONTROL_DISABLE_INACTIVITY_ALARM = DisableInactivityAlarm,
+        REQ_DEVICECONTROL_GET_LANGUAGE_PACK_LANGUAGE_NAMES = GetLanguagePackLanguageNames,
+        REQ_DEVICECONTROL_INSTALL_LANGUAGE_PACK = InstallLanguagePack,
+        REQ_DEVICECONTROL_IS_LANGUAGE_PACK_USB_STICK_AVAILABLE = IsLanguagePackUSBStickAvailable,
+        REQ_DEVICECONTROL_GET_TIME_ZONE_NAMES = GetTimezonesNames,
+        REQ_DEVICECONTROL_GET_CURRENT_TIMEZONE_ID = GetCurrentTimezoneId,
+        REQ_DEVICECONTROL_SET_TIMEZONE = SetTimezone,
+        REQ_DEVICECONTROL_SET_COUNTRY_CODE = SetCountryCode,
+        REQ_DEVICECONTROL_GET_POWER_SUPPLY_STATE = GetPowerSupplyState,
+        REQ_DEVICECONTROL_GET_BATTERY_WARNING = IsBatteryWarning,
+        REQ_DEVICECONTROL_ENABLE_OPERATION_END_PIEPS = EnableOperationEndPieps,
+        REQ_DEVICECONTROL_ENABLE_WARN_PIEPS = EnableWarnPieps,
+        REQ_DEVICECONTROL_GET_DISPLAY_BRIGHTNESS = GetDisplayBrightness,
+        REQ_DEVICECONTROL_IS_FIRMWARE_USB_STICK_AVAILABLE = FwUpdateUsbStickAvailable,
     }
 
     public enum REQ_Keyboard
@@ -222,6 +394,33 @@ public static class CbCommon
 
     public enum GpioList
     {
+        // device daemon (004) names
+        NoGpio = NONE,
+        Up = KEY_UP,
+        Down = KEY_DOWN,
+        Yes = KEY_OK,
+        No = KEY_NO,
+        Tally = KEY_TALLY,
+        BuzzerEnable = PIEPS_EN,
+        AlarmLed = LED_RED,
+        LED_1 = LED_RED,            // request BlinkRedLed
+        BL1_LED_1 = LED_BLUE,       // request BlinkBlueLed
+        CHARGING_REQUEST = LED_GREEN, // request BlinkGreenLed
+        ButtonGreenLed = LED_GREEN, // BlinkAllLed blinks the board's three LEDs
+        LineGreenLed = LED_BLUE,
+        BATT_CHRG_EN = BAT1_LOAD_NOT, // active low
+        // device daemon (004) pins outside the list above; their numbers are not in the code
+        // (placeholders, one meaning each).
+        SC3_SEL = 140,
+        FRAM_CS = 141,
+        JackPowerEnable = 142,
+        TestButton = 143,
+        PowerEnableLedWhite = 144,
+        UsbGreenLed = 145,
+        UsbRedLed = 146,
+        AlarmDisable = 147,
+        GPIO_VBUS_OUT_EN = 148,     // USB power output, driven while WPS supplies the device
+
         NONE = 0,
 
         BAT1_LOAD_NOT = 15,
@@ -244,15 +443,52 @@ public static class CbCommon
 
         WPS_CHARGE = 34, // Watchdog for WPS (TWI - I2C)
 
-        USB_VBUS_DETECT = 130 // 0: PowerOff, 1: USB power connected
+        USB_VBUS_DETECT = 130, // 0: PowerOff, 1: USB power connected
+
+        // device app (002) names: keys as the interpreter, the key emulation and the settings
+        // menu call them; TRPKEY1..4 are the keys the tag test view reports
+        KEY_CANCEL = KEY_NO,
+        KEY_TRANSPONDER = KEY_TALLY,
+        UpKey = KEY_UP,
+        DownKey = KEY_DOWN,
+        OkKey = KEY_OK,
+        LeftKey = KEY_NO,
+        RightKey = KEY_TALLY,
+        UsersButton4 = KEY_UP,
+        UsersButton3 = KEY_DOWN,
+        SpareInput1 = KEY_OK,
+        UsersButton5 = KEY_NO,
+        SpareInput2 = KEY_TALLY,
+        TRPKEY1 = KEY_UP,
+        TRPKEY2 = KEY_DOWN,
+        TRPKEY3 = KEY_OK,
+        TRPKEY4 = KEY_TALLY,
+        // the three outputs of the LED test are the board's three LEDs
+        HeadlightMainBeam = LED_BLUE,
+        StatusLed = LED_GREEN,
+        HeadlightPower = LED_RED,
+        // app-running lights set at start; their pins are not in the code (placeholders)
+        DiagnosisLed = 150,
+        NetworkLed = 151
     }
     
     public enum PowerInLines
     {
+        // device daemon (004) names
+        Unknown = None,
+        Aux = AuxIn,
+        Wps = WpsIn,
+        Usb = USBIn,
+
         None = 0,
         AuxIn = 30,
         WpsIn = 17,
         USBIn = -1,
+
+        // device app (002) names
+        AUX = AuxIn,
+        WPS = WpsIn,
+        USB = USBIn,
     }
 
     public enum LanguageId
