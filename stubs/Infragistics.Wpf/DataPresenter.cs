@@ -364,10 +364,11 @@ namespace Infragistics.Windows.DataPresenter
             _fieldLayouts.Clear();
             RowDetailsTemplate = null;
             object first = _dataSource == null ? null : _dataSource.Cast<object>().FirstOrDefault();
-            if (first == null) return;
+            Type itemType = first != null ? first.GetType() : ElementType(_dataSource);
+            if (itemType == null) return;
 
             var fields = new List<Field>();
-            foreach (PropertyInfo p in ItemProperties(first.GetType()))
+            foreach (PropertyInfo p in ItemProperties(itemType))
             {
                 if (p.PropertyType != typeof(string) && typeof(IEnumerable).IsAssignableFrom(p.PropertyType))
                     continue;
@@ -383,7 +384,7 @@ namespace Infragistics.Windows.DataPresenter
             }
             _fieldLayouts.Add(new FieldLayout(fields));
 
-            PropertyInfo childList = ChildListProperties(first.GetType()).FirstOrDefault();
+            PropertyInfo childList = ChildListProperties(itemType).FirstOrDefault();
             if (childList != null)
             {
                 var factory = new FrameworkElementFactory(typeof(DataGrid));
@@ -394,6 +395,15 @@ namespace Infragistics.Windows.DataPresenter
                 RowDetailsTemplate = new DataTemplate { VisualTree = factory };
             }
             ApplyCustomizations();
+        }
+
+        /// <summary>The T of an IEnumerable&lt;T&gt; source, so that an empty list still has its fields.</summary>
+        private static Type ElementType(IEnumerable source)
+        {
+            if (source == null) return null;
+            Type enumerable = source.GetType().GetInterfaces().Concat(new[] { source.GetType() })
+                .FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>));
+            return enumerable == null ? null : enumerable.GetGenericArguments()[0];
         }
 
         private void OnChildSelectionChanged(object sender, SelectionChangedEventArgs e)
