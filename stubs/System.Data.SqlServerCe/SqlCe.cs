@@ -1,10 +1,12 @@
 // Stand-in for SQL Server Compact 4.0 (System.Data.SqlServerCe): connection, command, reader,
 // transaction and connection-string builder, handed on to SQLite. The .sdf file named by
 // "Data Source" is an SQLite file here; SQLite without its encryption extension has no password,
-// so the "Password" is kept in the connection string but not applied.
+// so the "Password" is kept in the connection string but not applied. Queries of SQL Server
+// Compact's INFORMATION_SCHEMA views are answered from SQLite's catalogue.
 using System.Collections;
 using System.Data.Common;
 using System.Data.SQLite;
+using System.Text.RegularExpressions;
 
 namespace System.Data.SqlServerCe
 {
@@ -43,6 +45,7 @@ namespace System.Data.SqlServerCe
         public SqlCeConnection(string connectionString)
         {
             Inner = new SQLiteConnection();
+            Inner.StateChange += (sender, e) => OnStateChange(e);
             ConnectionString = connectionString;
         }
 
@@ -144,8 +147,9 @@ namespace System.Data.SqlServerCe
 
         public SqlCeCommand() : this(string.Empty, null) { }
 
-        public SqlCeCommand(string commandText, SqlCeConnection connection) : this(new SQLiteCommand(commandText))
+        public SqlCeCommand(string commandText, SqlCeConnection connection) : this(new SQLiteCommand())
         {
+            CommandText = commandText;
             Connection = connection;
         }
 
@@ -161,7 +165,21 @@ namespace System.Data.SqlServerCe
         public new SqlCeConnection Connection { get { return _connection; } set { DbConnection = value; } }
         public new SqlCeTransaction Transaction { get { return _transaction; } set { DbTransaction = value; } }
 
-        public override string CommandText { get { return Inner.CommandText; } set { Inner.CommandText = value; } }
+        public override string CommandText { get { return Inner.CommandText; } set { Inner.CommandText = Translate(value); } }
+
+        /// <summary>
+        /// SQL Server Compact's catalogue views, which SQLite lacks, read from SQLite's own catalogue.
+        /// </summary>
+        private static string Translate(string sql)
+        {
+            if (string.IsNullOrEmpty(sql)) return sql;
+            sql = Regex.Replace(sql, @"INFORMATION_SCHEMA\.TABLES",
+                "(SELECT name AS TABLE_NAME FROM sqlite_master WHERE type = 'table')", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"INFORMATION_SCHEMA\.COLUMNS",
+                "(SELECT m.name AS TABLE_NAME, p.name AS COLUMN_NAME FROM sqlite_master m, pragma_table_info(m.name) p WHERE m.type = 'table')",
+                RegexOptions.IgnoreCase);
+            return sql;
+        }
         public override int CommandTimeout { get { return Inner.CommandTimeout; } set { Inner.CommandTimeout = value; } }
         public override CommandType CommandType { get { return Inner.CommandType; } set { Inner.CommandType = value; } }
         public override bool DesignTimeVisible { get; set; }

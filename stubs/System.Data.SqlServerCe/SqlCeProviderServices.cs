@@ -47,7 +47,9 @@ namespace System.Data.Entity.SqlServerCompact
 
         protected override bool DbDatabaseExists(DbConnection connection, int? commandTimeout, StoreItemCollection storeItemCollection)
         {
-            return File.Exists(FileName(connection));
+            // Opening an SQLite connection already creates an empty file; a database has content.
+            var file = new FileInfo(FileName(connection));
+            return file.Exists && file.Length > 0;
         }
 
         protected override void DbDeleteDatabase(DbConnection connection, int? commandTimeout, StoreItemCollection storeItemCollection)
@@ -62,11 +64,11 @@ namespace System.Data.Entity.SqlServerCompact
             if (!wasOpen) connection.Open();
             try
             {
-                foreach (EntitySet set in storeItemCollection.GetItems<EntityContainer>().SelectMany(c => c.BaseEntitySets.OfType<EntitySet>()))
+                foreach (string statement in CreateTableStatements(storeItemCollection))
                 {
                     using (DbCommand command = connection.CreateCommand())
                     {
-                        command.CommandText = CreateTableSql(set);
+                        command.CommandText = statement;
                         command.ExecuteNonQuery();
                     }
                 }
@@ -75,6 +77,18 @@ namespace System.Data.Entity.SqlServerCompact
             {
                 if (!wasOpen) connection.Close();
             }
+        }
+
+        protected override string DbCreateDatabaseScript(string providerManifestToken, StoreItemCollection storeItemCollection)
+        {
+            return string.Join(";" + Environment.NewLine, CreateTableStatements(storeItemCollection)) + ";";
+        }
+
+        private static IEnumerable<string> CreateTableStatements(StoreItemCollection storeItemCollection)
+        {
+            return storeItemCollection.GetItems<EntityContainer>()
+                .SelectMany(c => c.BaseEntitySets.OfType<EntitySet>())
+                .Select(CreateTableSql);
         }
 
         private static string FileName(DbConnection connection)
