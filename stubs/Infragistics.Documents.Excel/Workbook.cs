@@ -186,7 +186,9 @@ namespace Infragistics.Documents.Excel
 
         public int ColumnIndex { get { return _cell.ColumnIndex; } }
 
-        /// <summary>Text, a number (double), a bool or null; setting a date stores an Excel date.</summary>
+        /// <summary>
+        /// Text, a number (double; dates too), a bool or null; setting a date stores an Excel date.
+        /// </summary>
         public object Value
         {
             get { return GetValue(_cell); }
@@ -220,11 +222,25 @@ namespace Infragistics.Documents.Excel
             else if (value is bool b)
                 cell.SetCellValue(b);
             else if (value is DateTime d)
+            {
                 cell.SetCellValue(d.ToOADate());
+                cell.CellStyle = DateStyles.GetValue(cell.Sheet.Workbook, CreateDateStyle);
+            }
             else if (value is IConvertible && IsNumber(value))
                 cell.SetCellValue(Convert.ToDouble(value));
             else
                 cell.SetCellValue(value.ToString());
+        }
+
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<IWorkbook, ICellStyle> DateStyles =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<IWorkbook, ICellStyle>();
+
+        /// <summary>Dates are numbers in Excel; the style makes them show as date and time.</summary>
+        private static ICellStyle CreateDateStyle(IWorkbook book)
+        {
+            ICellStyle style = book.CreateCellStyle();
+            style.DataFormat = book.CreateDataFormat().GetFormat("dd.mm.yyyy hh:mm");
+            return style;
         }
 
         private static bool IsNumber(object value)
