@@ -1,8 +1,8 @@
 // Stand-in for the evrilix.Reporting reporting library (ListLabel). Not the real report engine:
 // it has no report designer and reads no .lst layout. Design shows the variables and data fields a
 // layout can use; Print in LlPrintMode.Export shows a plain text preview of the variables and data;
-// LlPrintMode.Normal sends that text to the printer. Like the library, it needs LicensingInfo:
-// without one (empty or the placeholder) it refuses with a ListLabelException.
+// LlPrintMode.Normal sends that text to the printer. Like the library, it needs LicensingInfo; as a
+// stand-in it can check no licence, so it always refuses with a ListLabelException.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -136,8 +136,7 @@ namespace evrilix.Reporting
 
         private void CheckLicense()
         {
-            if (string.IsNullOrEmpty(LicensingInfo) || LicensingInfo.StartsWith("<"))
-                throw new ListLabelException("No licensing info for the reporting library.");
+            throw new ListLabelException("The reporting stand-in cannot check the licensing info '" + LicensingInfo + "'.");
         }
 
         private FlowDocument Render()
