@@ -24,7 +24,6 @@ using System.Net.Sockets;
 using System.Net;
 using System.Diagnostics.Eventing;
 using System.Management;
-using CheckBox5_1_Workbench.Views;
 using Microsoft.VisualBasic.Devices;
 using System.Linq.Expressions;
 using static IExport.CbExportAction;
@@ -1497,7 +1496,7 @@ namespace CheckBox5_1_Workbench.Comm
                                         {
                                             req3 = new TTKeyValueStr();
                                             req3.Add("FILENAME", destPath);
-                                            req3.Add("CONTENT", Convert.ToBase64String(data));
+                                            req3.Add("CONTENT", Convert.ToBase64String(data, pos, Math.Min(chunk, data.Length - pos)));
                                             this.SendRequest(ReqId.FileWrite, req3);
                                             pos += chunk;
                                         }
