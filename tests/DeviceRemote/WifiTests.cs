@@ -30,7 +30,7 @@ public class WifiTests
         return _device.Send(GetWifiDevices, attempts: 1)["DEVICES"].Array.Single(d => (string)d["SSID"] == ssid);
     }
 
-    [Fact]
+    [Tests.Device.DeviceFact]
     public void Connect_ConnectedAndReported_Disconnect_Forget()
     {
         Assert.Equal(new[] { "Feuerwache", "Geraetehaus-Gast", "Nachbar-WLAN" },
@@ -52,14 +52,14 @@ public class WifiTests
         Assert.Equal("Error", (string)_device.Send(ForgetWifi, Kv("SSID", "Feuerwache"))["RESULT"]);
     }
 
-    [Fact]
+    [Tests.Device.DeviceFact]
     public void Connect_UnknownSsid_Error()
     {
         Assert.Equal("Error", (string)_device.Send(ConnectWifiDevice, Kv("SSID", "Nirgendwo", "PASS", "irgendwas"), 15000)["RESULT"]);
         Assert.Equal("Error", (string)_device.Send(DisconnectWifiDevice, Kv("SSID", "Nirgendwo"))["RESULT"]);
     }
 
-    [Fact]
+    [Tests.Device.DeviceFact]
     public void Disable_InterfaceDown_KnownNetworksKept()
     {
         _device.Send(ConnectWifiDevice, Kv("SSID", "Geraetehaus-Gast", "PASS", ""), 15000);

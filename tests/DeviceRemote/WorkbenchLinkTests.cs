@@ -27,7 +27,7 @@ public class WorkbenchLinkTests
         _device = device;
     }
 
-    [Fact]
+    [Tests.Device.DeviceFact]
     public void CheckboxInfo_SerialNameVersionDate()
     {
         _device.Send(SetSerial, Kv("SERIAL", "4711"));
@@ -40,7 +40,7 @@ public class WorkbenchLinkTests
         Assert.Equal("Checkbox20-04711", File.ReadAllText("/etc/hostname"));
     }
 
-    [Fact]
+    [Tests.Device.DeviceFact]
     public void Connect_Disable_Enable()
     {
         _device.Send(Connect);
@@ -55,7 +55,7 @@ public class WorkbenchLinkTests
         Assert.False(Checkbox20Device.DeviceControl.GetInstance().IsRemoteConnected());
     }
 
-    [Fact]
+    [Tests.Device.DeviceFact]
     public void Parameters_ReadWrite_LockedWhileParameterLockSet()
     {
         TTKeyValueStr lockPar = _device.Send(GetParameters)["PAR"].Array.Single(p => (string)p["ID"] == "88");
@@ -76,7 +76,7 @@ public class WorkbenchLinkTests
         Assert.Equal(45, CbParameters.GetInstance().EINSATZ_T_1.Value);
     }
 
-    [Fact]
+    [Tests.Device.DeviceFact]
     public void AttributeDefinitions_WriteReadRemove()
     {
         CreateDatabase();
@@ -108,7 +108,7 @@ public class WorkbenchLinkTests
         Assert.Empty(_device.Send(GetAttribut)["ATTRIBUTES"].Array);
     }
 
-    [Fact]
+    [Tests.Device.DeviceFact]
     public void Protocols_IdsProtocolRemoveAll()
     {
         CreateDatabase();
@@ -132,7 +132,7 @@ public class WorkbenchLinkTests
         Assert.Empty(_device.Send(GetOutStandingUniqueOperationId, Kv("ENDTIME", lastEnd))["IDS"].Array);
     }
 
-    [Fact]
+    [Tests.Device.DeviceFact]
     public void Transponder_WrittenAndReadBack_ErrorWithoutTag_LockedWhileTallyLockSet()
     {
         string tag = Path.Combine(_device.Sandbox, "mcu", "tag");
@@ -151,7 +151,7 @@ public class WorkbenchLinkTests
         _device.Send(RemoveCbLock);
     }
 
-    [Fact]
+    [Tests.Device.DeviceFact]
     public void FileWrite_InUserdataDownload()
     {
         _device.Send(FileWrite, Kv("FILENAME", "/mnt/userdata/rtdata/note.txt", "CONTENT", Convert.ToBase64String("first version"u8.ToArray())));
@@ -174,7 +174,7 @@ public class WorkbenchLinkTests
         Assert.False(File.Exists(CbCommon.UserDataTmpArchiv));
     }
 
-    [Fact]
+    [Tests.Device.DeviceFact]
     public void EmailAddress_SetGet()
     {
         _device.Send(SetEmailAddress, Kv("ADDR", "wehr@example.org"));
@@ -182,7 +182,7 @@ public class WorkbenchLinkTests
         Assert.Equal("wehr@example.org", (string)_device.Send(GetEmailAddress)["ADDR"]);
     }
 
-    [Fact]
+    [Tests.Device.DeviceFact]
     public void RestoreFactoryDefaults_ResetsParametersKeepsSerialDeletesProtocols_Reboots()
     {
         // the sandbox's reboot ends the test run: log it here instead
