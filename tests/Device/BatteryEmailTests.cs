@@ -1,11 +1,12 @@
+using System.Reflection;
 using Checkbox20_CommonTypes;
 using Checkbox20_Device;
 
 namespace Tests.Device;
 
 /// <summary>
-/// The battery e-mail: handed to sendmail (the sandbox keeps each message) once per dip of the
-/// battery level to the warning level without power supply.
+/// The battery e-mails, handed to sendmail (the sandbox keeps each message): once per dip of the
+/// battery level to the warning level without power supply, and after a day without power.
 /// </summary>
 [Collection("Device")]
 public class BatteryEmailTests(DaemonRun run)
@@ -37,7 +38,6 @@ public class BatteryEmailTests(DaemonRun run)
         int before = Mails().Length;
         try
         {
-            battery.StartMonitoring();
             MeasureUntil(70);
             SetBatteryAdc(1250); // 3.15 V: 15 %
             MeasureUntil(15);
@@ -53,6 +53,22 @@ public class BatteryEmailTests(DaemonRun run)
             SetBatteryAdc(1470);
             MeasureUntil(70);
         }
+    }
+
+    [DeviceFact]
+    public void DayWithoutPowerSendsTheWarningMail()
+    {
+        var battery = CbBattery.GetInstance();
+        battery.PowerSupplyState = new PowerSupplyState(false, false, false, false);
+        EmailSender.Instance.EmailAddress = "service@example.org";
+        MeasureUntil(70);
+        int before = Mails().Length;
+        // Power lost 25 hours ago.
+        typeof(CbBattery).GetField("powerSupplyLostStartTimestamp", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(battery, DateTimeOffset.Now.AddHours(-25));
+        MeasureUntil(70);
+        Assert.True(DaemonRun.WaitFor(() => Mails().Length > before, 5000), "no mail");
+        Assert.Contains("battery warning", File.ReadAllText(Mails().Skip(before).Single()));
     }
 
     [DeviceFact]

@@ -72,7 +72,8 @@ public sealed class DaemonRun
 
         KeyboardControl.GetInstance().Init(false);
         Checkbox20Device.PowerIns.Instance = new PowerIns(false);
-        CbBattery.GetInstance().MeasureBatteryLevel();
+        CbBattery.GetInstance().StartMonitoring();
+        Assert.True(WaitFor(() => CbBattery.GetInstance().GetBatteryLevel() == 70, 5000), "battery not measured");
         _ = CbRemoteApp.Instance;
     }
 
