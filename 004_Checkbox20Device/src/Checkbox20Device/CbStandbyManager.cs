@@ -140,6 +140,7 @@ namespace Checkbox20Device
             KeyboardControl.GetInstance().Disable();
             PowerIns.Instance.Disable();
             CbBattery.GetInstance().DisableMonitoring();
+            var interruptsBefore = GetWakeupInterrupts();
 
             try
             {
@@ -148,7 +149,7 @@ namespace Checkbox20Device
             }
             finally
             {
-                var wakeupIrqName = GetWakeupIrqName();
+                var wakeupIrqName = GetWakeupIrqName(interruptsBefore);
                 CbLogger.Info(typeof(CbStandbyManager), $"Standby: woken up by {wakeupIrqName ?? "unknown"}");
                 KeepAlive();
 
@@ -164,19 +165,24 @@ namespace Checkbox20Device
         }
 
         /// <summary>
-        /// The name of the interrupt that woke the device, if it is one of the wake-up lines.
+        /// The name of the wake-up line that woke the device: the interrupt the kernel reports as
+        /// the wake-up cause, else the wake-up line whose count rose during the suspend.
         /// </summary>
-        private static string GetWakeupIrqName()
+        private static string GetWakeupIrqName(List<(InterruptInfo Info, long Count)> interruptsBefore)
         {
             try
             {
-                if (!File.Exists(WakeupIrqFile) || !int.TryParse(File.ReadAllText(WakeupIrqFile).Trim(), out int wakeupIrq))
+                var interruptsAfter = GetWakeupInterrupts();
+                if (File.Exists(WakeupIrqFile) && int.TryParse(File.ReadAllText(WakeupIrqFile).Trim(), out int wakeupIrq))
                 {
-                    return null;
+                    var reported = interruptsAfter.FirstOrDefault(i => i.Info.Irq == wakeupIrq).Info;
+                    if (reported != null)
+                    {
+                        return reported.Name;
+                    }
                 }
-                var wakeupLines = new[] { Consts.AuxWakeupIrqName, Consts.WpsWakeupIrqName, Consts.UsbWakeupIrqName };
-                return GetInterrupts()
-                    .FirstOrDefault(i => i.Irq == wakeupIrq && wakeupLines.Any(l => i.Name.Contains(l)))?.Name;
+                return interruptsAfter
+                    .FirstOrDefault(a => interruptsBefore.Any(b => b.Info.Irq == a.Info.Irq && a.Count > b.Count)).Info?.Name;
             }
             catch (Exception ex)
             {
@@ -186,19 +192,28 @@ namespace Checkbox20Device
         }
 
         /// <summary>
-        /// The numbered lines of /proc/interrupts ("45:  3  gpio-mxc  17 Edge  GPIO-AUX-Input"),
-        /// named by their last field.
+        /// The wake-up lines of /proc/interrupts ("45:  3  0  gpio-mxc  17 Edge  GPIO-AUX-Input"),
+        /// named by their last field, with their counts summed over all CPUs.
         /// </summary>
-        private static List<InterruptInfo> GetInterrupts()
+        private static List<(InterruptInfo Info, long Count)> GetWakeupInterrupts()
         {
-            var interrupts = new List<InterruptInfo>();
-            foreach (var line in File.ReadAllLines(InterruptsFile))
+            var wakeupLines = new[] { Consts.AuxWakeupIrqName, Consts.WpsWakeupIrqName, Consts.UsbWakeupIrqName };
+            var interrupts = new List<(InterruptInfo Info, long Count)>();
+            try
             {
-                var fields = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                if (fields.Length > 1 && int.TryParse(fields[0].TrimEnd(':'), out int irq))
+                foreach (var line in File.ReadAllLines(InterruptsFile))
                 {
-                    interrupts.Add(new InterruptInfo(irq, fields[^1]));
+                    var fields = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    if (fields.Length > 1 && int.TryParse(fields[0].TrimEnd(':'), out int irq) && wakeupLines.Any(line.Contains))
+                    {
+                        long count = fields.Skip(1).TakeWhile(f => long.TryParse(f, out _)).Sum(long.Parse);
+                        interrupts.Add((new InterruptInfo(irq, fields[^1]), count));
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                CbLogger.Error(typeof(CbStandbyManager), ex);
             }
             return interrupts;
         }
