@@ -15,11 +15,10 @@ using System.Windows.Forms;
 using System.Windows.Media;
 using System.Windows.Threading;
 using CheckBox5_1_Workbench.Comm;
-using CheckBox5_1_Workbench.Context;
+using CheckBox5_1_Workbench;
 using CheckBox5_1_Workbench.CbLanguage;
 using CheckBox5_1_Workbench.Data;
 using EvteNex;
-using CheckBox5_1_Workbench.GlobalEvents;
 using CheckBox5_1_Workbench.Windows;
 
 namespace CheckBox5_1_Workbench
@@ -45,9 +44,9 @@ namespace CheckBox5_1_Workbench
 
             // The log directory must exist and ErrorLogPath must be set before Configure, so that
             // a log4net configuration referring to that property resolves it.
-            Util.Utils.EnsurePathExists(RuntimeContext.LogFilePath);
-            GlobalContext.Properties["ErrorLogPath"] = RuntimeContext.LogFilePath;
-            XmlConfigurator.Configure(new FileInfo(RuntimeContext.LogConfig));
+            Util.Utils.EnsurePathExists(Context.RuntimeContext.LogFilePath);
+            GlobalContext.Properties["ErrorLogPath"] = Context.RuntimeContext.LogFilePath;
+            XmlConfigurator.Configure(new FileInfo(Context.RuntimeContext.LogConfig));
 
             //Setup application exception if exception is not handeld
             DispatcherUnhandledException += App_DispatcherUnhandledException;
@@ -107,7 +106,7 @@ namespace CheckBox5_1_Workbench
                 // The codes are -2 for database init failure, -1 for no protocol data, -4 for a
                 // missing module, -5 when the export throws, -3 for an unknown interface, -9 for
                 // any other exception, and 0 otherwise.
-                if (RuntimeContext.Export.IsExport)
+                if (Context.RuntimeContext.Export.IsExport)
                 {
                     try
                     {
@@ -117,6 +116,7 @@ namespace CheckBox5_1_Workbench
                         if (initStatus == DB_INIT_STATUS.INIT_FAILED)
                         {
                             Current.Shutdown(-2);
+                            return;
                         }
                         if (initStatus == DB_INIT_STATUS.RESTART)
                         {
@@ -137,12 +137,13 @@ namespace CheckBox5_1_Workbench
 
                         // The value given after /i selects the interface module, compared
                         // case-insensitively.
-                        if (RuntimeContext.Export.ExportSettings["i"].ToLower() == "lorvonor")
+                        if (Context.RuntimeContext.Export.ExportSettings["i"].ToLower() == "lorvonor")
                         {
                             var importModul = string.Format(@"{0}\Interface\lorvonor.dll", Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
                             if (!File.Exists(importModul))
                             {
                                 Current.Shutdown(-4);
+                                return;
                             }
 
                             // The loaded type must implement ICbExportInterface, or the cast below
@@ -152,7 +153,7 @@ namespace CheckBox5_1_Workbench
 
                             try
                             {
-                                instance.ExportProtocol(exportProtocolList, RuntimeContext.Export.ExportSettings);
+                                instance.ExportProtocol(exportProtocolList, Context.RuntimeContext.Export.ExportSettings);
                             }
                             catch (Exception)
                             {
@@ -161,7 +162,7 @@ namespace CheckBox5_1_Workbench
                         }
                         else
                         {
-                            ErrorHandler.ShowException(new InvalidDataException(string.Format("Unknown interface:{0}", RuntimeContext.Export.ExportSettings["i"].ToLower())));
+                            ErrorHandler.ShowException(new InvalidDataException(string.Format("Unknown interface:{0}", Context.RuntimeContext.Export.ExportSettings["i"].ToLower())));
                             Current.Shutdown(-3);
                         }
                         Current.Shutdown(0);
@@ -216,12 +217,14 @@ namespace CheckBox5_1_Workbench
                         // A failed init relaunches the program with /settings so the user lands in
                         // the settings window.
                         System.Diagnostics.Process.Start(System.Windows.Application.ResourceAssembly.Location, "/settings");
+                        Current.Shutdown();
                         break;
                     case DB_INIT_STATUS.RESTART:
                         if (System.Windows.Forms.MessageBox.Show(CbLanguage.CbLanguage.GetText("InfoRestartRequired"), string.Empty, MessageBoxButtons.YesNo, MessageBoxIcon.Information) == System.Windows.Forms.DialogResult.Yes)
                         {
                             System.Diagnostics.Process.Start(System.Windows.Application.ResourceAssembly.Location);
                         }
+                        Current.Shutdown();
                         break;
                     case DB_INIT_STATUS.INIT_COMPLETED:
                         // 2,500,000 ticks is a 0.25 second fade-out.
@@ -248,10 +251,10 @@ namespace CheckBox5_1_Workbench
                 {
                     if (DbInterface.GetAppSettings()[Appsettings.AdminLogin] != true.ToString())
                     {
-                        RuntimeContext.Authorization.DispUserData = DISP_USERDATA.ALL;
-                        if (RuntimeContext.Authorization.Userlevel < USERLEVEL.PLANNER)
+                        Context.RuntimeContext.Authorization.DispUserData = DISP_USERDATA.ALL;
+                        if (Context.RuntimeContext.Authorization.Userlevel < USERLEVEL.ADMIN)
                         {
-                            RuntimeContext.Authorization.Userlevel = USERLEVEL.ADMIN;
+                            Context.RuntimeContext.Authorization.Userlevel = USERLEVEL.ADMIN;
                         }
                         new MainWindow().Show();
                         return;
@@ -295,8 +298,8 @@ namespace CheckBox5_1_Workbench
                                 _startAppSettingsWindow = true;
                                 break;
                             case "/torvedex_service":
-                                RuntimeContext.Authorization.Userlevel = USERLEVEL.TORVEDEX;
-                                RuntimeContext.Authorization.DispUserData = DISP_USERDATA.ALL;
+                                Context.RuntimeContext.Authorization.Userlevel = USERLEVEL.TORVEDEX;
+                                Context.RuntimeContext.Authorization.DispUserData = DISP_USERDATA.ALL;
                                 break;
                             case "/trace":
                                 // Pre-increment consumes the directory argument so the outer loop
@@ -304,17 +307,17 @@ namespace CheckBox5_1_Workbench
                                 var arg2 = e.Args[++i];
                                 if (Directory.Exists(arg2))
                                 {
-                                    Garmerio.CBComm.CBComm.TraceInit(arg2);
+                                    Poelz.CBComm.CBComm.TraceInit(arg2);
                                 }
 
                                 break;
                             case "/i":
-                                RuntimeContext.Export.IsExport = true;
+                                Context.RuntimeContext.Export.IsExport = true;
                                 // Once /i is seen, every argument containing "/" becomes a key
                                 // without its slashes, valued by the next argument unless that one
                                 // also contains "/". Example: "/i lorvonor /x" gives i=lorvonor and
-                                // x="". Arguments before /i are included, and keys keep their
-                                // original case.
+                                // x="". Arguments before /i are included; keys are lower-cased
+                                // like the switches, so "/I" is read as "i".
                                 for (int j = 0; j < e.Args.Count(); j++)
                                 {
                                     if (!e.Args[j].Contains("/"))
@@ -322,14 +325,14 @@ namespace CheckBox5_1_Workbench
                                         continue;
                                     }
 
-                                    var key = e.Args[j].Replace("/", string.Empty);
+                                    var key = e.Args[j].Replace("/", string.Empty).ToLower();
                                     var value = string.Empty;
                                     if (j + 1 < e.Args.Count() && !e.Args[j + 1].Contains("/"))
                                     {
                                         value = e.Args[j + 1];
                                     }
 
-                                    RuntimeContext.Export.ExportSettings.Add(key, value);
+                                    Context.RuntimeContext.Export.ExportSettings.Add(key, value);
                                 }
                                 break;
                             case "/portname":
