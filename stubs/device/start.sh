@@ -8,5 +8,10 @@ here=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
 for p in Checkbox20_Device Checkbox20; do
   command -v $p >/dev/null || { echo "device start: $p is not built (dotnet build Checkbox.slnx)" >&2; exit 1; }
 done
+# the device's system bus with wpa_supplicant on it: their stand-in (stubs/wpa_supplicant), when dbus-daemon is installed
+if command -v dbus-daemon >/dev/null; then
+  mkdir -p /run/dbus && sh "$here/../wpa_supplicant/run.sh" /run/dbus/system_bus_socket >/dev/null 2>&1 &
+  export DBUS_SYSTEM_BUS_ADDRESS=unix:path=/run/dbus/system_bus_socket
+fi
 Checkbox20_Device "$@" &
 exec python3 "$here/keypad"
