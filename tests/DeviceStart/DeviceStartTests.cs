@@ -73,7 +73,7 @@ public class DeviceStartTests : IDisposable
             device.WaitFor("UI view AirCylinderSelect");
             device.Keys("ok");
             device.WaitFor("UI view TroopMemberList");
-            device.Keys("place serial=00001002 uid=04A1B2C3D4E5F7 name=MEIER", "transponder");
+            device.Keys("place 2", "transponder");   // the second member's tag
             device.WaitFor("UI view TroopMemberList  SELECTED=0  TEAM=[{FNAME=MEIER");
             device.Keys("down", "down", "ok");   // the first troop starts as safety troop
             device.WaitFor("UI view TroopTable");
