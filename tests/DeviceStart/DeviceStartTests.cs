@@ -33,8 +33,12 @@ public class DeviceStartTests : IDisposable
         using (var device = new DeviceRun(userData))
         {
             device.WaitFor("UI view SettingLanguageMask");
-            device.Keys("ok", "ok", "ok");   // continent, country, time zone as preselected: Europe, Austria
+            device.Keys("ok", "ok");         // continent and country as preselected: Europe, Austria
+            device.Keys("down", "ok");       // the time zone after the current one (Europe/Vienna)
             device.WaitFor("UI view Settings");
+            string zone = File.ReadAllText(device.Root + "/run/device-sandbox/state/timezone").Trim();
+            Assert.NotEqual("Europe/Vienna", zone);
+            Assert.Equal(zone, File.ReadAllText(Path.Combine(userData, "rtdata", "tz.info")));
             device.Keys("cancel");           // leaves the settings menu
             device.WaitFor("UI view EulaView");
             device.Keys("ok");
