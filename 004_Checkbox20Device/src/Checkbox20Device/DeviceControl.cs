@@ -88,7 +88,7 @@ namespace Checkbox20Device
                 if (isUartReceivingEnabled)
                 {
                     char c = (char)_uartFs.ReadByte();
-                    _uartBuffer.Append(c);
+                    lock (_uartBuffer) _uartBuffer.Append(c);
                 }
                 else
                 {
@@ -134,7 +134,7 @@ namespace Checkbox20Device
                 StringBuilder response = new StringBuilder();
                 // Drops bytes left over from earlier traffic so they are not taken as the reply to
                 // this request.
-                _uartBuffer.Clear();
+                lock (_uartBuffer) _uartBuffer.Clear();
                 _uartFs.Write(Encoding.ASCII.GetBytes(req));
                 _uartFs.Flush();
                 int evalIndex = 0;
@@ -144,7 +144,9 @@ namespace Checkbox20Device
                 bool startRecived = false;
                 while (true)
                 {
-                    if (_uartBuffer.Length == evalIndex)
+                    int next;
+                    lock (_uartBuffer) next = _uartBuffer.Length == evalIndex ? -1 : _uartBuffer[evalIndex];
+                    if (next == -1)
                     {
                         timeout--;
                         if (timeout == 0)
@@ -155,7 +157,7 @@ namespace Checkbox20Device
                         Thread.Sleep(100);
                         continue;
                     }
-                    char c = _uartBuffer[evalIndex];
+                    char c = (char)next;
                     // Bytes before STX are skipped; the returned frame includes both STX and ETX.
                     // An ETX seen before any STX ends the loop with an empty response.
                     if (c == 0x02)
@@ -173,7 +175,7 @@ namespace Checkbox20Device
                     evalIndex++;
                 }
                 CbLogger.Debug(typeof(DeviceControl), $"SendUartRequest Recived: {response.ToString()}");
-                _uartBuffer.Clear();
+                lock (_uartBuffer) _uartBuffer.Clear();
                 return response.ToString();
             }
             else
