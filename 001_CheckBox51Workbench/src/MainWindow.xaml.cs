@@ -284,16 +284,16 @@ namespace CheckBox5_1_Workbench
             {
                 var meta = new CbxReportMeta(metaFile);
                 var item = new MenuItem { Header = meta.Name };
-                item.Items.Add(CreateMenuItem("Preview", () => ShowGenericReport(meta, false)));
-                item.Items.Add(CreateMenuItem("Edit", () => ShowGenericReport(meta, true)));
-                item.Items.Add(CreateMenuItem("Rename", () =>
+                item.Items.Add(CreateMenuItem(CbLanguage.CbLanguage.GetText("MainWindowReportPreview"), () => ShowGenericReport(meta, false)));
+                item.Items.Add(CreateMenuItem(CbLanguage.CbLanguage.GetText("MainWindowReportEdit"), () => ShowGenericReport(meta, true)));
+                item.Items.Add(CreateMenuItem(CbLanguage.CbLanguage.GetText("MainWindowReportRename"), () =>
                 {
-                    var nameWindow = new EditTextWindow("Rename", meta.Name, this);
+                    var nameWindow = new EditTextWindow(CbLanguage.CbLanguage.GetText("MainWindowReportRename"), meta.Name, this);
                     if (nameWindow.ShowDialog() == true) meta.Rename(nameWindow.Text);
                 }));
-                item.Items.Add(CreateMenuItem("Delete", () =>
+                item.Items.Add(CreateMenuItem(CbLanguage.CbLanguage.GetText("MainWindowReportDelete"), () =>
                 {
-                    if (MessageBox.Show(this, meta.Name, "Delete", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes) meta.Delete();
+                    if (MessageBox.Show(this, meta.Name, CbLanguage.CbLanguage.GetText("MainWindowReportDelete"), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes) meta.Delete();
                 }));
                 genericReportsMenu.Items.Add(item);
             }
@@ -318,7 +318,7 @@ namespace CheckBox5_1_Workbench
 
         private void NewGenericReport_Click(object sender, RoutedEventArgs e)
         {
-            var nameWindow = new EditTextWindow("Report", string.Empty, this);
+            var nameWindow = new EditTextWindow(CbLanguage.CbLanguage.GetText("MainWindowReportName"), string.Empty, this);
             if (nameWindow.ShowDialog() != true || string.IsNullOrEmpty(nameWindow.Text)) return;
 
             var path = Path.Combine(Context.RuntimeContext.UserDefinedReportsPath, nameWindow.Text);

@@ -15,8 +15,8 @@ namespace CheckBox.Classes
     /// attribute (/*/CbWindows/EditProtocolWindow/okButton/@Header); the file is the one the
     /// application resource "Lang" (an XmlDataProvider) points at. A missing entry shows
     /// "## key ##". The text goes to Window.Title, HeaderedContentControl.Header (tab, expander),
-    /// ContentControl.Content (button, label) or TextBlock.Text; a value set later in the XAML,
-    /// such as a button's own content, replaces it.
+    /// HeaderedItemsControl.Header (menu item), ContentControl.Content (button, label) or
+    /// TextBlock.Text; a value set later in the XAML, such as a button's own content, replaces it.
     /// </summary>
     public static class WpfLanguageKey
     {
@@ -116,6 +116,10 @@ namespace CheckBox.Classes
             if (element is HeaderedContentControl)
             {
                 return HeaderedContentControl.HeaderProperty;
+            }
+            if (element is HeaderedItemsControl)
+            {
+                return HeaderedItemsControl.HeaderProperty;
             }
             if (element is ContentControl)
             {

@@ -18,8 +18,8 @@ namespace CheckBox5_1_Workbench.Controls
         }
 
         /// <summary>
-        /// Text shown as the tooltip of the add button; defaults to the literal "CbText" when
-        /// unset.
+        /// The combo's text (what the host reads and sets), also shown as the tooltip of the add
+        /// button; empty when unset.
         /// </summary>
         public string CbText
         {
@@ -30,7 +30,7 @@ namespace CheckBox5_1_Workbench.Controls
         public static readonly DependencyProperty CbTextProperty =
         DependencyProperty.Register(
         "CbText", typeof(string), typeof(AddComboTextControl),
-        new FrameworkPropertyMetadata("CbText"));
+        new FrameworkPropertyMetadata(string.Empty));
 
         public double CbMinWidth
         {

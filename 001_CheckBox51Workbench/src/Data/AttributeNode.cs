@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace CheckBox5_1_Workbench.Data
 {
@@ -11,6 +12,10 @@ namespace CheckBox5_1_Workbench.Data
         public string Name { get; set; }
         public List<AttributeNode> Children { get; set; } = new List<AttributeNode>();
         public List<AttributeItem> DataItems { get; set; } = new List<AttributeItem>();
+        /// <summary>
+        /// What the tree shows below this level: its own attributes, then the levels below it.
+        /// </summary>
+        public IEnumerable<object> Items { get { return DataItems.Cast<object>().Concat(Children); } }
 
         public AttributeNode(string name)
         {
@@ -30,7 +35,18 @@ namespace CheckBox5_1_Workbench.Data
     {
         public DbProtocolAttributesModel Attribute { get; private set; }
         public string Name { get { return Attribute.Name; } }
-        public string Value { get { return Attribute.Value; } }
+        /// <summary>
+        /// Edited in the protocol's attribute tree; the change is saved with the protocol.
+        /// </summary>
+        public string Value
+        {
+            get { return Attribute.Value; }
+            set
+            {
+                Attribute.Value = value;
+                Attribute.IsModified = true;
+            }
+        }
 
         public AttributeItem(DbProtocolAttributesModel attribute)
         {
