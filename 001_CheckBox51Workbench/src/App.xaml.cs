@@ -123,6 +123,9 @@ namespace CheckBox5_1_Workbench
                             if (System.Windows.Forms.MessageBox.Show(CbLanguage.CbLanguage.GetText("InfoRestartRequired"), string.Empty, MessageBoxButtons.YesNo, MessageBoxIcon.Information) == System.Windows.Forms.DialogResult.Yes)
                             {
                                 System.Diagnostics.Process.Start(System.Windows.Application.ResourceAssembly.Location);
+                                // No window is open in export mode, so only Shutdown ends this
+                                // process; the export was not done, as with a failed init.
+                                Current.Shutdown(-2);
                                 return;
                             }
                         }
@@ -207,7 +210,8 @@ namespace CheckBox5_1_Workbench
                 if (_startAppSettingsWindow)
                 {
                     // The settings window runs before database init, so it can be used to repair a
-                    // failing connection.
+                    // failing connection. The splash stays on top until it is closed.
+                    ss.Close(TimeSpan.Zero);
                     new AppSettingsWindow(true).ShowDialog();
                     return;
                 }
