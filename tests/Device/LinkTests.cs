@@ -1,0 +1,58 @@
+using Checkbox20_CommonTypes;
+using Checkbox20_Device;
+using Syvetra.Tools;
+using static Checkbox20_CommonTypes.CbCommon;
+
+namespace Tests.Device;
+
+/// <summary>
+/// The daemon's links to the app: keys on 5558, power inputs on 5561, device control on 5557
+/// (requests sent by the app's DeviceControl).
+/// </summary>
+[Collection("Device")]
+public class LinkTests(DaemonRun run)
+{
+    const int KeyUpCode = 103, AuxCode = 30;
+
+    [DeviceFact]
+    public void KeyOnGpioKeysArrivesAtTheAppAsPressedThenReleased()
+    {
+        while (run.Keys.TryTake(out _)) { }
+        run.Key(KeyUpCode, 1);
+        Assert.Equal((GpioList.KEY_UP, KeyStatus.Pressed), run.NextKey());
+        run.Key(KeyUpCode, 0);
+        Assert.Equal((GpioList.KEY_UP, KeyStatus.Released), run.NextKey());
+        Assert.Equal((GpioList.KEY_UP, KeyStatus.Initial), run.NextKey());
+    }
+
+    [DeviceFact]
+    public void AuxPowerInputArrivesAtTheAppAndInThePowerSupplyState()
+    {
+        while (run.PowerIns.TryTake(out _)) { }
+        run.PowerIn(AuxCode, 1);
+        Assert.True(run.PowerIns.TryTake(out var data, 3000), "no power-input message");
+        var tts = new TTKeyValueStr(';', '=');
+        tts.FromString(data);
+        Assert.Equal(PowerInLines.AuxIn, (PowerInLines)tts["line"].ToInt());
+        Assert.Equal(1, tts["state"].ToInt());
+
+        Assert.Equal((false, false, true), Checkbox20.DeviceControl.GetPowerSupplyState());
+
+        run.PowerIn(AuxCode, 0);
+        Assert.True(run.PowerIns.TryTake(out data, 3000), "no power-input message");
+        Assert.Equal((false, false, false), Checkbox20.DeviceControl.GetPowerSupplyState());
+    }
+
+    [DeviceFact]
+    public void DeviceControlRequestsAreAnswered()
+    {
+        File.WriteAllText($"/sys/class/gpio/gpio{(int)GpioList.KEY_OK}/value", "1");
+        Assert.Equal(GpioStatus.HIGH, Checkbox20.DeviceControl.GetGpioValue(GpioList.KEY_OK));
+        File.WriteAllText($"/sys/class/gpio/gpio{(int)GpioList.KEY_OK}/value", "0");
+        Assert.Equal(GpioStatus.LOW, Checkbox20.DeviceControl.GetGpioValue(GpioList.KEY_OK));
+
+        // The sandbox's ADC values: 3.70 V at 25 °C.
+        CbBattery.GetInstance().MeasureBatteryLevel();
+        Assert.Equal(70, Checkbox20.DeviceControl.GetBatteryLevel());
+    }
+}
