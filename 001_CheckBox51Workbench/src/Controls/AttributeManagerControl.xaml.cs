@@ -73,6 +73,12 @@ namespace CheckBox5_1_Workbench.Controls
                 Data.DbInterface.AddOrUpdateAttribute(attributeVM.Attribute);
                 UpdateTiles();
             }
+            else
+            {
+                // The dialog edits the tile's attribute in place; the tiles are read again so a
+                // cancelled edit is not kept.
+                UpdateTiles();
+            }
         }
 
         public void BeginInitialize()
