@@ -4,6 +4,7 @@ using Checkbox20_ProtocolDatabase;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Syvetra.Tools;
+using Tests.Device;
 using Tests.Engine;
 
 namespace Tests.ProtocolDatabase;
@@ -12,17 +13,6 @@ namespace Tests.ProtocolDatabase;
 /// The database keeps its fixed device path (/mnt/userdata/db/protocol.db), so these run only inside
 /// stubs/device/sandbox.sh (as .ci/run does); elsewhere they are skipped.
 /// </summary>
-public sealed class SandboxFactAttribute : FactAttribute
-{
-    public SandboxFactAttribute()
-    {
-        if (Environment.GetEnvironmentVariable("DEVICE_SANDBOX") == null)
-        {
-            Skip = "needs the device sandbox: bash stubs/device/sandbox.sh dotnet test ...";
-        }
-    }
-}
-
 public class ProtocolDatabaseTests
 {
     private readonly CbProtocolDatabase database = CbProtocolDatabase.Instance;
@@ -77,7 +67,7 @@ public class ProtocolDatabaseTests
         database.AddEvent(e.TimeStamp, e.TroopNumber, e.EventType, e.Args?.ToString());
     }
 
-    [SandboxFact]
+    [DeviceFact]
     public void EngineEvents_AreStored_ReplayedOnRecovery_AndReadBackForTheWorkbench()
     {
         var t0 = CbxEngineTests.T0;
@@ -133,7 +123,7 @@ public class ProtocolDatabaseTests
         Assert.Equal("LEVEL~1|PRESSURE~117|UNIT~bar|", (string)alarm["ARGS"]);
     }
 
-    [SandboxFact]
+    [DeviceFact]
     public void Overview_AndProtocolOfUnknownId_WithoutTroops()
     {
         database.AddOperation(CbxEngineTests.T0, new Version(1, 0));
