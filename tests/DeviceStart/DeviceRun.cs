@@ -3,23 +3,9 @@ using System.Diagnostics;
 namespace Tests.DeviceStart;
 
 /// <summary>
-/// A test that starts the whole device; it needs root and runs only inside stubs/device/sandbox.sh (as CI runs the tests).
-/// </summary>
-public sealed class DeviceStartFactAttribute : FactAttribute
-{
-    public DeviceStartFactAttribute()
-    {
-        if (Environment.GetEnvironmentVariable("DEVICE_SANDBOX") == null)
-        {
-            Skip = "runs only inside stubs/device/sandbox.sh";
-        }
-    }
-}
-
-/// <summary>
 /// The device as a user starts it (stubs/device/start.sh) in a sandbox of its own with a private loopback: keys go in
 /// through the keypad stand-in on its stdin, screens come out as the UI stand-in's "UI ..." lines on its stdout.
-/// /mnt/userdata is the host directory UserData, kept across runs as the device keeps it across reboots.
+/// /mnt/userdata is the host directory userData, kept across runs as the device keeps it across reboots.
 /// </summary>
 sealed class DeviceRun : IDisposable
 {

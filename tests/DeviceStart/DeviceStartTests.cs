@@ -1,10 +1,12 @@
 using Microsoft.Data.Sqlite;
+using Tests.Device;
 using Tests.FwLoader;
 
 namespace Tests.DeviceStart;
 
 /// <summary>
 /// The boot jobs of the device as a user starts it: daemon, UI stand-in and app in the device sandbox, keys in, screens out.
+/// Each run is a sandbox of its own, started from inside the test run's sandbox (needs root).
 /// </summary>
 public class DeviceStartTests : IDisposable
 {
@@ -27,7 +29,7 @@ public class DeviceStartTests : IDisposable
 
     static long Count(SqliteConnection connection, string sql) => (long)new SqliteCommand(sql, connection).ExecuteScalar();
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void FirstStartCreatesTheDatabaseAsksForTheLocationThenShowsTheEulaUntilOkThenIdle()
     {
         using (var device = new DeviceRun(userData))
@@ -53,7 +55,7 @@ public class DeviceStartTests : IDisposable
         Assert.Equal(6, Count(db, "SELECT COUNT(*) FROM AttributeDefs"));
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void LaterStartGoesStraightToTheEula()
     {
         SetLocation();
@@ -62,7 +64,7 @@ public class DeviceStartTests : IDisposable
         Assert.DoesNotContain("UI view SettingLanguageMask", device.Output);
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void ActiveOperationIsRecoveredAfterARestart()
     {
         SetLocation();
@@ -93,7 +95,7 @@ public class DeviceStartTests : IDisposable
         }
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void ClockThatWentBackShowsItsNoticeThenTheEula()
     {
         using (var device = new DeviceRun(userData))
@@ -119,7 +121,7 @@ public class DeviceStartTests : IDisposable
         }
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void FatalErrorShowsTheErrorScreenAndOkReboots()
     {
         SetLocation();
@@ -131,7 +133,7 @@ public class DeviceStartTests : IDisposable
         Assert.Equal(190, device.WaitForExit());
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void BootFlashesTheTransponderFirmwareOfAFwFolderAndDeletesTheFolder()
     {
         string rootfs = Directory.CreateTempSubdirectory("rootfs").FullName;
