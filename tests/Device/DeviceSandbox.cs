@@ -25,6 +25,17 @@ public sealed class DeviceFactAttribute : FactAttribute
     }
 }
 
+/// <summary>
+/// The daemon's classes block pool threads while they wait. In
+/// the test process they share one thread pool with the app's timers, so it starts with enough
+/// threads for both.
+/// </summary>
+static class ThreadPoolSetup
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Init() => ThreadPool.SetMinThreads(64, 64);
+}
+
 [CollectionDefinition("Device", DisableParallelization = true)]
 public class DeviceCollection : ICollectionFixture<DaemonRun>
 {
@@ -61,7 +72,8 @@ public sealed class DaemonRun
 
         KeyboardControl.GetInstance().Init(false);
         Checkbox20Device.PowerIns.Instance = new PowerIns(false);
-        CbBattery.GetInstance().MeasureBatteryLevel();
+        CbBattery.GetInstance().StartMonitoring();
+        Assert.True(WaitFor(() => CbBattery.GetInstance().GetBatteryLevel() == 70, 5000), "battery not measured");
         _ = CbRemoteApp.Instance;
     }
 

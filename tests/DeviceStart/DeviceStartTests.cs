@@ -1,10 +1,12 @@
 using Microsoft.Data.Sqlite;
+using Tests.Device;
 using Tests.FwLoader;
 
 namespace Tests.DeviceStart;
 
 /// <summary>
 /// The boot jobs of the device as a user starts it: daemon, UI stand-in and app in the device sandbox, keys in, screens out.
+/// Each run is a sandbox of its own, started from inside the test run's sandbox (needs root).
 /// </summary>
 public class DeviceStartTests : IDisposable
 {
@@ -27,14 +29,18 @@ public class DeviceStartTests : IDisposable
 
     static long Count(SqliteConnection connection, string sql) => (long)new SqliteCommand(sql, connection).ExecuteScalar();
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void FirstStartCreatesTheDatabaseAsksForTheLocationThenShowsTheEulaUntilOkThenIdle()
     {
         using (var device = new DeviceRun(userData))
         {
             device.WaitFor("UI view SettingLanguageMask");
-            device.Keys("ok", "ok", "ok");   // continent, country, time zone as preselected: Europe, Austria
+            device.Keys("ok", "ok");         // continent and country as preselected: Europe, Austria
+            device.Keys("down", "ok");       // the time zone after the current one (Europe/Vienna)
             device.WaitFor("UI view Settings");
+            string zone = File.ReadAllText(device.Root + "/run/device-sandbox/state/timezone").Trim();
+            Assert.NotEqual("Europe/Vienna", zone);
+            Assert.Equal(zone, File.ReadAllText(Path.Combine(userData, "rtdata", "tz.info")));
             device.Keys("cancel");           // leaves the settings menu
             device.WaitFor("UI view EulaView");
             device.Keys("ok");
@@ -49,7 +55,7 @@ public class DeviceStartTests : IDisposable
         Assert.Equal(6, Count(db, "SELECT COUNT(*) FROM AttributeDefs"));
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void LaterStartGoesStraightToTheEula()
     {
         SetLocation();
@@ -58,7 +64,7 @@ public class DeviceStartTests : IDisposable
         Assert.DoesNotContain("UI view SettingLanguageMask", device.Output);
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void ActiveOperationIsRecoveredAfterARestart()
     {
         SetLocation();
@@ -73,7 +79,7 @@ public class DeviceStartTests : IDisposable
             device.WaitFor("UI view AirCylinderSelect");
             device.Keys("ok");
             device.WaitFor("UI view TroopMemberList");
-            device.Keys("place serial=00001002 uid=04A1B2C3D4E5F7 name=MEIER", "transponder");
+            device.Keys("place 2", "transponder");   // the second member's tag
             device.WaitFor("UI view TroopMemberList  SELECTED=0  TEAM=[{FNAME=MEIER");
             device.Keys("down", "down", "ok");   // the first troop starts as safety troop
             device.WaitFor("UI view TroopTable");
@@ -83,12 +89,13 @@ public class DeviceStartTests : IDisposable
         {
             string table = device.WaitFor("UI view TroopTable");
             Assert.Contains("TEAM=[{NAME=1,", table);
-            Assert.Contains("MEIER", table);
+            Assert.Contains("STATE=4,", table);     // Standby, as registered
+            Assert.Contains("MCOUNT=2,", table);
             Assert.DoesNotContain("UI view EulaView", device.Output);
         }
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void ClockThatWentBackShowsItsNoticeThenTheEula()
     {
         using (var device = new DeviceRun(userData))
@@ -114,7 +121,7 @@ public class DeviceStartTests : IDisposable
         }
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void FatalErrorShowsTheErrorScreenAndOkReboots()
     {
         SetLocation();
@@ -126,7 +133,7 @@ public class DeviceStartTests : IDisposable
         Assert.Equal(190, device.WaitForExit());
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void BootFlashesTheTransponderFirmwareOfAFwFolderAndDeletesTheFolder()
     {
         string rootfs = Directory.CreateTempSubdirectory("rootfs").FullName;

@@ -34,7 +34,7 @@ namespace CheckBox5_1_Workbench.Controls
             {
                 // Only Display, List and Transponder attributes get tiles; other types are never
                 // shown or edited here.
-                if ((attribut.Type == AttributType.Display) ||
+                if ((attribut.Type == AttributType.Numeric) ||
                     (attribut.Type == AttributType.List) ||
                     (attribut.Type == AttributType.Transponder))
                 {
@@ -71,6 +71,12 @@ namespace CheckBox5_1_Workbench.Controls
                 // Saved only when the dialog returns true; cancelling leaves the database
                 // unchanged.
                 Data.DbInterface.AddOrUpdateAttribute(attributeVM.Attribute);
+                UpdateTiles();
+            }
+            else
+            {
+                // The dialog edits the tile's attribute in place; the tiles are read again so a
+                // cancelled edit is not kept.
                 UpdateTiles();
             }
         }
