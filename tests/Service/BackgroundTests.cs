@@ -1,3 +1,4 @@
+using Tests.Device;
 using Tests.DeviceStart;
 
 namespace Tests.Service;
@@ -21,7 +22,7 @@ public class BackgroundTests : IDisposable
         }
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void HeaderStatusFollowsTheBatteryWithinSeconds()
     {
         using var device = ServiceDevice.BootToIdle(userData);
@@ -29,7 +30,7 @@ public class BackgroundTests : IDisposable
         device.WaitFor("UI status SignalsStatus  BATT_LEVEL=40  BATT_CHARGE=0  WIFI_AP_ENABLE=1", 20_000);
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void MonitoringServiceAnswersInfoClockParametersActionsAndAttributes()
     {
         using var device = ServiceDevice.BootToIdle(userData);
@@ -38,10 +39,10 @@ public class BackgroundTests : IDisposable
         Assert.InRange(clock, DateTimeOffset.Now.AddMinutes(-1), DateTimeOffset.Now.AddMinutes(1));
         Assert.Contains("MinimalNumberOfMember+2#", device.Http("/Parameter"));
         Assert.Equal("actions=[],", device.Http("/Actions?index=0"));
-        Assert.Equal("", device.Http("/Attributes"));
+        Assert.Equal("opAttr=[],troopAttr=[],", device.Http("/Attributes"));
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void PowerInputEventShowsExternalPowerInTheHeader()
     {
         using var device = ServiceDevice.BootToIdle(userData);
@@ -62,7 +63,7 @@ public class BackgroundTests : IDisposable
         device.WaitFor("UI status SignalsStatus  BATT_LEVEL=70  BATT_CHARGE=0  WIFI_AP_ENABLE=1  WIFI_METRIC=Unknown  SHOW_BT_SYMBOL=0  SHOW_CONNECT_SYMBOL=0  PWR_SUPPLIED=1", 20_000);
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void LowBatteryWarnsAndSpeaksThenAnEmptyBatteryPowersOff()
     {
         using var device = ServiceDevice.BootToIdle(userData);
@@ -75,7 +76,7 @@ public class BackgroundTests : IDisposable
         Assert.Equal(191, device.WaitForExit());
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void RemoteModeWhileTheWorkbenchIsConnectedEndsWithCancelAndReloadsTheParameters()
     {
         using var device = ServiceDevice.BootToIdle(userData);
@@ -92,7 +93,7 @@ public class BackgroundTests : IDisposable
         workbench.WaitForExit();
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void IdleDeviceBlanksAndSleepsAfterTheStandbyTime()
     {
         Directory.CreateDirectory(Path.Combine(userData, "rtdata"));

@@ -75,6 +75,9 @@ static class ServiceDevice
     public static string ReadFile(this DeviceRun device, string path) =>
         File.Exists(device.Root + path) ? File.ReadAllText(device.Root + path) : "";
 
+    /// <summary>The screen as the UI stand-in keeps it, one key=value a line.</summary>
+    public static string Screen(this DeviceRun device) => device.ReadFile("/run/device-sandbox/ui/screen");
+
     public static string Shims(this DeviceRun device) => device.ReadFile("/run/device-sandbox/shims.log");
 
     /// <summary>A USB stick with the given files (name, content) in the device's port (stubs/device/usbstick).</summary>
@@ -108,6 +111,18 @@ static class ServiceDevice
                 Assert.Fail($"{what} not seen within {timeoutMs} ms; output:\n{device.Output}");
             }
             Thread.Sleep(20);
+        }
+    }
+}
+
+/// <summary>A theory that starts the whole device; it runs only inside stubs/device/sandbox.sh, as the facts do.</summary>
+public sealed class DeviceTheoryAttribute : TheoryAttribute
+{
+    public DeviceTheoryAttribute()
+    {
+        if (Environment.GetEnvironmentVariable("DEVICE_SANDBOX") == null)
+        {
+            Skip = "runs only inside stubs/device/sandbox.sh";
         }
     }
 }

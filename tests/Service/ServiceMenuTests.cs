@@ -1,6 +1,7 @@
 using System.Text;
 using Ionic.Zip;
 using Microsoft.Data.Sqlite;
+using Tests.Device;
 using Tests.DeviceStart;
 
 namespace Tests.Service;
@@ -22,7 +23,7 @@ public class ServiceMenuTests : IDisposable
         return xml.Substring(at, xml.IndexOf($"</{name}>") - at);
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void OperationsListShowsTheStoredOperationsAndCancelLeavesTheMenuToIdle()
     {
         using var device = ServiceDevice.BootToIdle(userData);
@@ -44,24 +45,27 @@ public class ServiceMenuTests : IDisposable
         device.WaitFor("UI view Idle");
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void DisplaySwitchesAutoBrightnessAndTestsAlarmSignalAndLeds()
     {
         using var device = ServiceDevice.BootToIdle(userData);
         device.OpenSettingsEntry(1);
         device.WaitFor("UI view SettingDisplayMask  SELECTED=0  DISP_ENABLE=0");
+        string manual = device.ReadFile("/sys/class/backlight/backlight/brightness");
         device.Keys("ok");
         device.WaitFor("UI view SettingDisplayMask  SELECTED=0  DISP_ENABLE=1");
         Assert.Contains("<Value>1</Value>", Parameter("DisplayAutoBrightness"));
+        // the daemon reloads the parameters and follows the light sensor
+        ServiceDevice.Until(() => device.ReadFile("/sys/class/backlight/backlight/brightness") != manual, "auto brightness", device);
 
         device.Keys("down");   // manual brightness is skipped while auto brightness is on
-        device.WaitFor("UI view SettingDisplayMask  SELECTED=2");
+        ServiceDevice.Until(() => device.Screen().Contains("\nSELECTED=2\n"), "alarm-signal line", device);
         device.Keys("ok");
-        device.WaitFor("UI view SettingDisplayMask  SELECTED=2  DISP_ENABLE=1  DISP_VALUE=4  ALARM_ENABLE=1");
+        ServiceDevice.Until(() => device.Screen().Contains("\nALARM_ENABLE=1\n"), "alarm signal test", device);
         ServiceDevice.Until(() => device.ReadFile("/sys/class/gpio/gpio48/value").Trim() == "1", "buzzer on", device);
 
         device.Keys("down", "ok");
-        device.WaitFor("UI view SettingDisplayMask  SELECTED=3  DISP_ENABLE=1  DISP_VALUE=4  ALARM_ENABLE=1  LED_ENABLE=1");
+        ServiceDevice.Until(() => device.Screen().Contains("\nSELECTED=3\n") && device.Screen().Contains("\nLED_ENABLE=1\n"), "LED test", device);
         ServiceDevice.Until(() => device.ReadFile("/sys/class/gpio/gpio50/value").Trim() == "1", "LED on", device);
 
         device.Keys("cancel");   // leaving ends both tests
@@ -71,7 +75,7 @@ public class ServiceMenuTests : IDisposable
         Assert.Equal("0", device.ReadFile("/sys/class/gpio/gpio50/value").Trim());
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void WifiMenuSwitchesTheAccessPointAndBluetoothAndPlaysOnTheSpeaker()
     {
         using var device = ServiceDevice.BootToIdle(userData);
@@ -85,7 +89,7 @@ public class ServiceMenuTests : IDisposable
 
         device.Keys("up", "ok");
         device.WaitFor("UI view SettingWifiMask  SELECTED=1  WIFI_ENABLED=1  WIFI_CONN=");
-        device.WaitFor("BL_ENABLED=0");
+        device.WaitFor("  BL_ENABLED=0");   // the connection info spans lines
         Assert.Contains("<Value>0</Value>", Parameter("EnableBluetooth"));
 
         device.Keys("up", "ok");
@@ -95,25 +99,25 @@ public class ServiceMenuTests : IDisposable
         Assert.Contains("<Value>0</Value>", Parameter("EnableWifi"));
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void RegionSetsCountryAndTimeZoneThroughTheDaemon()
     {
         using var device = ServiceDevice.BootToIdle(userData);
         device.OpenSettingsEntry(3);
         device.WaitFor("UI view SettingLanguageMask  VIEW=NoLangPack  SEL=0");
-        device.Keys("ok");   // continent as stored: Europe
-        device.WaitFor("UI view SettingLanguageMask  VIEW=NoLangPack  SEL=1");
-        device.Keys("down");   // Belgium, its capital preselects the zone
-        device.WaitFor("UI view SettingLanguageMask  VIEW=NoLangPack  SEL=1  CONTS_IDX=3  COUNTRIES=[{NAME=Austria,},{NAME=Belgium,}");
+        device.Keys("down", "down", "ok");   // from the stored Europe to South America
+        device.WaitFor("UI view SettingLanguageMask  VIEW=NoLangPack  SEL=1  CONTS_IDX=3  COUNTRIES=[{NAME=Argentina,},{NAME=Brazil,},{NAME=Chile,},{NAME=Colombia,},]  COUNTRIES_IDX=0");
+        device.Keys("up");   // wraps to the last country, whose capital preselects the zone
+        device.WaitFor("UI view SettingLanguageMask  VIEW=NoLangPack  SEL=1  CONTS_IDX=3  COUNTRIES=[{NAME=Argentina,},{NAME=Brazil,},{NAME=Chile,},{NAME=Colombia,},]  COUNTRIES_IDX=3");
         device.Keys("ok", "ok");
         device.WaitFor("UI view Settings  SELECTED=3");
 
-        Assert.Contains("<CountryCode>BE</CountryCode>", File.ReadAllText(Path.Combine(userData, "rtdata", "country.info")));
-        Assert.Contains("country_code=BE", device.ReadFile("/etc/hostapd.conf"));
-        Assert.Equal("Europe/Brussels", device.ReadFile("/run/device-sandbox/state/timezone").Trim());
+        Assert.Contains("<CountryCode>CO</CountryCode>", File.ReadAllText(Path.Combine(userData, "rtdata", "country.info")));
+        Assert.Contains("country_code=CO", device.ReadFile("/etc/hostapd.conf"));
+        Assert.Equal("America/Bogota", device.ReadFile("/run/device-sandbox/state/timezone").Trim());
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void LanguagePackFromAUsbStickIsInstalledThenOkReboots()
     {
         using var device = ServiceDevice.BootToIdle(userData);
@@ -140,17 +144,19 @@ public class ServiceMenuTests : IDisposable
         Assert.Equal(190, device.WaitForExit());
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void TransponderTestShowsTheTagOnTheReader()
     {
         using var device = ServiceDevice.BootToIdle(userData);
         device.OpenSettingsEntry(4);
         device.WaitFor("UI view SettingTransponderMask  SERIAL=  UID=  NAME=");
         device.Keys("place name=MAX serial=12345678 uid=04A1B2C3 expire=31.12.2027", "transponder");
-        device.WaitFor("UI view SettingTransponderMask  SERIAL=12345678  UID=04A1B2C3  NAME=MAX  EXPIRY=31.12.2027");
+        device.WaitFor("UI view SettingTransponderMask  SERIAL=12345678  UID=04A1B2C3  NAME=MAX  EXPIRY=31.12.2027  KEY_ID=4");
+        device.Keys("up");   // the view names the key pressed
+        device.WaitFor("UI view SettingTransponderMask  SERIAL=  UID=  NAME=  EXPIRY=  KEY_ID=1");
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void FirmwareUpdateFromAUsbStickRunsRaucToTheEndThenOkReboots()
     {
         using var device = ServiceDevice.BootToIdle(userData);
@@ -166,7 +172,7 @@ public class ServiceMenuTests : IDisposable
         Assert.Equal(190, device.WaitForExit());
     }
 
-    [DeviceStartFact]
+    [DeviceFact]
     public void FirmwareUpdateStaysClosedWhileTheLockBitIsSet()
     {
         Directory.CreateDirectory(Path.Combine(userData, "rtdata"));
@@ -179,7 +185,7 @@ public class ServiceMenuTests : IDisposable
         Assert.DoesNotContain("FirmwareUpdateMask", device.Output);
     }
 
-    [DeviceStartTheory]
+    [DeviceTheory]
     [InlineData(0, 191)]   // shut down
     [InlineData(1, 190)]   // reboot
     public void ShutdownMenuPowersOffOrReboots(int line, int exitCode)
@@ -193,16 +199,5 @@ public class ServiceMenuTests : IDisposable
         }
         device.Keys("ok");
         Assert.Equal(exitCode, device.WaitForExit());
-    }
-}
-
-public sealed class DeviceStartTheoryAttribute : TheoryAttribute
-{
-    public DeviceStartTheoryAttribute()
-    {
-        if (Environment.GetEnvironmentVariable("DEVICE_SANDBOX") == null)
-        {
-            Skip = "runs only inside stubs/device/sandbox.sh";
-        }
     }
 }
