@@ -27,6 +27,7 @@ sealed class DeviceRun : IDisposable
             psi.ArgumentList.Add(a);
         }
         psi.Environment["DEVICE_USERDATA"] = userData;
+        psi.Environment.Remove("PYTHONUNBUFFERED");   // the stand-ins print whole lines; unbuffered, their lines interleave
         if (rootfs != null)
         {
             psi.Environment["DEVICE_ROOTFS"] = rootfs;

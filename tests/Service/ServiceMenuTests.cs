@@ -96,7 +96,7 @@ public class ServiceMenuTests : IDisposable
         device.WaitFor("UI view SettingWifiMask  SELECTED=0  WIFI_ENABLED=0");
         Assert.Contains("systemctl stop hostapd", device.Shims());
         Assert.Equal("inactive", device.ReadFile("/run/device-sandbox/state/svc.hostapd").Trim());
-        Assert.Contains("<Value>0</Value>", Parameter("EnableWifi"));
+        ServiceDevice.Until(() => Parameter("EnableWifi").Contains("<Value>0</Value>"), "Wi-Fi off stored", device);
     }
 
     [DeviceFact]
@@ -180,7 +180,7 @@ public class ServiceMenuTests : IDisposable
             "<CbParameters><LOCK_CHECKBOX><Value>8</Value><ParId>88</ParId></LOCK_CHECKBOX></CbParameters>");
         using var device = ServiceDevice.BootToIdle(userData);
         device.OpenSettingsEntry(5);
-        device.Keys("down");
+        device.Keys("down");   // the entry stays closed, the menu moves on
         device.WaitFor("UI view Settings  SELECTED=6  FW_LOCK=1");
         Assert.DoesNotContain("FirmwareUpdateMask", device.Output);
     }
