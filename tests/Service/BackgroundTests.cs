@@ -101,6 +101,8 @@ public class BackgroundTests : IDisposable
             "<CbParameters><Standby><Value>60</Value><ParId>99</ParId></Standby></CbParameters>");   // the shortest standby time
         using var device = ServiceDevice.BootToIdle(userData, "");   // without "nosleep"
         ServiceDevice.Until(() => device.ReadFile("/sys/power/state").Trim() == "mem", "suspend", device, 90_000);
-        Assert.Contains("Standby: suspend", File.ReadAllText(Directory.GetFiles(Path.Combine(userData, "logs"), "*-device-*").Single()));
+        string Log() => File.ReadAllText(Directory.GetFiles(Path.Combine(userData, "logs"), "*-device-*").Single());
+        Assert.Contains("Standby: suspend", Log());
+        ServiceDevice.Until(() => Log().Contains("Standby: woken up"), "wake-up", device);   // the sandbox's suspend returns at once
     }
 }
