@@ -32,9 +32,9 @@ namespace Checkbox20
             {
                 try
                 {
-                    PrtclFrame rxFrame = new PrtclFrame();
                     for (int retry = 0; retry < Retries; retry++)
                     {
+                        PrtclFrame rxFrame = new PrtclFrame();
                         try
                         {
                             // A fresh socket each attempt, since a request socket that sent
@@ -46,8 +46,6 @@ namespace Checkbox20
                                 byte[] buffer;
                                 if (client.TryReceiveFrameBytes(TimeSpan.FromMilliseconds(readTimeout), out buffer))
                                 {
-                                    // rxFrame is reused across attempts, so bytes from an earlier
-                                    // rejected reply stay in it.
                                     rxFrame.AddBytes(buffer);
                                     // A reply counts only if it echoes the request code and its
                                     // checksum holds.

@@ -232,13 +232,13 @@ internal class KeyInputInterpreter
         // Cleared so a command seen before this call cannot satisfy the wait. A stale signal only
         // costs one pass of the loop.
         lastDetectedCommand = MainCommands.None;
-        // The budget is in 50 ms ticks counted down by the timer, e.g. 3 gives 60 ticks, about 3
-        // s. Each WaitOne is also bounded by timeout milliseconds, and a wait that times out ends
+        // The timeout in ms becomes a budget of 50 ms ticks counted down by the timer, e.g. 3000
+        // gives 60 ticks; each WaitOne is bounded by what is left, and a wait that times out ends
         // with false.
-        timeoutTimer = timeout * LongPressedTime;
+        timeoutTimer = timeout / TimerIntervalTime;
         while (timeoutTimer > 0)
         {
-            if(!autoResetEvent.WaitOne(timeout))
+            if(!autoResetEvent.WaitOne(timeoutTimer * TimerIntervalTime))
                 break;
             
             if (lastDetectedCommand == command)

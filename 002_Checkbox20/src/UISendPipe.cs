@@ -107,7 +107,7 @@ namespace Checkbox20
                         }
                         catch (Exception ex)
                         {
-                            if (i == tryCount)
+                            if (i == tryCount - 1)
                             {
                                 if (validateResponse)
                                     throw;

@@ -136,9 +136,8 @@ namespace Checkbox20.LandeVo
       }
 
       this.steps = this.normalSteps = 1;
-      // Sets steps to 5 here as well as greatSteps, so the first key press before any long-press
-      // release moves 5 items.
-      this.greatSteps = (this.steps *= AttributListValueState.GreatStepFactor);
+      // A long press switches to the great step of 5 items until its release.
+      this.greatSteps = this.steps * AttributListValueState.GreatStepFactor;
 
       this.newView = true;
       this.isValueApplied = false;

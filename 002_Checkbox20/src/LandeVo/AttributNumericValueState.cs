@@ -92,9 +92,8 @@ namespace Checkbox20.LandeVo
 
       // A ValueSteps of 0 is treated as 1; the great step is ten times the normal step.
       this.steps = this.normalSteps = this.attributeDef.ValueSteps == 0 ? 1 : this.attributeDef.ValueSteps;
-      // steps also becomes the great step here, so the first short press before any release moves
-      // by the great step.
-      this.greatSteps = (this.steps *= AttributNumericValueState.GreatStepFactor);
+      // A long press switches to the great step until its release.
+      this.greatSteps = this.steps * AttributNumericValueState.GreatStepFactor;
 
       this.stopwatch.Restart();
 

@@ -53,9 +53,9 @@ namespace Checkbox20.LandeVo
         {
             var nextTriggered = false;
 
-            // Greater-than, not greater-or-equal: the troop count may reach MAX_TRP_COUNT but not
-            // exceed it.
-            if (OperationContext.Instance.Troops.Count > ((NumericPar<short>)CbParameters.GetInstance().MAX_TRP_COUNT).Value)
+            // The opening troop is not in Troops yet: with MAX_TRP_COUNT troops registered it would
+            // exceed the limit.
+            if (OperationContext.Instance.Troops.Count >= ((NumericPar<short>)CbParameters.GetInstance().MAX_TRP_COUNT).Value)
             {
                 return "NotifyMaxTroopReached";
             }
