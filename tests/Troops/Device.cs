@@ -31,18 +31,15 @@ public class TroopDeviceCollection
 }
 
 /// <summary>
-/// The device started as it boots, inside the sandbox: the daemon (004) in a network namespace of
-/// its own (its loopback ports are the device's), which starts the UI stand-in and the app (002).
-/// Keys and tags go in through the keypad stand-in, screens come out of the UI stand-in's
-/// $DEVICE_SANDBOX/ui files, the protocol is read as the Workbench reads it. Each device starts with
-/// an empty protocol database and the default parameters, changed by <c>settings</c>, with its
-/// location set, and stands at Idle once the EULA is confirmed.
+/// The device as a user starts it (stubs/device/start.sh) in a sandbox of its own with a private
+/// loopback, its /mnt/userdata this sandbox's: keys and tags go in through the keypad stand-in,
+/// screens come out of the UI stand-in's ui/screen file, the protocol is read as the Workbench reads
+/// it. Each device starts with an empty protocol database and the default parameters, changed by
+/// <c>settings</c>, with its location set, and stands at Idle once the EULA is confirmed.
 /// </summary>
 internal sealed class Device : IDisposable
 {
-    private static readonly string Sandbox = Environment.GetEnvironmentVariable("DEVICE_SANDBOX");
-    private readonly Process daemon;
-    private readonly Process keypad;
+    private readonly Process device;
 
     public Device(Action<CbParameters> settings = null)
     {
@@ -51,52 +48,32 @@ internal sealed class Device : IDisposable
         {
             File.Delete(file);
         }
-        File.Delete(Path.Combine(Sandbox, "mcu", "tag"));
-        if (Directory.Exists(Path.Combine(Sandbox, "ui")))
-        {
-            Directory.Delete(Path.Combine(Sandbox, "ui"), true);
-        }
         File.WriteAllText(CbCommon.LocationSetFile, "");
         CbParameters parameters = CbParameters.GetInstance();
         parameters.SetToDefault();
         settings?.Invoke(parameters);
         parameters.UpdateParameters();
 
-        // the programs the image ships (when the sandbox has not linked them)
         string repo = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(repo, "Checkbox.slnx")))
         {
             repo = Path.GetDirectoryName(repo);
         }
-        string config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
-        Link($"{repo}/004_Checkbox20Device/bin/{config}/net10.0/Checkbox20_Device", "/usr/bin/Checkbox20_Device");
-        Link($"{repo}/002_Checkbox20/bin/{config}/net10.0/Checkbox20", "/usr/bin/Checkbox20");
-        Link($"{repo}/stubs/device/checkbox-ui", "/opt/Checkbox20/checkbox-ui");
-        if (!File.Exists("/opt/Checkbox20/Country-Info.xml"))
+        var start = new ProcessStartInfo("unshare") { WorkingDirectory = repo, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var arg in new[] { "--net", "bash", "-c", "ip link set lo up && exec bash stubs/device/sandbox.sh stubs/device/start.sh" })
         {
-            File.Copy($"{repo}/002_Checkbox20/bin/{config}/net10.0/Country-Info.xml", "/opt/Checkbox20/Country-Info.xml");
+            start.ArgumentList.Add(arg);
         }
-
-        keypad = Process.Start(new ProcessStartInfo("python3", $"{repo}/stubs/device/keypad") { RedirectStandardInput = true, RedirectStandardOutput = true });
-        daemon = Process.Start(new ProcessStartInfo("unshare", "-n sh -c \"ip link set lo up && exec Checkbox20_Device\"") { RedirectStandardOutput = true, RedirectStandardError = true });
-        daemon.OutputDataReceived += (_, _) => { };
-        daemon.ErrorDataReceived += (_, _) => { };
-        daemon.BeginOutputReadLine();
-        daemon.BeginErrorReadLine();
-        keypad.OutputDataReceived += (_, _) => { };
-        keypad.BeginOutputReadLine();
+        start.Environment["DEVICE_USERDATA"] = "/mnt/userdata";
+        device = Process.Start(start);
+        device.OutputDataReceived += (_, _) => { };
+        device.ErrorDataReceived += (_, _) => { };
+        device.BeginOutputReadLine();
+        device.BeginErrorReadLine();
 
         WaitView(View.EulaView, seconds: 60);
         Key("ok");
         WaitView(View.Idle);
-    }
-
-    private static void Link(string target, string link)
-    {
-        if (!File.Exists(link))
-        {
-            File.CreateSymbolicLink(link, target);
-        }
     }
 
     /// <summary>
@@ -106,8 +83,8 @@ internal sealed class Device : IDisposable
     {
         foreach (var command in commands)
         {
-            keypad.StandardInput.WriteLine(command);
-            keypad.StandardInput.Flush();
+            device.StandardInput.WriteLine(command);
+            device.StandardInput.Flush();
             Thread.Sleep(400);
         }
     }
@@ -126,7 +103,7 @@ internal sealed class Device : IDisposable
     public Dictionary<string, string> Screen()
     {
         var fields = new Dictionary<string, string>();
-        string path = Path.Combine(Sandbox, "ui", "screen");
+        string path = $"/proc/{device.Id}/root/run/device-sandbox/ui/screen";
         if (File.Exists(path))
         {
             foreach (var line in File.ReadAllLines(path).TakeWhile(l => !l.StartsWith("status=")))
@@ -164,7 +141,7 @@ internal sealed class Device : IDisposable
 
     public string[] Telegrams()
     {
-        string path = Path.Combine(Sandbox, "ui", "telegrams.log");
+        string path = $"/proc/{device.Id}/root/run/device-sandbox/ui/telegrams.log";
         return File.Exists(path) ? File.ReadAllLines(path) : [];
     }
 
@@ -184,10 +161,12 @@ internal sealed class Device : IDisposable
 
     public void Dispose()
     {
-        daemon.Kill(true);
-        daemon.WaitForExit();
-        keypad.Kill(true);
-        keypad.WaitForExit();
+        device.StandardInput.Close();
+        if (!device.WaitForExit(20_000))
+        {
+            device.Kill(true);
+            device.WaitForExit();
+        }
         SqliteConnection.ClearAllPools();
     }
 }
