@@ -139,6 +139,17 @@ internal sealed class Device : IDisposable
         WaitView(View.TroopTable, s => string.Join(",", new TTKeyValueStr($"TEAM={s["TEAM"]},")["TEAM"].Array.Select(t => (string)t["STATE"])) ==
                                         string.Join(",", states.Select(t => ((int)t).ToString())));
 
+    /// <summary>
+    /// The FNAME or NAME fields of a list field (TEAM=[{..},..]).
+    /// </summary>
+    public static string[] Names(string list, string key = "FNAME") => new TTKeyValueStr($"L={list},")["L"].Array.Select(m => (string)m[key]).ToArray();
+
+    /// <summary>
+    /// The member list of the troop being registered.
+    /// </summary>
+    public void WaitMembers(params string[] serials) =>
+        WaitView(View.TroopMemberList, s => string.Join(",", Names(s["TEAM"]).Reverse()) == string.Join(",", serials.Select(n => "M" + n)));
+
     public string[] Telegrams()
     {
         string path = $"/proc/{device.Id}/root/run/device-sandbox/ui/telegrams.log";
