@@ -1,10 +1,12 @@
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using Checkbox20_CommonTypes;
 using Checkbox20_ProtocolDatabase;
 using Microsoft.Data.Sqlite;
 using Syvetra.Tools;
 using View = Checkbox20.CbRemote.UiViewId;
 using Notice = Checkbox20.CbRemote.UiNotificationId;
+using Menu = Checkbox20.CbRemote.UiMenuEntries;
 
 namespace Tests.Troops;
 
@@ -149,6 +151,33 @@ internal sealed class Device : IDisposable
     /// </summary>
     public void WaitMembers(params string[] serials) =>
         WaitView(View.TroopMemberList, s => string.Join(",", Names(s["TEAM"]).Reverse()) == string.Join(",", serials.Select(n => "M" + n)));
+
+    /// <summary>
+    /// Picks an entry of the troop's action menu (the list it was last sent with) and confirms it.
+    /// </summary>
+    public void Choose(Menu entry)
+    {
+        var screen = WaitView(View.EditOperation);
+        string line = Telegrams().Last(t => t.StartsWith("UI view EditOperation") && t.Contains("MENU="));
+        var menu = Names(Regex.Match(line, @"MENU=(\[\S*\])").Groups[1].Value, "MENU_ID").Select(int.Parse).ToList();
+        int index = menu.IndexOf((int)entry);
+        Assert.True(index >= 0, $"no {entry} in the menu {line}");
+        for (int i = int.Parse(screen["SELECTED"]); i != index; i = (i + 1) % menu.Count)
+        {
+            Key("down");
+        }
+        WaitView(View.EditOperation, s => s["SELECTED"] == index.ToString());
+        Key("ok");
+    }
+
+    /// <summary>
+    /// The lines the device's shims logged (reboot, aplay, ...).
+    /// </summary>
+    public string[] Shims()
+    {
+        string path = $"/proc/{device.Id}/root/run/device-sandbox/shims.log";
+        return File.Exists(path) ? File.ReadAllLines(path) : [];
+    }
 
     public string[] Telegrams()
     {
