@@ -105,7 +105,7 @@ internal sealed class Device : IDisposable
     public Dictionary<string, string> Screen()
     {
         var fields = new Dictionary<string, string>();
-        string path = $"/proc/{device.Id}/root/run/device-sandbox/ui/screen";
+        string path = $"{Root}/run/device-sandbox/ui/screen";
         if (File.Exists(path))
         {
             foreach (var line in File.ReadAllLines(path).TakeWhile(l => !l.StartsWith("status=")))
@@ -171,17 +171,22 @@ internal sealed class Device : IDisposable
     }
 
     /// <summary>
-    /// The lines the device's shims logged (reboot, aplay, ...).
+    /// The device's own file system, as its processes see it.
+    /// </summary>
+    public string Root => $"/proc/{device.Id}/root";
+
+    /// <summary>
+    /// The lines the device's shims logged (aplay, reboot, ...).
     /// </summary>
     public string[] Shims()
     {
-        string path = $"/proc/{device.Id}/root/run/device-sandbox/shims.log";
+        string path = $"{Root}/run/device-sandbox/shims.log";
         return File.Exists(path) ? File.ReadAllLines(path) : [];
     }
 
     public string[] Telegrams()
     {
-        string path = $"/proc/{device.Id}/root/run/device-sandbox/ui/telegrams.log";
+        string path = $"{Root}/run/device-sandbox/ui/telegrams.log";
         return File.Exists(path) ? File.ReadAllLines(path) : [];
     }
 
