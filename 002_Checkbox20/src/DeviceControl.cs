@@ -511,9 +511,8 @@ namespace Checkbox20
                 if (CbParameters.GetInstance().BOS_TALLY_SUPPORT.Value > 0)
                 {
                     var plant = 0;
-                    // Substring throws if the name is shorter than six characters. No catch
-                    // handles that here, so the exception reaches the caller.
-                    if (int.TryParse(trp.Name.Substring(0, 6), out plant) == false)
+                    // A name shorter than six characters has no such number either.
+                    if (trp.Name.Length < 6 || int.TryParse(trp.Name.Substring(0, 6), out plant) == false)
                         return null;
                 }
 

@@ -94,9 +94,9 @@ internal sealed class Device : IDisposable
     /// <summary>
     /// A tag on the reader (MCU stand-in) and the transponder key.
     /// </summary>
-    public void Tag(string serial, string expire = "31.12.2099")
+    public void Tag(string serial, string expire = "31.12.2099", string name = null)
     {
-        Key($"place serial={serial} name=M{serial} uid=U{serial} expire={expire}", "transponder");
+        Key($"place serial={serial} name={name ?? "M" + serial} uid=U{serial} expire={expire}", "transponder");
     }
 
     /// <summary>

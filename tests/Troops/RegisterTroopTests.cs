@@ -95,6 +95,18 @@ public class RegisterTroopTests
     }
 
     [DeviceFact]
+    public void BosTally_ATagWithoutItsNumberIsInvalid()
+    {
+        using var device = new Device(p => p.BOS_TALLY_SUPPORT.Value = 1);
+        device.Tag("1001", name: "ANNA");
+        device.WaitNotice(Notice.InvalidTransponder);
+        device.Key("ok");
+        device.WaitView(View.Idle);
+        device.Tag("1001", name: "123456");
+        device.WaitView(View.DutyTimeSelect);
+    }
+
+    [DeviceFact]
     public void TooFewMembers_NoSafetyTroop_AndTheTroopLimit_AreRefused()
     {
         using var device = new Device(p => p.MAX_TRP_COUNT.Value = 1);
