@@ -73,9 +73,17 @@ internal sealed class Device : IDisposable
         device.BeginOutputReadLine();
         device.BeginErrorReadLine();
 
-        WaitView(View.EulaView, seconds: 60);
-        Key("ok");
-        WaitView(View.Idle);
+        try
+        {
+            WaitView(View.EulaView, seconds: 60);
+            Key("ok");
+            WaitView(View.Idle);
+        }
+        catch
+        {
+            Dispose();
+            throw;
+        }
     }
 
     /// <summary>
