@@ -17,8 +17,6 @@ namespace Infragistics.Documents.Excel
     {
         private IWorkbook _book;
 
-        public Workbook() : this(WorkbookFormat.Excel2007) { }
-
         public Workbook(WorkbookFormat format)
         {
             CurrentFormat = format;
@@ -48,24 +46,14 @@ namespace Infragistics.Documents.Excel
             }
         }
 
-        /// <summary>Changes the file format; the sheets and cell values are copied over.</summary>
+        /// <summary>
+        /// The program sets only the format the workbook was made in; a change of format is not
+        /// offered.
+        /// </summary>
         public void SetCurrentFormat(WorkbookFormat format)
         {
-            if (format == CurrentFormat) return;
-            IWorkbook target = format == WorkbookFormat.Excel97To2003 ? (IWorkbook)new HSSFWorkbook() : new XSSFWorkbook();
-            for (int s = 0; s < _book.NumberOfSheets; s++)
-            {
-                ISheet source = _book.GetSheetAt(s);
-                ISheet copy = target.CreateSheet(source.SheetName);
-                foreach (IRow row in source)
-                {
-                    IRow newRow = copy.CreateRow(row.RowNum);
-                    foreach (ICell cell in row)
-                        WorksheetCell.SetValue(newRow.CreateCell(cell.ColumnIndex), WorksheetCell.GetValue(cell));
-                }
-            }
-            _book = target;
-            CurrentFormat = format;
+            if (format != CurrentFormat)
+                throw new NotSupportedException("Changing the format of a workbook is not supported.");
         }
 
         public void Save(string fileName)
