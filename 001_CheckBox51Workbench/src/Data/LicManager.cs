@@ -7,7 +7,7 @@ namespace CheckBox5_1_Workbench.Data
     /// <summary>
     /// Licence files (*.torvedex): the XML form of a DbLIC. Importing hands the licence to
     /// DbInterface.AddLic, which keeps its own checks (expired or deactivated licences are
-    /// refused); creating is the service tool's job.
+    /// refused). Creating one is refused.
     /// </summary>
     internal static class LicManager
     {
@@ -30,23 +30,12 @@ namespace CheckBox5_1_Workbench.Data
         }
 
         /// <summary>
-        /// Writes a new licence with a new id, valid until expiryDate, to RuntimeContext.LicFilePath.
+        /// The service tool's licence maker. How a licence is made is not in this code, and this
+        /// program makes no licence: it always refuses.
         /// </summary>
         public static void CreateNewLicFile(DateTime expiryDate)
         {
-            DbLIC lic = new DbLIC();
-            lic.Id = Guid.NewGuid();
-            lic.IsValid = true;
-            lic.IsExpired = false;
-            lic.ExpireOn = expiryDate;
-
-            string fileName = Context.RuntimeContext.LicFilePath;
-            Directory.CreateDirectory(Path.GetDirectoryName(fileName));
-            using (FileStream stream = File.Create(fileName))
-            {
-                _serializer.Serialize(stream, lic);
-            }
-            CbEvents.AddSystemLogEntry(string.Format("LIC '{0}' created (expires {1:d}).", lic.Id, expiryDate), System.Diagnostics.TraceLevel.Info);
+            throw new NotSupportedException("This build makes no licence files.");
         }
     }
 }
