@@ -12,7 +12,6 @@ namespace System.Data.SqlServerCe
 {
     public sealed class SqlCeProviderFactory : DbProviderFactory
     {
-        public const string InvariantName = "System.Data.SqlServerCe.4.0";
         public static readonly SqlCeProviderFactory Instance = new SqlCeProviderFactory();
 
         public override DbConnection CreateConnection() { return new SqlCeConnection(); }

@@ -15,12 +15,10 @@ namespace CheckBox5_1_Workbench.Configs
     /// </summary>
     public class CbxDbConfiguration : DbConfiguration
     {
-        public const string SqlCeProviderName = "System.Data.SqlServerCe.4.0";
-
         public CbxDbConfiguration()
         {
-            SetProviderFactory(SqlCeProviderName, SqlCeProviderFactory.Instance);
-            SetProviderServices(SqlCeProviderName, SqlCeProviderServices.Instance);
+            SetProviderFactory(SqlCeProviderServices.ProviderInvariantName, SqlCeProviderFactory.Instance);
+            SetProviderServices(SqlCeProviderServices.ProviderInvariantName, SqlCeProviderServices.Instance);
             SetProviderServices(SqlProviderServices.ProviderInvariantName, SqlProviderServices.Instance);
 
             if (Config.GetValue(CONFIG.SQL_USE_EXT_SERVER) == "True")
@@ -29,7 +27,7 @@ namespace CheckBox5_1_Workbench.Configs
             }
             else
             {
-                SetDefaultConnectionFactory(new SqlCeConnectionFactory(SqlCeProviderName));
+                SetDefaultConnectionFactory(new SqlCeConnectionFactory(SqlCeProviderServices.ProviderInvariantName));
             }
         }
     }
