@@ -20,7 +20,7 @@ namespace CheckBox.Classes
     /// </summary>
     public static class WpfLanguageKey
     {
-        public const string LanguageProviderKey = "Lang";
+        private const string LanguageProviderKey = "Lang";
 
         public static readonly DependencyProperty LanguageProperty = DependencyProperty.RegisterAttached(
             "Language", typeof(string), typeof(WpfLanguageKey), new PropertyMetadata(null, OnLanguageChanged));
@@ -38,7 +38,7 @@ namespace CheckBox.Classes
         /// <summary>
         /// XPath of the key's text below the language file's root element.
         /// </summary>
-        public static string GetXPath(string key)
+        private static string GetXPath(string key)
         {
             return "/*/" + key.Replace(':', '/') + "/@Header";
         }
