@@ -25,12 +25,6 @@ namespace Infragistics.Windows.Editors
             remove { RemoveHandler(ValueChangedEvent, value); }
         }
 
-        public object Value
-        {
-            get { decimal d; return decimal.TryParse(Text, NumberStyles.Number, CultureInfo.CurrentCulture, out d) ? (object)d : null; }
-            set { Text = value == null ? string.Empty : Convert.ToString(value, CultureInfo.CurrentCulture); }
-        }
-
         protected override void OnTextChanged(TextChangedEventArgs e)
         {
             base.OnTextChanged(e);
