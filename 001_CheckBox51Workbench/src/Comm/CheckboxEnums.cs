@@ -2,7 +2,7 @@ namespace CheckBox5_1_Workbench.Comm
 {
     // Codes of the CheckBox 5.1 protocol rows and parameters as CheckboxComm reads them. The
     // values that PrintReport prints by number (action and info codes) are the ones it
-    // hard-codes; the others are this program's choice, and the 5.1 stand-in writes the same.
+    // hard-codes; the others are this program's choice.
 
     /// <summary>
     /// Action code of a protocol row (DbActionModel.Action).
