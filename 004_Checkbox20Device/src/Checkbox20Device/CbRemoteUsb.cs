@@ -18,8 +18,6 @@ namespace Checkbox20Device;
 internal class CbRemoteUsb
 {
     private const string GadgetTtyPath = "/dev/ttyGS0";
-    private const byte STX = 0x02;
-    private const byte ETX = 0x03;
 
     /// <summary>
     /// Bytes per user-data reply; a multiple of 3, so the Workbench can join the Base64 chunks.
@@ -127,14 +125,14 @@ internal class CbRemoteUsb
                     while ((b = fs.ReadByte()) != -1)
                     {
                         // As the Workbench reads: STX starts the frame again, ETX ends it.
-                        if (b == STX)
+                        if (b == (int)Remote.STX)
                         {
                             rxFrame.DiscardFrame();
                         }
 
                         rxFrame.AddByte((byte)b);
 
-                        if (b == ETX)
+                        if (b == (int)Remote.ETX)
                         {
                             if (rxFrame.IsChecksumValid && _isEnabled)
                             {
