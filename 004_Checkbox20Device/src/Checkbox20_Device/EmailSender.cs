@@ -45,7 +45,7 @@ internal class EmailSender
 
     private static string GetDeviceName()
     {
-        return File.Exists("/etc/hostname") ? File.ReadAllText("/etc/hostname").Trim() : "Checkbox20";
+        return CbHostNameManager.GetName().Trim();
     }
 
     private Task<bool> SendEmailAsync(string subject, string text)
