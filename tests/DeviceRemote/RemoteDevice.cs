@@ -37,11 +37,7 @@ public class RemoteDevice : IDisposable
             return; // tests skipped (DeviceFact)
         }
 
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "Checkbox.slnx")))
-        {
-            root = Path.GetDirectoryName(root);
-        }
+        var root = Tests.DeviceStart.DeviceRun.RepoRoot();
 
         Directory.CreateDirectory(Path.GetDirectoryName(BusSocket));
         _wpaStandIn = Process.Start(new ProcessStartInfo("sh", $"{root}/stubs/wpa_supplicant/run.sh {BusSocket}") { RedirectStandardOutput = true });

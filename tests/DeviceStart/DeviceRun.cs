@@ -42,7 +42,7 @@ sealed class DeviceRun : IDisposable
     /// <summary>The device's own file system, as its processes see it.</summary>
     public string Root => $"/proc/{process.Id}/root";
 
-    static string RepoRoot()
+    internal static string RepoRoot()
     {
         var d = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(d.FullName, "Checkbox.slnx"))) d = d.Parent;

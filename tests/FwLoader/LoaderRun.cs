@@ -14,18 +14,11 @@ sealed class LoaderRun : IDisposable
     public string McuState => Path.Combine(Dir, "mcu");
     Process mcu;
 
-    static string RepoRoot()
-    {
-        var d = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(d.FullName, "Checkbox.slnx"))) d = d.Parent;
-        return d.FullName;
-    }
-
     public void StartMcu()
     {
         mcu = Process.Start(new ProcessStartInfo("python3")
         {
-            ArgumentList = { Path.Combine(RepoRoot(), "stubs/device/mcu.py"), "--link", Port, "--state", McuState },
+            ArgumentList = { Path.Combine(Tests.DeviceStart.DeviceRun.RepoRoot(), "stubs/device/mcu.py"), "--link", Port, "--state", McuState },
         });
         for (int i = 0; i < 100 && !File.Exists(Port); i++) Thread.Sleep(50);
         Assert.True(File.Exists(Port), "simulated MCU did not start");

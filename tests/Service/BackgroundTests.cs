@@ -80,7 +80,7 @@ public class BackgroundTests : IDisposable
     public void RemoteModeWhileTheWorkbenchIsConnectedEndsWithCancelAndReloadsTheParameters()
     {
         using var device = ServiceDevice.BootToIdle(userData);
-        using var workbench = device.Start("python3", ServiceDevice.RepoRoot() + "/tests/Service/workbench.py");
+        using var workbench = device.Start("python3", DeviceRun.RepoRoot() + "/tests/Service/workbench.py");
         Assert.Equal("plugged", workbench.StandardOutput.ReadLine());
         workbench.StandardInput.WriteLine("36");   // Connect
         Assert.StartsWith("reply 24;", workbench.StandardOutput.ReadLine());

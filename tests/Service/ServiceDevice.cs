@@ -9,13 +9,6 @@ namespace Tests.Service;
 /// </summary>
 static class ServiceDevice
 {
-    public static string RepoRoot()
-    {
-        var d = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(d.FullName, "Checkbox.slnx"))) d = d.Parent;
-        return d.FullName;
-    }
-
     /// <summary>Boots with the location set and accepts the EULA.</summary>
     public static DeviceRun BootToIdle(string userData, string args = "nosleep")
     {
@@ -89,7 +82,7 @@ static class ServiceDevice
         {
             File.WriteAllBytes(Path.Combine(dir, name), content);
         }
-        device.Sh($"{RepoRoot()}/stubs/device/usbstick plug /tmp/stick");
+        device.Sh($"{DeviceRun.RepoRoot()}/stubs/device/usbstick plug /tmp/stick");
     }
 
     /// <summary>A Bluetooth speaker paired and connected (state of the bluetoothctl stand-in).</summary>

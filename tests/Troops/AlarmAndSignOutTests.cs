@@ -1,4 +1,5 @@
 using Checkbox20.Engine;
+using Tests.Device;
 using Checkbox20_ProtocolDatabase;
 using View = Checkbox20.CbRemote.UiViewId;
 using Notice = Checkbox20.CbRemote.UiNotificationId;

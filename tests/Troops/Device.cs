@@ -11,20 +11,6 @@ using Menu = Checkbox20.CbRemote.UiMenuEntries;
 namespace Tests.Troops;
 
 /// <summary>
-/// A test on the started device; it runs only inside stubs/device/sandbox.sh.
-/// </summary>
-public sealed class DeviceFactAttribute : FactAttribute
-{
-    public DeviceFactAttribute()
-    {
-        if (Environment.GetEnvironmentVariable("DEVICE_SANDBOX") == null)
-        {
-            Skip = "runs only inside stubs/device/sandbox.sh";
-        }
-    }
-}
-
-/// <summary>
 /// One device at a time, after the other tests (they share the device's files).
 /// </summary>
 [CollectionDefinition("TroopDevice", DisableParallelization = true)]
@@ -56,11 +42,7 @@ internal sealed class Device : IDisposable
         settings?.Invoke(parameters);
         parameters.UpdateParameters();
 
-        string repo = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(repo, "Checkbox.slnx")))
-        {
-            repo = Path.GetDirectoryName(repo);
-        }
+        string repo = Tests.DeviceStart.DeviceRun.RepoRoot();
         var start = new ProcessStartInfo("unshare") { WorkingDirectory = repo, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var arg in new[] { "--net", "bash", "-c", "ip link set lo up && exec bash stubs/device/sandbox.sh stubs/device/start.sh" })
         {

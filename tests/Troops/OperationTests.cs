@@ -1,4 +1,5 @@
 using Checkbox20.Engine;
+using Tests.Device;
 using Syvetra.Tools;
 using View = Checkbox20.CbRemote.UiViewId;
 using Notice = Checkbox20.CbRemote.UiNotificationId;
