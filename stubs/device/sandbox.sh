@@ -105,7 +105,7 @@ export DEVICE_SANDBOX=$sb MSBUILDDISABLENODEREUSE=1 DOTNET_CLI_USE_MSBUILD_SERVE
 trap 'echo "device sandbox: reboot - run ended" >&2; exit 190' USR1
 trap 'echo "device sandbox: poweroff - run ended" >&2; exit 191' USR2
 cd "$cwd"
-exec 3<&0
+{ exec 3<&0; } 2>/dev/null || exec 3</dev/null   # without a stdin (CI), the command reads none
 "$@" <&3 3<&- &
 set +e
 wait $!
