@@ -227,6 +227,12 @@ namespace CheckBox5_1_Workbench
 
         private void ImportParameters_Click(object sender, RoutedEventArgs e)
         {
+            // The import hands its values by PublishUpdate, which reaches only a loaded Parameters
+            // screen; from there they are written to a CheckBox as after a read.
+            if (!contentPanel.Children.OfType<CbParameterControl>().Any())
+            {
+                _controller.OpenControl(ControlType.Parameter, new List<DbParameterModel>());
+            }
             _controller.OpenWindow(new ImportExcelDocumentWindow(typeof(DbParameterModel)));
         }
 

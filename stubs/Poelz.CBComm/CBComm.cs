@@ -131,7 +131,7 @@ namespace Poelz.CBComm
 
         public void ConfirmReadOut() { Call("ConfirmReadOut"); }
 
-        public int GetSerNr() { Call("GetSerNr"); return _serialNr; }
+        public ushort GetSerNr() { Call("GetSerNr"); return _serialNr; }
 
         public void PutSerNr(ushort serialNr) { Call("PutSerNr"); _serialNr = serialNr; }
 

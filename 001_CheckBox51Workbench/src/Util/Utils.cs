@@ -185,13 +185,12 @@ namespace CheckBox5_1_Workbench.Util
         }
 
         /// <summary>
-        /// The service answer to a challenge: derived from the challenge's MD5, in the same
-        /// alphabet and length. Case and surrounding blanks of the challenge do not matter.
+        /// The service answer to a challenge. How it is derived is not in this code, and this
+        /// program makes none: it always refuses, so no reset code is ever accepted.
         /// </summary>
         public static string GenerateTORVEDEXCode(string clientCode)
         {
-            byte[] hash = GetMd5ByteArr((clientCode ?? string.Empty).Trim().ToUpperInvariant());
-            return new string(hash.Take(CodeLength).Select(b => CodeChars[b % CodeChars.Length]).ToArray());
+            throw new NotSupportedException("This build makes no service codes.");
         }
 
         /// <summary>
