@@ -14,7 +14,8 @@ public class BatteryEmailTests(DaemonRun run)
     const string Adc = "/sys/bus/iio/devices/iio:device0/in_voltage{0}_raw";
     static readonly string MailDir = Path.Combine(Environment.GetEnvironmentVariable("DEVICE_SANDBOX") ?? "", "mail");
 
-    static string[] Mails() => Directory.Exists(MailDir) ? Directory.GetFiles(MailDir) : [];
+    // named by the time sent (stubs/device/shim.sh), so in name order the newest come last
+    static string[] Mails() => Directory.Exists(MailDir) ? Directory.GetFiles(MailDir).Order().ToArray() : [];
 
     static void SetBatteryAdc(int raw)
     {
@@ -30,11 +31,12 @@ public class BatteryEmailTests(DaemonRun run)
     }
 
     [DeviceFact]
-    public void WarningLevelWithoutPowerSendsTheMailOnceToTheStoredAddress()
+    public void WarningLevelWithoutPowerSendsTheMailOnceToEachStoredAddress()
     {
         var battery = CbBattery.GetInstance();
         battery.PowerSupplyState = new PowerSupplyState(false, false, false, false);
-        EmailSender.Instance.EmailAddress = "service@example.org";
+        // as the Workbench's e-mail screen sends them: one address a line, joined with "::"
+        EmailSender.Instance.EmailAddress = "service@example.org::chief@example.org";
         int before = Mails().Length;
         try
         {
@@ -46,7 +48,7 @@ public class BatteryEmailTests(DaemonRun run)
             Thread.Sleep(500);
             var mails = Mails().Skip(before).ToArray();
             Assert.Single(mails);
-            Assert.Contains("To: service@example.org", File.ReadAllText(mails[0]));
+            Assert.Contains("To: service@example.org, chief@example.org\n", File.ReadAllText(mails[0]));
         }
         finally
         {

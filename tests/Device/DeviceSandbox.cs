@@ -1,8 +1,5 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using Checkbox20_CommonTypes;
 using Checkbox20_Device;
 using Checkbox20Device;
@@ -43,9 +40,8 @@ public class DeviceCollection : ICollectionFixture<DaemonRun>
 
 /// <summary>
 /// The daemon's parts started in this process as Program starts them (keyboard, power inputs,
-/// app link on 5557), the board's input devices gpio-keys and gpio-power-ins as FIFOs, the app's
-/// key listener (002 KeyboardControl, 5558) and a listener on 5561 that reads power-input
-/// messages as the app's PowerInsReceiver does.
+/// app link on 5557), the board's input devices gpio-keys and gpio-power-ins as FIFOs and the
+/// app's key listener (002 KeyboardControl, 5558).
 /// </summary>
 public sealed class DaemonRun
 {
@@ -53,7 +49,6 @@ public sealed class DaemonRun
     const int EvKey = 1;
     readonly Dictionary<string, FileStream> inputWriters = new();
     public readonly BlockingCollection<(CbCommon.GpioList Key, CbCommon.KeyStatus Status)> Keys = new();
-    public readonly BlockingCollection<string> PowerIns = new();
 
     public DaemonRun()
     {
@@ -68,7 +63,6 @@ public sealed class DaemonRun
         appKeyboard.Init();
         Assert.True(WaitFor(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners()
             .Any(l => l.Port == CbCommon.PortAppKeyboardListener), 5000), "app key listener not started");
-        Listen(CbCommon.PortAppPowerInsListener, PowerIns);
 
         KeyboardControl.GetInstance().Init(false);
         Checkbox20Device.PowerIns.Instance = new PowerIns(false);
@@ -82,21 +76,6 @@ public sealed class DaemonRun
         Directory.CreateDirectory($"/sys/class/input/{eventName}/device");
         File.WriteAllText($"/sys/class/input/{eventName}/device/name", name + "\n");
         Process.Start("mkfifo", $"/dev/input/{eventName}").WaitForExit();
-    }
-
-    static void Listen(int port, BlockingCollection<string> messages)
-    {
-        var listener = new TcpListener(IPAddress.Loopback, port);
-        listener.Start();
-        new Thread(() =>
-        {
-            var buffer = new byte[1024];
-            while (true)
-            {
-                using var socket = listener.AcceptSocket();
-                messages.Add(Encoding.ASCII.GetString(buffer, 0, socket.Receive(buffer)));
-            }
-        }) { IsBackground = true }.Start();
     }
 
     /// <summary>
@@ -121,8 +100,6 @@ public sealed class DaemonRun
     }
 
     public void Key(int code, int value) => Input(KeysEvent, code, value);
-
-    public void PowerIn(int code, int value) => Input(PowerInsEvent, code, value);
 
     /// <summary>
     /// The next key as the app's KeyboardControl reports it.

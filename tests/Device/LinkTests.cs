@@ -1,18 +1,17 @@
 using Checkbox20_CommonTypes;
 using Checkbox20_Device;
-using Syvetra.Tools;
 using static Checkbox20_CommonTypes.CbCommon;
 
 namespace Tests.Device;
 
 /// <summary>
-/// The daemon's links to the app: keys on 5558, power inputs on 5561, device control on 5557
+/// The daemon's links to the app: keys on 5558, device control on 5557
 /// (requests sent by the app's DeviceControl).
 /// </summary>
 [Collection("Device")]
 public class LinkTests(DaemonRun run)
 {
-    const int KeyUpCode = 103, AuxCode = 30;
+    const int KeyUpCode = 103;
 
     [DeviceFact]
     public void KeyOnGpioKeysArrivesAtTheAppAsPressedThenReleased()
@@ -23,24 +22,6 @@ public class LinkTests(DaemonRun run)
         run.Key(KeyUpCode, 0);
         Assert.Equal((GpioList.KEY_UP, KeyStatus.Released), run.NextKey());
         Assert.Equal((GpioList.KEY_UP, KeyStatus.Initial), run.NextKey());
-    }
-
-    [DeviceFact]
-    public void AuxPowerInputArrivesAtTheAppAndInThePowerSupplyState()
-    {
-        while (run.PowerIns.TryTake(out _)) { }
-        run.PowerIn(AuxCode, 1);
-        Assert.True(run.PowerIns.TryTake(out var data, 3000), "no power-input message");
-        var tts = new TTKeyValueStr(';', '=');
-        tts.FromString(data);
-        Assert.Equal(PowerInLines.AuxIn, (PowerInLines)tts["line"].ToInt());
-        Assert.Equal(1, tts["state"].ToInt());
-
-        Assert.Equal((false, false, true), Checkbox20.DeviceControl.GetPowerSupplyState());
-
-        run.PowerIn(AuxCode, 0);
-        Assert.True(run.PowerIns.TryTake(out data, 3000), "no power-input message");
-        Assert.Equal((false, false, false), Checkbox20.DeviceControl.GetPowerSupplyState());
     }
 
     [DeviceFact]

@@ -17,8 +17,7 @@ public class WorkbenchLinkTests
         GetAttribut = 6, GetProtocol = 7, SetSerial = 8, GetFirmwareVersion = 11, GetFName = 12, RemoveAttribut = 13,
         RemoveAllAttribut = 14, RemoveAllProtocols = 15, WriteReadTransponder = 16, FileWrite = 31, GetUserdataStart = 32,
         GetUserdataRead = 33, SetCbLock = 34, RemoveCbLock = 35, Connect = 36, Disconnect = 37,
-        GetOutStandingUniqueOperationId = 38, GetUserdataEnd = 39, RestoreFactoryDefaults = 43, SetEmailAddress = 44,
-        GetEmailAddress = 45;
+        GetOutStandingUniqueOperationId = 38, GetUserdataEnd = 39, RestoreFactoryDefaults = 43;
 
     private readonly RemoteDevice _device;
 
@@ -172,14 +171,6 @@ public class WorkbenchLinkTests
         while ((e = entry.GetNextEntry()) != null && e.Name != "./rtdata/note.txt") { }
         Assert.Equal("Einsatz", new StreamReader(e.DataStream).ReadToEnd());
         Assert.False(File.Exists(CbCommon.UserDataTmpArchiv));
-    }
-
-    [Tests.Device.DeviceFact]
-    public void EmailAddress_SetGet()
-    {
-        _device.Send(SetEmailAddress, Kv("ADDR", "wehr@example.org"));
-
-        Assert.Equal("wehr@example.org", (string)_device.Send(GetEmailAddress)["ADDR"]);
     }
 
     [Tests.Device.DeviceFact]

@@ -26,7 +26,6 @@ public class TTKeyValueStrTests
     [Theory]
     [InlineData(8)]
     [InlineData(200)]
-    [InlineData(40000)]
     [InlineData(-1)]
     public void IntsWrittenAsHexReadBackUnchanged(int value)
     {

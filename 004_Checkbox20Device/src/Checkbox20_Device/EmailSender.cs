@@ -5,7 +5,7 @@ namespace Checkbox20_Device;
 /// <summary>
 /// Sends the battery e-mails to the address the Workbench sets on the device. Each message is
 /// written to the mail directory and handed to the device's mail transfer command (sendmail -t
-/// takes the recipient from the message). Without an address no mail is sent.
+/// takes the recipients from the message). Without an address no mail is sent.
 /// </summary>
 internal class EmailSender
 {
@@ -17,7 +17,7 @@ internal class EmailSender
     private readonly object syncRoot = new();
 
     /// <summary>
-    /// The recipient as the Workbench set it (empty when none is set).
+    /// The recipients as the Workbench set them, joined with "::" (empty when none is set).
     /// </summary>
     public string EmailAddress
     {
@@ -66,7 +66,7 @@ internal class EmailSender
                     Directory.CreateDirectory(CbCommon.MailDirectory);
                     string filename = Path.Combine(CbCommon.MailDirectory, "message.eml");
                     File.WriteAllText(filename,
-                        $"To: {address}\nSubject: {GetDeviceName()}: {subject}\nContent-Type: text/plain; charset=UTF-8\n\n{text}\n");
+                        $"To: {string.Join(", ", address.Split("::", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))}\nSubject: {GetDeviceName()}: {subject}\nContent-Type: text/plain; charset=UTF-8\n\n{text}\n");
                     CbCommon.Bash($"sendmail -t < {filename}", true, 30000);
                 }
                 CbLogger.Info(typeof(EmailSender), $"'{subject}' sent to {address}");
