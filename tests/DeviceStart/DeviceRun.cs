@@ -39,6 +39,9 @@ sealed class DeviceRun : IDisposable
         process.BeginErrorReadLine();
     }
 
+    /// <summary>The keypad stand-in's input, for commands written as they are (Keys adds a pause after each).</summary>
+    public StreamWriter Keypad => process.StandardInput;
+
     /// <summary>The device's own file system, as its processes see it.</summary>
     public string Root => $"/proc/{process.Id}/root";
 

@@ -96,14 +96,9 @@ static class ServiceDevice
 
     public static void Until(Func<bool> condition, string what, DeviceRun device, int timeoutMs = 20_000)
     {
-        var sw = Stopwatch.StartNew();
-        while (!condition())
+        if (!Tests.Device.DaemonRun.WaitFor(condition, timeoutMs))
         {
-            if (sw.ElapsedMilliseconds > timeoutMs)
-            {
-                Assert.Fail($"{what} not seen within {timeoutMs} ms; output:\n{device.Output}");
-            }
-            Thread.Sleep(20);
+            Assert.Fail($"{what} not seen within {timeoutMs} ms; output:\n{device.Output}");
         }
     }
 }

@@ -27,7 +27,7 @@ public class TroopDeviceCollection
 /// </summary>
 internal sealed class Device : IDisposable
 {
-    private readonly Process device;
+    private readonly Tests.DeviceStart.DeviceRun device;
 
     public Device(Action<CbParameters> settings = null)
     {
@@ -42,18 +42,7 @@ internal sealed class Device : IDisposable
         settings?.Invoke(parameters);
         parameters.UpdateParameters();
 
-        string repo = Tests.DeviceStart.DeviceRun.RepoRoot();
-        var start = new ProcessStartInfo("unshare") { WorkingDirectory = repo, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in new[] { "--net", "bash", "-c", "ip link set lo up && exec bash stubs/device/sandbox.sh stubs/device/start.sh" })
-        {
-            start.ArgumentList.Add(arg);
-        }
-        start.Environment["DEVICE_USERDATA"] = "/mnt/userdata";
-        device = Process.Start(start);
-        device.OutputDataReceived += (_, _) => { };
-        device.ErrorDataReceived += (_, _) => { };
-        device.BeginOutputReadLine();
-        device.BeginErrorReadLine();
+        device = new Tests.DeviceStart.DeviceRun("/mnt/userdata", args: "");
 
         try
         {
@@ -75,8 +64,8 @@ internal sealed class Device : IDisposable
     {
         foreach (var command in commands)
         {
-            device.StandardInput.WriteLine(command);
-            device.StandardInput.Flush();
+            device.Keypad.WriteLine(command);
+            device.Keypad.Flush();
             Thread.Sleep(400);
         }
     }
@@ -163,7 +152,7 @@ internal sealed class Device : IDisposable
     /// <summary>
     /// The device's own file system, as its processes see it.
     /// </summary>
-    public string Root => $"/proc/{device.Id}/root";
+    public string Root => device.Root;
 
     /// <summary>
     /// The lines the device's shims logged (aplay, reboot, ...).
@@ -196,12 +185,7 @@ internal sealed class Device : IDisposable
 
     public void Dispose()
     {
-        device.StandardInput.Close();
-        if (!device.WaitForExit(20_000))
-        {
-            device.Kill(true);
-            device.WaitForExit();
-        }
+        device.Dispose();
         SqliteConnection.ClearAllPools();
     }
 }
