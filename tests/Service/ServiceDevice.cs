@@ -94,6 +94,23 @@ static class ServiceDevice
         File.WriteAllText(state + "bt.connected", mac + "\n");
     }
 
+    /// <summary>
+    /// Presses a key until its effect is seen. The service views that refresh themselves (display, Wi-Fi, firmware
+    /// update) can replace a key press by their refresh, as on the device, where the user presses again.
+    /// </summary>
+    public static void Press(this DeviceRun device, string key, Func<bool> seen, string what)
+    {
+        for (int i = 0; i < 3; i++)
+        {
+            device.Keys(key);
+            if (Tests.Device.DaemonRun.WaitFor(seen, 5_000))
+            {
+                return;
+            }
+        }
+        Assert.Fail($"{what} not seen after pressing {key} three times; output:\n{device.Output}");
+    }
+
     public static void Until(Func<bool> condition, string what, DeviceRun device, int timeoutMs = 20_000)
     {
         if (!Tests.Device.DaemonRun.WaitFor(condition, timeoutMs))

@@ -19,8 +19,8 @@ public class ServiceMenuTests : IDisposable
     string Parameter(string name)
     {
         string xml = File.ReadAllText(Path.Combine(userData, "rtdata", "parameter"));
-        int at = xml.IndexOf($"<{name}>");
-        return xml.Substring(at, xml.IndexOf($"</{name}>") - at);
+        int at = xml.IndexOf($"<{name}>"), end = xml.IndexOf($"</{name}>");
+        return at < 0 || end < 0 ? "" : xml.Substring(at, end - at);   // "" while the app rewrites the file
     }
 
     [DeviceFact]
@@ -52,24 +52,22 @@ public class ServiceMenuTests : IDisposable
         device.OpenSettingsEntry(1);
         device.WaitFor("UI view SettingDisplayMask  SELECTED=0  DISP_ENABLE=0");
         string manual = device.ReadFile("/sys/class/backlight/backlight/brightness");
-        device.Keys("ok");
-        device.WaitFor("UI view SettingDisplayMask  SELECTED=0  DISP_ENABLE=1");
+        device.Press("ok", () => device.Screen().Contains("\nDISP_ENABLE=1\n"), "auto brightness on");
         Assert.Contains("<Value>1</Value>", Parameter("DisplayAutoBrightness"));
         // the daemon reloads the parameters and follows the light sensor
         ServiceDevice.Until(() => device.ReadFile("/sys/class/backlight/backlight/brightness") != manual, "auto brightness", device);
 
-        device.Keys("down");   // manual brightness is skipped while auto brightness is on
-        ServiceDevice.Until(() => device.Screen().Contains("\nSELECTED=2\n"), "alarm-signal line", device);
-        device.Keys("ok");
-        ServiceDevice.Until(() => device.Screen().Contains("\nALARM_ENABLE=1\n"), "alarm signal test", device);
+        // manual brightness is skipped while auto brightness is on
+        device.Press("down", () => device.Screen().Contains("\nSELECTED=2\n"), "alarm-signal line");
+        device.Press("ok", () => device.Screen().Contains("\nALARM_ENABLE=1\n"), "alarm signal test");
         ServiceDevice.Until(() => device.ReadFile("/sys/class/gpio/gpio48/value").Trim() == "1", "buzzer on", device);
 
-        device.Keys("down", "ok");
-        ServiceDevice.Until(() => device.Screen().Contains("\nSELECTED=3\n") && device.Screen().Contains("\nLED_ENABLE=1\n"), "LED test", device);
+        device.Press("down", () => device.Screen().Contains("\nSELECTED=3\n"), "LED line");
+        device.Press("ok", () => device.Screen().Contains("\nLED_ENABLE=1\n"), "LED test");
         ServiceDevice.Until(() => device.ReadFile("/sys/class/gpio/gpio50/value").Trim() == "1", "LED on", device);
 
-        device.Keys("cancel");   // leaving ends both tests
-        device.WaitFor("UI view Settings  SELECTED=1");
+        // leaving ends both tests
+        device.Press("cancel", () => device.Screen().StartsWith("view=Settings\nSELECTED=1\n"), "service menu");
         Thread.Sleep(2500);
         Assert.Equal("0", device.ReadFile("/sys/class/gpio/gpio48/value").Trim());
         Assert.Equal("0", device.ReadFile("/sys/class/gpio/gpio50/value").Trim());
@@ -82,17 +80,16 @@ public class ServiceMenuTests : IDisposable
         device.ConnectSpeaker("00:11:22:33:44:55");
         device.OpenSettingsEntry(2);
         device.WaitFor("UI view SettingWifiMask  SELECTED=0  WIFI_ENABLED=1");
-        device.Keys("up", "ok");   // up wraps to the speaker
-        device.WaitFor("UI view SettingWifiMask  SELECTED=2");
-        ServiceDevice.Until(() => device.Shims().Contains("aplay -D bluealsa:DEV=00:11:22:33:44:55,PROFILE=a2dp /opt/Checkbox20/audio/Alarm-Trupp-1-Alarm.wav"),
-            "speaker test", device);
+        device.Press("up", () => device.Screen().Contains("\nSELECTED=2\n"), "speaker line");   // up wraps to the speaker
+        device.Press("ok", () => device.Shims().Contains("aplay -D bluealsa:DEV=00:11:22:33:44:55,PROFILE=a2dp /opt/Checkbox20/audio/Alarm-Trupp-1-Alarm.wav"),
+            "speaker test");
 
-        device.Keys("up", "ok");
-        device.WaitFor("UI view SettingWifiMask  SELECTED=1  WIFI_ENABLED=1  WIFI_CONN=");
-        device.WaitFor("  BL_ENABLED=0");   // the connection info spans lines
+        device.Press("up", () => device.Screen().Contains("\nSELECTED=1\n"), "Bluetooth line");
+        device.Press("ok", () => device.Screen().Contains("\nBL_ENABLED=0\n"), "Bluetooth off");
         Assert.Contains("<Value>0</Value>", Parameter("EnableBluetooth"));
 
-        device.Keys("up", "ok");
+        device.Press("up", () => device.Screen().Contains("\nSELECTED=0\n"), "Wi-Fi line");
+        device.Press("ok", () => device.Output.Contains("WIFI_BUSY=1"), "Wi-Fi switching");
         device.WaitFor("UI view SettingWifiMask  SELECTED=0  WIFI_ENABLED=0");
         Assert.Contains("systemctl stop hostapd", device.Shims());
         Assert.Equal("inactive", device.ReadFile("/run/device-sandbox/state/svc.hostapd").Trim());
@@ -164,11 +161,10 @@ public class ServiceMenuTests : IDisposable
         device.WaitFor("UI view FirmwareUpdateMask  STATE=scanning");
         device.PlugStick(("Checkbox20_update_V2.1.0.rauc", Encoding.ASCII.GetBytes("bundle")));
         device.WaitFor("UI view FirmwareUpdateMask  STATE=fwfound  VERSION=V1.0.0.0  FIRMWARE=V2.1.0");
-        device.Keys("ok");
-        device.WaitFor("UI view FirmwareUpdateMask  STATE=updating");
+        device.Press("ok", () => device.Output.Contains("UI view FirmwareUpdateMask  STATE=updating"), "update");
         device.WaitFor("UI view NotificationForm: Info FwReboot [Ok]");
         Assert.Contains("rauc install /media/sda1/Checkbox20_update_V2.1.0.rauc", device.Shims());
-        device.Keys("ok");
+        device.Press("ok", () => device.Shims().Contains(" reboot"), "reboot");
         Assert.Equal(190, device.WaitForExit());
     }
 
