@@ -22,6 +22,12 @@ public sealed class DeviceFactAttribute : FactAttribute
     }
 }
 
+/// <summary>A theory that, as DeviceFact, runs only inside stubs/device/sandbox.sh.</summary>
+public sealed class DeviceTheoryAttribute : TheoryAttribute
+{
+    public DeviceTheoryAttribute() => Skip = new DeviceFactAttribute().Skip;
+}
+
 /// <summary>
 /// The daemon's classes block pool threads while they wait. In
 /// the test process they share one thread pool with the app's timers, so it starts with enough

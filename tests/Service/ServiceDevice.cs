@@ -39,12 +39,8 @@ static class ServiceDevice
     /// <summary>A shell command inside the device; its output.</summary>
     public static string Sh(this DeviceRun device, string command)
     {
-        var psi = new ProcessStartInfo("nsenter") { RedirectStandardOutput = true };
-        foreach (var a in new[] { "-t", device.Pid().ToString(), "-m", "-n", "sh", "-c", command })
-        {
-            psi.ArgumentList.Add(a);
-        }
-        using var p = Process.Start(psi);
+        using var p = device.Start("sh", "-c", command);
+        p.StandardInput.Close();
         string output = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
         return output;
@@ -116,18 +112,6 @@ static class ServiceDevice
         if (!Tests.Device.DaemonRun.WaitFor(condition, timeoutMs))
         {
             Assert.Fail($"{what} not seen within {timeoutMs} ms; output:\n{device.Output}");
-        }
-    }
-}
-
-/// <summary>A theory that starts the whole device; it runs only inside stubs/device/sandbox.sh, as the facts do.</summary>
-public sealed class DeviceTheoryAttribute : TheoryAttribute
-{
-    public DeviceTheoryAttribute()
-    {
-        if (Environment.GetEnvironmentVariable("DEVICE_SANDBOX") == null)
-        {
-            Skip = "runs only inside stubs/device/sandbox.sh";
         }
     }
 }
