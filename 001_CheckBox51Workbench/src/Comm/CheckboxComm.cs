@@ -146,7 +146,7 @@ namespace CheckBox5_1_Workbench.Comm
             {
                 retVal = new ProcessDataComm_EventArgs();
                 // All device access is serialized across threads by this mutex. After 5 s without
-                // it, the request is skipped silently and an empty result is returned.
+                // it, the request is skipped and an empty result flagged as an error is returned.
                 if (ProcessDataCommMut.WaitOne(MutexTimeout, true) == true)
                 {
                     try
@@ -577,6 +577,8 @@ namespace CheckBox5_1_Workbench.Comm
                         ProcessDataCommMut.ReleaseMutex();
                     }
                 }
+                else
+                    retVal.HasError = true;
             }
             catch (Exception ex)
             {
@@ -1664,10 +1666,16 @@ namespace CheckBox5_1_Workbench.Comm
                     startPressureValue = parameter.Value;
                     
                     //summand one = parameter * value to reach 100%
-                    valueFraction = (100 - startPressureValue) * selectedDutyTime;
+                    if (selectedDutyTime == 0)
+                    {
+                        action.InfoValue = 0;
+                        continue;
+                    }
+                    valueFraction = ((decimal)(100 - startPressureValue) * action.InfoValue) / selectedDutyTime;
 
                     //Increase full pressure with startvalue to getv100%
                     action.InfoValue = (int)(Math.Round(valueFraction) + startPressureValue);
+                    continue;
                 }
                 else	//Bar und Psi
                 {
