@@ -136,8 +136,8 @@ namespace CheckBox5_1_Workbench.Comm
                 return true;
             }
 
-            // On failure _connType keeps its previous value, so IsConnected still reports the old
-            // link's state.
+            // On failure _connType is reset to Undefined, so IsConnected reports false.
+            _connType = CONN_TYPE.Undefined;
             EvteNex.ErrorHandler.ShowException(new Exception("Verbindung zu Checkbox konnte nicht aufgebaut werden!"));
 
             return false;
