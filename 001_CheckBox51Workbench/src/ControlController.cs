@@ -123,7 +123,12 @@ namespace CheckBox5_1_Workbench
                 worker.RunWorkerCompleted -= worker_RunWorkerCompleted;
             }
 
-            var data = e.Result as WorkData;
+            if (e.Error != null)
+            {
+                EvteNex.ErrorHandler.ShowException(e.Error);
+            }
+
+            var data = e.Error == null ? e.Result as WorkData : null;
             if (data != null)
             {
                 var asyncinitializer = data.Control as IAsyncInitializer;
@@ -233,12 +238,14 @@ namespace CheckBox5_1_Workbench
                 {
                     _loadedControls.Clear();
                     _loadedControls.Add(controlType, control);
-                    // On this path the guard is lowered before Initialize, so another OpenControl
-                    // can start while an async screen is still loading.
-                    _isInitializing = false;
+                    // Initialize lowers the guard once the screen has finished loading.
                     if (control != null)
                     {
                         Initialize(control);
+                    }
+                    else
+                    {
+                        _isInitializing = false;
                     }
                 }
                 else if (control != null)
