@@ -49,9 +49,8 @@ namespace CheckBox5_1_Workbench.Controls
 
         void XamDataGridParameter_CellUpdated(object sender, CellUpdatedEventArgs e)
         {
-            // Uses the active cell's field name, not the event's cell, to detect an edit of the
-            // Value column.
-            if (((XamDataGrid)sender).ActiveCell.Field.Name == "Value")
+            // Uses the event's cell, not the active cell, to detect an edit of the Value column.
+            if (e.Cell.Field.Name == "Value")
                 _valueChanged = true;
         }
 
@@ -164,9 +163,11 @@ namespace CheckBox5_1_Workbench.Controls
                     var newPar = _checkBoxParameterList.Where(f => f.ParameterNr == par.ParameterNr).FirstOrDefault();
                     if (newPar != null)
                     {
-                        // For a single group only OrganisationValue and DefaultValue are copied;
-                        // OrganisationValue2 and 3 keep their earlier values.
+                        // For a single group all three organisation values and DefaultValue are
+                        // copied.
                         newPar.OrganisationValue = par.OrganisationValue;
+                        newPar.OrganisationValue2 = par.OrganisationValue2;
+                        newPar.OrganisationValue3 = par.OrganisationValue3;
                         newPar.DefaultValue = par.DefaultValue;
                         outputParList.Add(newPar);
                     }
@@ -225,7 +226,7 @@ namespace CheckBox5_1_Workbench.Controls
         {
             var parName = e.Cell.Field.Name;
             if(parName=="OrganisationValue" || parName=="OrganisationValue2"||parName=="OrganisationValue3")
-                DbInterface.UpdateOrganisationParameterValue(e.Cell.Record.DataPresenter.ActiveDataItem as DbParameterModel);
+                DbInterface.UpdateOrganisationParameterValue(e.Cell.Record.DataItem as DbParameterModel);
         }
 
         /// <summary>
