@@ -344,20 +344,17 @@ namespace CheckBox5_1_Workbench.Controls
                     {
                         // The device link is down. The spinner stops, and any pending connect or
                         // disconnect is closed with "Error" so the entry does not wait for a reply
-                        // that will not come. SingleOrDefault expects at most one entry in each of
-                        // those states.
+                        // that will not come. Every entry in either of those states is closed.
                         Dispatcher.Invoke(() =>
                         {
                             wifiScanProgressbar.IsIndeterminate = false;
 
-                            CbCheckbox20WlanEntry entry = WLanEntries.SingleOrDefault(e => e.ConnectionState == WifiConnectionState.Connecting);
-                            if (entry != null)
+                            foreach (CbCheckbox20WlanEntry entry in WLanEntries.Where(e => e.ConnectionState == WifiConnectionState.Connecting).ToList())
                             {
                                 entry.ConfirmConnect("Error");
                             }
 
-                            entry = WLanEntries.SingleOrDefault(e => e.ConnectionState == WifiConnectionState.Disconnecting);
-                            if (entry != null)
+                            foreach (CbCheckbox20WlanEntry entry in WLanEntries.Where(e => e.ConnectionState == WifiConnectionState.Disconnecting).ToList())
                             {
                                 entry.ConfirmDisconnect("Error");
                             }
@@ -624,14 +621,12 @@ namespace CheckBox5_1_Workbench.Controls
                         {
                             btScanProgressbar.IsIndeterminate = false;
 
-                            CbCheckbox20BluetoothEntry entry = BluetoothEntries.SingleOrDefault(e => e.ConnectionState == BluetoothConnectionState.Connecting);
-                            if (entry != null)
+                            foreach (CbCheckbox20BluetoothEntry entry in BluetoothEntries.Where(e => e.ConnectionState == BluetoothConnectionState.Connecting).ToList())
                             {
                                 entry.ConfirmConnect("Error");
                             }
 
-                            entry = BluetoothEntries.SingleOrDefault(e => e.ConnectionState == BluetoothConnectionState.Disconnecting);
-                            if (entry != null)
+                            foreach (CbCheckbox20BluetoothEntry entry in BluetoothEntries.Where(e => e.ConnectionState == BluetoothConnectionState.Disconnecting).ToList())
                             {
                                 entry.ConfirmDisconnect("Error");
                             }
