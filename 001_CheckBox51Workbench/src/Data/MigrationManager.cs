@@ -153,12 +153,16 @@ namespace CheckBox5_1_Workbench.Data
 
                 // Do the migration
                 MigrateOrganisation(ds);
+                if (cancelFlag) return;
 
                 MigrateCheckBox(ds, checkBoxList);
+                if (cancelFlag) return;
 
                 MigrateTallies(ds,tallyList);
+                if (cancelFlag) return;
 
                 MigrateUsers(ds, tallyList, userList);
+                if (cancelFlag) return;
 
                 MigrateProtocolls(ds, userList, checkBoxList);
             }
@@ -195,6 +199,10 @@ namespace CheckBox5_1_Workbench.Data
 
                 ShowStatus("CheckBoxen", $"{Index} von {checkboxRows.Count()} verarbeitet");
                 Index++;
+                if (cancelFlag)
+                {
+                    return;
+                }
             }
             ShowStatus("CheckBoxenCompleted", String.Empty);
         }
@@ -260,7 +268,7 @@ namespace CheckBox5_1_Workbench.Data
                 // find cancellation
                 var cancelId = (int)GetDbValue(row["Abbruchgrund"], typeof(int));
                 // Abbruchgrund 1 means the duty was not cancelled; every other id is looked up in
-                // chkAbbruchgrund for its text, and cancelRow is used without a null check.
+                // chkAbbruchgrund for its text, which stays unset when no row matches.
                 if (cancelId == 1)
                 {
                     newProtocoll.IsCanceled = false;
@@ -272,7 +280,10 @@ namespace CheckBox5_1_Workbench.Data
                     DataRow cancelRow = ds.Tables["chkAbbruchgrund"].Select(
                        $"Id='{cancelId}'").FirstOrDefault();
 
-                    newProtocoll.CancelText = (String)GetDbValue(cancelRow["abbruchgrund"], typeof(String));
+                    if (cancelRow != null)
+                    {
+                        newProtocoll.CancelText = (String)GetDbValue(cancelRow["abbruchgrund"], typeof(String));
+                    }
                 }
 
                 // squad leader
