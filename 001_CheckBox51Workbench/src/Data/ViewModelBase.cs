@@ -5,7 +5,7 @@ namespace CheckBox5_1_Workbench.Data
 {
     /// <summary>
     /// Marked serializable so derived view models can be saved and restored; the PropertyChanged
-    /// event is still a field of this type, so any bound handler travels with it.
+    /// event's backing field is not serialized, so bound handlers do not travel with it.
     /// </summary>
     [Serializable]
     public class ViewModelBase : INotifyPropertyChanged
@@ -14,6 +14,7 @@ namespace CheckBox5_1_Workbench.Data
         /// <summary>
         /// The Event for Raising a PropertyChangedEvent
         /// </summary>
+        [field: NonSerialized]
         public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>
