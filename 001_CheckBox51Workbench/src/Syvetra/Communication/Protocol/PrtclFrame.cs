@@ -17,14 +17,14 @@ namespace Syvetra.Communication.Protocol
             {
                 if (frameBytesList.Count < HeaderLength)
                     return null;
-                else if (LastSepCharPos - (FirstSepCharPos + 1) == 0)
+                else if (LastSepCharPos - (FirstSepCharPos + 1) <= 0)
                     return null;
                 else
                 {
                     string Message = Encoding.UTF8.GetString(frameBytesList.ToArray());
                     int FirstDataBodyCharPos = Message.IndexOf(';');
                     int LastdataBodyCharPos = Message.LastIndexOf(';');
-                    Message = Message.Substring(FirstDataBodyCharPos + 1, LastdataBodyCharPos - FirstDataBodyCharPos);
+                    Message = Message.Substring(FirstDataBodyCharPos + 1, LastdataBodyCharPos - FirstDataBodyCharPos - 1);
                     return (string.IsNullOrEmpty(Message)) ? null : Message;
                 }
             }
