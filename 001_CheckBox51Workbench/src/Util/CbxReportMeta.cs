@@ -104,9 +104,8 @@ namespace CheckBox5_1_Workbench.Util
 
             // remove all other files
             var directory = Path.GetDirectoryName(this.filename);
-            // Wildcards on both sides match any file whose name contains the old base name, which
-            // can include files of other reports sharing that substring.
-            var filesToDelete = Directory.GetFiles(directory, "*" + Path.GetFileNameWithoutExtension(oldFilename) + "*");
+            // Matches files whose name is the old base name followed by an extension.
+            var filesToDelete = Directory.GetFiles(directory, Path.GetFileNameWithoutExtension(oldFilename) + ".*");
 
             foreach (var file in filesToDelete)
             {
@@ -127,9 +126,9 @@ namespace CheckBox5_1_Workbench.Util
         public void Delete()
         {
             var directory = Path.GetDirectoryName(this.filename);
-            // Same substring match as in Rename, so the meta file, the report and any companion
+            // Same name match as in Rename, so the meta file, the report and any companion
             // files are all sent to the recycle bin.
-            var filesToDelete = Directory.GetFiles(directory, "*" + Path.GetFileNameWithoutExtension(this.filename) + "*");
+            var filesToDelete = Directory.GetFiles(directory, Path.GetFileNameWithoutExtension(this.filename) + ".*");
 
             foreach (var file in filesToDelete)
             {
