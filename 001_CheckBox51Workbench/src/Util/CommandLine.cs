@@ -249,9 +249,10 @@ namespace Util
             {
                 try
                 {
-                    // Text like "12abc" falls back to the default through the FormatException
-                    // catch.
-                    val = Int32.Parse(this[key]);
+                    // Text like "12abc", a missing value or an out-of-range number falls back to
+                    // the default.
+                    if (!Int32.TryParse(this[key], out val))
+                        val = defaultValue;
                 }
                 catch (FormatException)
                 {
