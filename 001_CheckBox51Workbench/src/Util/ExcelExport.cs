@@ -126,11 +126,14 @@ namespace CheckBox5_1_Workbench.Util
                     sheet.Rows[zeile].Cells[34].Value = user.Family;
                     sheet.Rows[zeile].Cells[35].Value = user.Insurance;
                     sheet.Rows[zeile].Cells[36].Value = user.InsuranceNr;
-                    // Tally is dereferenced without a check, so a user with no transponder
-                    // assigned throws here and aborts the whole export before anything is saved.
-                    sheet.Rows[zeile].Cells[37].Value = user.Tally.SerialNr;
-                    sheet.Rows[zeile].Cells[38].Value = user.Tally.Name;
-                    sheet.Rows[zeile].Cells[39].Value = ExportDateTime(user.Tally.AddToUserTimeStamp);
+                    // Tally columns are only written when a transponder is assigned; otherwise
+                    // these three cells stay empty.
+                    if (user.Tally != null)
+                    {
+                        sheet.Rows[zeile].Cells[37].Value = user.Tally.SerialNr;
+                        sheet.Rows[zeile].Cells[38].Value = user.Tally.Name;
+                        sheet.Rows[zeile].Cells[39].Value = ExportDateTime(user.Tally.AddToUserTimeStamp);
+                    }
                     sheet.Rows[zeile].Cells[40].Value = user.OrganisationName;
                     zeile++;
                 }
