@@ -27,7 +27,7 @@ namespace CheckBox5_1_Workbench.Windows
             InitializeComponent();
 
             // Parameter number 88 holds the lock bit mask; when it is absent the checkboxes stay
-            // at their defaults and the lock button would fail on a null parameter.
+            // at their defaults and the lock button does nothing.
             _lockParameter = parList.FirstOrDefault(f => f.ParameterNr == 88);
 
             DisplayLockStatus();
@@ -58,6 +58,8 @@ namespace CheckBox5_1_Workbench.Windows
         { 
             // The mask is rebuilt from scratch, so a lock request always replaces the whole
             // previous state rather than adding to it.
+            if (_lockParameter == null)
+                return;
             _lockParameter.Value = 0;
 
             // Every child of cbList is cast to CheckBox; a non-checkbox child would throw here.
@@ -130,7 +132,8 @@ namespace CheckBox5_1_Workbench.Windows
                         {
                             // After unlocking, the local mask is cleared to match the device,
                             // since the unlock request sends no value.
-                            _lockParameter.Value = 0;
+                            if (_lockParameter != null)
+                                _lockParameter.Value = 0;
                             DisplayLockStatus();
                             System.Windows.Forms.MessageBox.Show(CbLanguage.CbLanguage.GetText("LockCbUnLocked"));
                         }
