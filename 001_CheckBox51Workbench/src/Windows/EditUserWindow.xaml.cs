@@ -49,7 +49,7 @@ namespace CheckBox5_1_Workbench.Windows
             foreach (USERLEVEL userlevel in Enum.GetValues(typeof(USERLEVEL)))
             {
                 // TORVEDEX is never offered. A user stored with that level gets no matching item
-                // selected here.
+                // selected here and keeps that level on OK.
                 if(userlevel != USERLEVEL.TORVEDEX)
                 { 
                     ComboBoxItem cbItem = new ComboBoxItem();
@@ -213,7 +213,8 @@ namespace CheckBox5_1_Workbench.Windows
                 _userModel.Sex = (int)SEX.DIVERSE;
             }
            
-            _userModel.Userlevel = int.Parse(((ComboBoxItem)userRightsComboBox.SelectedItem).Tag.ToString());
+            if (userRightsComboBox.SelectedItem != null)
+                _userModel.Userlevel = int.Parse(((ComboBoxItem)userRightsComboBox.SelectedItem).Tag.ToString());
             _userModel.DispUserData = int.Parse(((ComboBoxItem)dispUserDataComboBox.SelectedItem).Tag.ToString());
 
             // The tag is looked up again by the serial number shown on screen together with the
