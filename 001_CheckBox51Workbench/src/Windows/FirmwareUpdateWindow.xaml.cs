@@ -338,7 +338,14 @@ public partial class FirmwareUpdateWindow
         var version = new Version(_cbFirmwareVersion.Replace('V', ' '));
         // The tag set when filling the combo box holds the language, which picks the firmware
         // file.
-        var language = (CB_LANGUAGE)((ComboBoxItem)LanguageSelectionComboBox.SelectedItem).Tag;
+        var selectedItem = LanguageSelectionComboBox.SelectedItem as ComboBoxItem;
+        if (selectedItem == null)
+        {
+            MessageBox.Show(CbLanguage.CbLanguage.GetText("FwNoFirmwareFound"));
+            return;
+        }
+
+        var language = (CB_LANGUAGE)selectedItem.Tag;
         var fw = GetFirmware(string.Format("V{0}", version.Major),
             string.Format("{0}_{1}", CbTargetFirmwareVersion.Text, GetFwLanguageAbbr(language)));
         if (string.IsNullOrEmpty(fw))
