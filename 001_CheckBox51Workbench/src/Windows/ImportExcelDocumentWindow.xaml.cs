@@ -446,11 +446,28 @@ namespace CheckBox5_1_Workbench.Windows
 
         private void ImportParameterDataCallback(IAsyncResult result)
         {
+            Exception importException = null;
+            try
+            {
+                ((ImportParameterDataDelegate)((System.Runtime.Remoting.Messaging.AsyncResult)result).AsyncDelegate).EndInvoke(result);
+            }
+            catch (Exception ex)
+            {
+                importException = ex;
+            }
+
             base.Dispatcher.BeginInvoke(new Action(() =>
             {
                 this.startImportButton.IsEnabled = true;
-                Forms.MessageBox.Show(CbLanguage.GetText("InfoDataImportCompleted"));
-                MainWindow._controller.PublishUpdate(new Type[] { typeof(Controls.CbParameterControl) }, _importedParameters);
+                if (importException != null)
+                {
+                    ErrorHandler.ShowException(importException);
+                }
+                else
+                {
+                    Forms.MessageBox.Show(CbLanguage.GetText("InfoDataImportCompleted"));
+                    MainWindow._controller.PublishUpdate(new Type[] { typeof(Controls.CbParameterControl) }, _importedParameters);
+                }
 
                 Close();
             }));
