@@ -26,11 +26,12 @@ namespace CheckBox5_1_Workbench.Windows
             {
                 foreach (var item in list)
                 {
-                    // This shortens item.Text on the bound object itself, not only the displayed
-                    // string, so longer texts are lost once the list is written back.
+                    // Only the displayed string is shortened; item.Text on the bound object
+                    // keeps its full text.
                     if (item.Text.Length > MaxLineLength)
-                        item.Text = item.Text.Substring(0, MaxLineLength);
-                    result.AppendLine(item.Text);
+                        result.AppendLine(item.Text.Substring(0, MaxLineLength));
+                    else
+                        result.AppendLine(item.Text);
                 }
             }
             return result.ToString();
