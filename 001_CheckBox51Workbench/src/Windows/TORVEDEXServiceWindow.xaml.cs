@@ -68,9 +68,10 @@ namespace CheckBox5_1_Workbench.Windows
                     // skips the counting and resends the same tag name.
                     if (_actTally != null && !String.IsNullOrEmpty(_actTally.SerialNr))
                     {
-                        // Parses the count the user typed; text that is not a whole number throws
-                        // here, inside the comm completion handler.
-                        int counter = int.Parse(tallyProgCounterTextBox.Text);
+                        // Parses the count the user typed; text that is not a whole number counts
+                        // as zero, so the sequence ends with the done message.
+                        int counter;
+                        int.TryParse(tallyProgCounterTextBox.Text, out counter);
                         counter--;
                         tallyProgCounterTextBox.Text = counter.ToString();
                         _settings.TallyNr++;
