@@ -163,10 +163,14 @@ namespace CheckBox5_1_Workbench.Windows
             if (item != null)
             {
                 // When the request is not sent (no user, empty name, or expiry declined), the loop
-                // stops here and the button keeps its current state.
+                // stops here and the button is re-enabled.
                 if (ProgTallyReq(item.Tag as DbUserModel) == true)
                 {
                     progButton.IsEnabled = false;
+                }
+                else
+                {
+                    progButton.IsEnabled = true;
                 }
             }
         }
