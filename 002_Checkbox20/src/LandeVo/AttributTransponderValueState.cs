@@ -51,6 +51,9 @@ namespace Checkbox20.LandeVo
       Troop troop = this.GetVar<Troop>("troop");
       this.troopNumber = troop.Number;
 
+      this.memberNumber = -1;
+      this.memberName = null;
+      this.memberTransponderSerial = null;
       if(this.ExistsVar("troopMember") == true)
       {
         var member = this.GetVar<TroopMember>("troopMember");
