@@ -104,7 +104,7 @@ namespace Checkbox20.LandeVo
                 clonedTroopMember = clonedTroop.GetMember( troopMember!.Number );
             }
 
-            tunedPressure = originalPressure = troop.RemainingPressure;
+            tunedPressure = originalPressure = captureScope == PressureCaptureScope.Member ? troopMember!.RemainingPressure : troop.RemainingPressure;
             switch( args.CaptureType )
             {
                 case CaptureType.Start:
