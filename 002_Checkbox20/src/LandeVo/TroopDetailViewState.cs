@@ -40,6 +40,7 @@ namespace Checkbox20.LandeVo
 
             // The member count sets the wrap limit; with no members the limit is -1.
             maxSelectedLineIdx = troop.MemberCount - 1;
+            selectedLineIdx = Math.Max(0, Math.Min(selectedLineIdx, maxSelectedLineIdx));
             stopwatch.Restart();
             // Set again on each entry because the instance is reused after returning from the
             // member view.
@@ -102,7 +103,8 @@ namespace Checkbox20.LandeVo
                 newView = true;
             }
 
-            if ( GetCommand<MainCommands>() == MainCommands.OkKeyPressed )
+            if ( GetCommand<MainCommands>() == MainCommands.OkKeyPressed
+                 && selectedLineIdx >= 0 && selectedLineIdx <= maxSelectedLineIdx )
             {
                 // Assumes Member is backed by a List and that selectedLineIdx is still within the
                 // member count.
