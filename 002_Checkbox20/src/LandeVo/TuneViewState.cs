@@ -56,6 +56,8 @@ namespace Checkbox20.LandeVo
                 troopMember = null;
             }
 
+            showDrawbackTime = false;
+
             // Entry from the drawback flow shows the target-reached view instead of the pressure
             // editor.
             if ( !String.IsNullOrEmpty((string)Args) && (string)Args == "Drawback")
