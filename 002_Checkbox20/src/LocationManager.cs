@@ -146,6 +146,7 @@ internal class LocationManager
         if (countryInfoItem != null)
         {
             countryInfoItem.Save(CurrentCountryInfoFile);
+            currentCountryInfo = countryInfoItem;
             File.Create(CbCommon.LocationSetFile).Close();
             DeviceControl.SetCountryCode(countryInfoItem.CountryCode);
         }
