@@ -128,7 +128,14 @@ namespace Checkbox20
                 {
                     if (handler != null)
                     {
-                        handler.Shutdown(SocketShutdown.Both);
+                        try
+                        {
+                            handler.Shutdown(SocketShutdown.Both);
+                        }
+                        catch (SocketException)
+                        {
+                            // The peer may already have reset or closed the connection.
+                        }
                         handler.Close();
                     }
                 }
