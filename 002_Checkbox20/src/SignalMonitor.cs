@@ -101,6 +101,7 @@ namespace Checkbox20 {
                 }
                 catch(Exception e) {
                     CbLogger.Error(typeof(SignalMonitor), e);
+                    Thread.Sleep(MonitoringInterval);
                 }
             }
         }
