@@ -620,6 +620,10 @@ public static class CbCommon
         if (!waitForExit)
             return string.Empty;
 
+        // Both streams are drained while waiting so the child cannot block on a full pipe.
+        var stdoutTask = process.StandardOutput.ReadToEndAsync();
+        var stderrTask = process.StandardError.ReadToEndAsync();
+
         // On timeout this throws and returns no partial output.
         if (!process.WaitForExit(timeout))
             throw new TimeoutException("Timeout during bash command: " + cmd + " occurred!");
@@ -631,9 +635,9 @@ public static class CbCommon
         if (process.StandardOutput != null)
         {
             string? line;
-            // Reading stops at the first empty line as well as at end of stream, so lines after a
-            // blank line are not returned.
-            while (!string.IsNullOrEmpty(line = process.StandardOutput.ReadLine()))
+            // Reading stops at end of stream; blank lines are kept.
+            var outReader = new StringReader(stdoutTask.Result);
+            while ((line = outReader.ReadLine()) != null)
             {
                 sb.Append(line);
                 sb.Append('\n');
@@ -644,7 +648,8 @@ public static class CbCommon
         if (process.StandardError != null)
         {
             string? line;
-            while (!string.IsNullOrEmpty(line = process.StandardError.ReadLine()))
+            var errReader = new StringReader(stderrTask.Result);
+            while ((line = errReader.ReadLine()) != null)
             {
                 sb.Append(line);
                 sb.Append('\n');
