@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using System.Reflection;
 using Syvetra.Tools;
 
@@ -77,7 +78,7 @@ public class Transponder
         TTKeyValueStr kvstr = new(KeyValStrSepChar, KeyValStrRelationChar);
 
         foreach (var propInfo in GetType().GetProperties())
-            kvstr.Add(propInfo.Name, propInfo.GetValue(this)?.ToString() ?? string.Empty);
+            kvstr.Add(propInfo.Name, Convert.ToString(propInfo.GetValue(this), CultureInfo.InvariantCulture) ?? string.Empty);
 
         return kvstr.ToString();
     }
