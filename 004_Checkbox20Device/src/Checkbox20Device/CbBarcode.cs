@@ -108,14 +108,20 @@ internal class CbBarcode
             // The byte count starts at 1 and is raised after each byte, so "counter > 16" means a
             // full 16-byte record has been collected.
             int counter = 1;
-            while (!_barcodeProcess.StandardOutput.EndOfStream)
+            while (true)
             {
                 if (_barcodeProcess.HasExited)
                 {
                     return;
                 }
 
-                var b = (byte)_barcodeProcess.StandardOutput.BaseStream.ReadByte();
+                var read = _barcodeProcess.StandardOutput.BaseStream.ReadByte();
+                if (read < 0)
+                {
+                    return;
+                }
+
+                var b = (byte)read;
 
                 t.Stop();
                 t.Start();
@@ -137,8 +143,6 @@ internal class CbBarcode
                     buf.Clear();
                 }
             }
-
-            _barcodeProcess.Close();
         }
         catch (Exception e)
         {
