@@ -121,7 +121,23 @@ internal class CbBluetooth
         }
         finally
         {
-            p?.StandardInput.WriteLine("scan off");
+            if (p != null)
+            {
+                try
+                {
+                    p.StandardInput.WriteLine("scan off");
+                    p.StandardInput.Close();
+
+                    if (!p.WaitForExit(BluetoothDaemonRestartTimeout))
+                    {
+                        p.Kill();
+                    }
+                }
+                finally
+                {
+                    p.Dispose();
+                }
+            }
         }
     }
 
