@@ -18,6 +18,7 @@ namespace Checkbox20Device
         const string _mediaPath = "/media/";
         private string _fwFilename = string.Empty;
         private static Process _updateProcess;
+        private static bool _isFinished;
         private Thread _updateThread;
         private string _currentProgressMessage = String.Empty;
 
@@ -56,7 +57,7 @@ namespace Checkbox20Device
                     var fwVersion = GetFwVersion(filename);
                     if (fwVersion != null)
                     {
-                        swVersions.Add(fwVersion, filename);
+                        swVersions[fwVersion] = filename;
                     }
                 }
             }
@@ -100,6 +101,7 @@ namespace Checkbox20Device
             {
                 CbLogger.Info(typeof(CbFirmwareUpdate), $"Start Firmwareupdate: {_fwFilename}");
 
+                _isFinished = false;
                 _updateThread = new Thread(StartFirmwareUpdateThread);
                 _updateThread.Name = "FirmwareUpdateThread";
                 _updateThread.Start();
@@ -113,15 +115,15 @@ namespace Checkbox20Device
 
         private void StartFirmwareUpdateThread()
         {
+            // While an install process exists, a second start returns here instead of
+            // launching another rauc.
+            if (_updateProcess != null)
+            {
+                return;
+            }
+
             try
             {
-                // While an install process exists, a second start returns here instead of
-                // launching another rauc.
-                if (_updateProcess != null)
-                {
-                    return;
-                }
-
                 _currentProgressMessage = String.Empty;
 
                 // ArgumentList passes the bundle path as one argument, so spaces in it don't split
@@ -141,6 +143,17 @@ namespace Checkbox20Device
                 };
                 _updateProcess.Start();
 
+                // Standard error is read in the background so a full pipe cannot stall rauc.
+                string pendingErrorLine = null;
+                _updateProcess.ErrorDataReceived += (s, args) =>
+                {
+                    if (args.Data != null)
+                    {
+                        Interlocked.Exchange(ref pendingErrorLine, args.Data);
+                    }
+                };
+                _updateProcess.BeginErrorReadLine();
+
                 // Holds the last line read from either stream, and it is logged as the message if
                 // the exit code is non-zero.
                 string errorMsg = string.Empty;
@@ -150,9 +163,9 @@ namespace Checkbox20Device
                     if (!_updateProcess.StandardOutput.EndOfStream)
                     {
                         errorMsg = _updateProcess.StandardOutput.ReadLine();
-                    } else if (!_updateProcess.StandardError.EndOfStream)
+                    } else if (Volatile.Read(ref pendingErrorLine) != null)
                     {
-                        errorMsg = _updateProcess.StandardError.ReadLine();
+                        errorMsg = Interlocked.Exchange(ref pendingErrorLine, null);
                     }
                     CbLogger.Info(typeof(CbFirmwareUpdate), $"Firmwareupdate Status: {errorMsg}");
 
@@ -167,6 +180,7 @@ namespace Checkbox20Device
                     }
                 }
                 _updateProcess.WaitForExit();
+                _isFinished = true;
 
                 if (_updateProcess.ExitCode == 0)
                 {
@@ -194,10 +208,10 @@ namespace Checkbox20Device
 
         public bool IsFinished()
         {
-            // False whenever no install process exists.
+            // Without an install process, reports whether the last one ran to its exit.
             if (_updateProcess == null)
             {
-                return false;
+                return _isFinished;
             }
             return _updateProcess.HasExited;
         }
