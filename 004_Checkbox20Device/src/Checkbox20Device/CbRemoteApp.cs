@@ -116,7 +116,7 @@ namespace Checkbox20Device
             foreach (String segment in dataSegmentList)
             {
                 CbLogger.Debug(typeof(CbRemoteApp), string.Format("ParseLpcRequest data segment: " + segment));
-                String[] keyValueStr = segment.Split('=', StringSplitOptions.RemoveEmptyEntries);
+                String[] keyValueStr = segment.Split('=');
                 responseData.Add(keyValueStr.First(), keyValueStr.Last());
             }
             return responseData;
@@ -184,6 +184,10 @@ namespace Checkbox20Device
 
                         var responseData = ParseLpcRequest(response);
                         if (responseData == null)
+                        {
+                            return null;
+                        }
+                        if (!responseData.ContainsKey("SERIAL"))
                         {
                             return null;
                         }
