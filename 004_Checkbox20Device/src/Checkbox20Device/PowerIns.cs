@@ -84,11 +84,11 @@ namespace Checkbox20Device
             this.currentWpsState = lastWpsInState = CbBattery.GetInstance().PowerSupplyState.WpsInState;
             this.wpsTriggerDebouncingCountDown.HasFinished += new System.EventHandler(this.WpsTriggerDebouncingCountDown_HasFinished);
 
-            // The initial active line is chosen by priority: Wps, then Aux, then Usb. If none is
-            // on, it stays Unknown.
+            // The initial active line is chosen by priority: Wps, then Aux, then Usb. Wps is left
+            // Unknown here so that Enable activates it. If none is on, it stays Unknown.
             if (CbBattery.GetInstance().PowerSupplyState.WpsInState)
             {
-                currentActivePowerLine = Checkbox20_CommonTypes.CbCommon.PowerInLines.Wps;
+                currentActivePowerLine = Checkbox20_CommonTypes.CbCommon.PowerInLines.Unknown;
             }
             else if (CbBattery.GetInstance().PowerSupplyState.HomeState)
             {
