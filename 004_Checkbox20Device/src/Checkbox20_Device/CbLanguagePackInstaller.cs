@@ -50,15 +50,26 @@ namespace Checkbox20_Device
             // not from an earlier extraction.
             CbCommon.Bash("rm " + LangPackTmpDirectory + " -rf");
 
-            using (ZipFile zip = ZipFile.Read(filename))
+            try
             {
-                zip.Password = "<LANGUAGE_PACK_ZIP_PASSWORD>";
-                zip.ExtractSelectedEntries("name=" + LangInfoFilename, null, LangPackTmpDirectory);
+                using (ZipFile zip = ZipFile.Read(filename))
+                {
+                    zip.Password = "<LANGUAGE_PACK_ZIP_PASSWORD>";
+                    zip.ExtractSelectedEntries("name=" + LangInfoFilename, null, LangPackTmpDirectory);
+                }
+
+                string content = File.ReadAllText(LangPackTmpDirectory + "/" + LangInfoFilename);
+
+                return content;
             }
-
-            string content = File.ReadAllText(LangPackTmpDirectory + "/" + LangInfoFilename);
-
-            return content;
+            catch (ZipException)
+            {
+                return string.Empty;
+            }
+            catch (IOException)
+            {
+                return string.Empty;
+            }
         }
 
         /// <summary>
