@@ -302,6 +302,7 @@ namespace Checkbox20_Device
                                         if (CbBattery.GetInstance().IsLowBattery())
                                         {
                                             this.ActBrightnessPercent = LowBatteryBrightnessPercent;
+                                            calculatedAutoBrightness = this.ActBrightness;
                                             brightnessChange = BrightnessChange.None;
                                         }
                                         else
