@@ -27,6 +27,7 @@ class SpeechSequence
 class SpeechPlayScheduler : Dictionary<int, SpeechSequence>
 {
     private int idCounter;
+    private readonly object scheduleLock = new object();
     
     /// <summary>
     /// Plays the whole file list at least once, then once more per remaining retry, pausing
@@ -61,9 +62,12 @@ class SpeechPlayScheduler : Dictionary<int, SpeechSequence>
         {
             // The entry is removed here even after an exception, so Stop on a finished id finds
             // nothing and does nothing.
-            if (ContainsKey(speechSequence.Id))
+            lock (scheduleLock)
             {
-                Remove(speechSequence.Id);
+                if (ContainsKey(speechSequence.Id))
+                {
+                    Remove(speechSequence.Id);
+                }
             }
         }
     }
@@ -74,9 +78,14 @@ class SpeechPlayScheduler : Dictionary<int, SpeechSequence>
     /// </summary>
     public int Schedule(string[] audioFiles, int retryCounter, int retryPause)
     {
-        var id = idCounter++;
-        var speechSequence = new SpeechSequence(id, audioFiles, retryCounter, retryPause);
-        Add(id, speechSequence);
+        int id;
+        SpeechSequence speechSequence;
+        lock (scheduleLock)
+        {
+            id = idCounter++;
+            speechSequence = new SpeechSequence(id, audioFiles, retryCounter, retryPause);
+            Add(id, speechSequence);
+        }
         
         ThreadPool.QueueUserWorkItem(SpeechPlayTask, speechSequence, true);
         return id;
@@ -84,11 +93,14 @@ class SpeechPlayScheduler : Dictionary<int, SpeechSequence>
 
     public void Stop(int id)
     {
-        if (ContainsKey(id))
+        lock (scheduleLock)
         {
-            // Trigger async abortion of ongoing speech play task.
-            this[id].IsTerminationRequested = true;
-            // Clean up will be done by the task itself.
+            if (ContainsKey(id))
+            {
+                // Trigger async abortion of ongoing speech play task.
+                this[id].IsTerminationRequested = true;
+                // Clean up will be done by the task itself.
+            }
         }
     }
 }
