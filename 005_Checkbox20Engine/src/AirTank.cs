@@ -18,8 +18,11 @@ namespace Checkbox20.Engine
         private const char KeyValStrRelationChar = '+';
 
         #region ---> Properties ---
+        [DataMember]
         public decimal Pressure { get; set; }
+        [DataMember]
         public decimal Reserve { get; set; }
+        [DataMember]
         public decimal Volume { get; set; }
         #endregion
 
@@ -70,7 +73,7 @@ namespace Checkbox20.Engine
             foreach (var property in GetType().GetProperties())
             {
                 // A null value is written as an empty string rather than leaving the key out.
-                air_tank.Add(property.Name, property.GetValue(this)?.ToString() ?? string.Empty);
+                air_tank.Add(property.Name, TypeDescriptor.GetConverter(property.PropertyType).ConvertToInvariantString(property.GetValue(this)) ?? string.Empty);
             }
             return air_tank.ToString();
         }
