@@ -26,6 +26,8 @@ namespace Checkbox20.Engine
         private int actionsIdx = 0;
         // the troop to open
         private Troop? openingTroop = null;
+        // flag if stored actions are being replayed
+        private bool isReplaying = false;
 
         #region ---> public properties ---
 
@@ -58,6 +60,10 @@ namespace Checkbox20.Engine
             {
                 // The action is recorded only while a handler is attached, so with no subscriber
                 // nothing reaches the protocol.
+                if (isReplaying)
+                {
+                    return;
+                }
                 actions.Add(e);
                 ActionOccurred(this, e);
             }
@@ -233,12 +239,28 @@ namespace Checkbox20.Engine
             actions.AddActions(rawKvStr);
             // Adding actions triggers replay right away, so the engine state follows the action
             // list.
-            OperateActions();
+            isReplaying = true;
+            try
+            {
+                OperateActions();
+            }
+            finally
+            {
+                isReplaying = false;
+            }
         }
         public void AddAction(TroopActionEventArgs action)
         {
             actions.AddAction(action);
-            OperateActions();
+            isReplaying = true;
+            try
+            {
+                OperateActions();
+            }
+            finally
+            {
+                isReplaying = false;
+            }
         }
         /// <summary>
         /// This only advances the troops that are already in the list, and the troop still being
