@@ -83,8 +83,8 @@ namespace Checkbox20.Engine
         }
         public void SetActPercentValue(DateTimeOffset actTime, decimal value)
         {
-            // This uses the current total, not the start total, so repeated calls compound.
-            var dutyTimeMinutes = (decimal)dutyTimeSpan.TotalMinutes;
+            // This uses the start total, matching the base used by GetActPercentValue.
+            var dutyTimeMinutes = (decimal)startDutyTimeSpan.TotalMinutes;
             dutyTimeMinutes = Math.Round(dutyTimeMinutes / 100 * value, 2);
             SetActValue(actTime, new TimeSpan((long)(dutyTimeMinutes * TimeSpan.TicksPerMinute)));
         }
