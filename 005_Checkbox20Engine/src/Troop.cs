@@ -308,6 +308,7 @@ public class Troop : ICloneable
 	public object Clone()
 	{
 		var clone = new Troop(Number, Name, Status, parameter);
+		clone.isSafetyTroop = isSafetyTroop;
 
 		foreach (var tm in troopMembers)
 		{
@@ -354,9 +355,9 @@ public class Troop : ICloneable
 
 					RemainingPercent = deviceMinRemainingPercent;
 
-					// Zero is taken as "not set yet", so a member at zero pressure is overridden
-					// by the next member's pressure.
-					if (RemainingPressure == decimal.Zero ||
+					// The first member sets the starting value; later members replace it only
+					// when lower.
+					if (ReferenceEquals(troopMember, troopMembers[0]) ||
 					    troopMember.RemainingPressure < RemainingPressure)
 					{
 						RemainingPressure = troopMember.RemainingPressure;
@@ -457,8 +458,7 @@ public class Troop : ICloneable
 						// gone by now, e.g. after StartOperation cleared the list.
 						if (!currentAlarms.TryDequeue(out var alarm))
 						{
-							throw new InvalidOperationException(
-								$"troop{Number}: could not dequeue confirmed alarm!");
+							break;
 						}
 
 						RaiseAlarmActionOccurred(actTime, alarm, CbxEventType.AlarmAckn);
