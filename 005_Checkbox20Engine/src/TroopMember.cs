@@ -251,7 +251,7 @@ namespace Checkbox20.Engine
 
             keyValueStrArgs.Add("MNR", this.Number.ToString());
             keyValueStrArgs.Add("MNAME", this.Name);
-            keyValueStrArgs.Add("TIME", ((uint)this.RemainingDutyTime.TotalMilliseconds).ToString());
+            keyValueStrArgs.Add("TIME", ((uint)Math.Max(0, this.RemainingDutyTime.TotalMilliseconds)).ToString());
             keyValueStrArgs.Add("PRESSURE", ((uint)this.RemainingPressure).ToString());
             keyValueStrArgs.Add("UNIT", this.IsInPercentMode ? "%" : this.parameter.PressureUnit);
 
