@@ -18,9 +18,10 @@ namespace evrilix.Reporting.Wpf
         {
             var valueString = value.ToString();
 
-            // Drops the last character on the assumption that it is "%". Text that cannot be
+            // Drops the last character when it is "%". Text that cannot be
             // parsed falls back to a factor of 1.
-            valueString = valueString.Substring(0, valueString.Length - 1);
+            if (valueString.EndsWith("%"))
+                valueString = valueString.Substring(0, valueString.Length - 1);
 
             var result = 0.0;
             try
