@@ -49,7 +49,7 @@ namespace evrilix.Reporting.Wpf
             bool forceRange = true;
             switch (format)
             {
-                case "emf": format = "PICTURE_TIFF"; break;
+                case "emf": format = "PICTURE_EMF"; break;
                 case "jpg": format = "PICTURE_JPEG"; break;
                 case "png": format = "PICTURE_PNG"; break;
                 // Multi-page TIFF and unknown formats get no range, so the whole document is
