@@ -119,6 +119,10 @@ namespace Prinozo.FWLoader
                                     xmlReader.ReadEndElement();
                                 }
                             }
+                            else
+                            {
+                                xmlReader.Skip();
+                            }
                             base.Add(key, value);
 
                             xmlReader.ReadEndElement();
