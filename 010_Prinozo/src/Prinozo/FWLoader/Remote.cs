@@ -123,6 +123,8 @@ namespace Prinozo.FWLoader
                 catch (Exception ex)
                 {
                     Log.LogError(LoggingName, "Remote:Open-Exception", ex);
+                    Comm = null;
+                    FwComm = null;
                     // Rethrowing with 'throw ex' resets the stack trace to this method; the logged
                     // exception above keeps the original trace.
                     throw ex;
