@@ -22,10 +22,9 @@ namespace Asm_LorvoNor
         public void ExportProtocol(List<CbExportProtocolModel> pList, Dictionary<string, string> settings)
         {
             ParseSettings(settings);
-            // Single quotes are removed, while double quotes on the next line become spaces rather
-            // than being removed.
+            // Single quotes and double quotes are removed.
             _exportPath = _exportPath.Replace("'", string.Empty);
-            _exportPath = _exportPath.Replace('\"', ' ');
+            _exportPath = _exportPath.Replace("\"", string.Empty);
             // The path must be non-empty and its parent directory must already exist; no directory
             // is created.
             if (_exportPath.Length == 0 || !Directory.Exists(Path.GetDirectoryName(_exportPath)))
@@ -67,8 +66,11 @@ namespace Asm_LorvoNor
         private static void ParseSettings(Dictionary<string, string> settings)
         {
             // Only the keys "p", "o" and "x" are read and others are ignored. For "o" and "x" the
-            // mere presence of the key turns the option on, whatever its value, and the static
-            // flags stay set for later calls.
+            // mere presence of the key turns the option on, whatever its value, and the path and
+            // flags are reset on each call.
+            _exportPath = string.Empty;
+            _overwriteFile = false;
+            _exportXsd = false;
             foreach (KeyValuePair<string, string> pair in settings)
             {
                 switch (pair.Key)
