@@ -64,7 +64,7 @@ namespace Syvetra.Tools
             }
             else if (value.StartsWith("{") && value.EndsWith("}"))
             {
-                value = value.Trim('{', '}');
+                value = value.Substring(1, value.Length - 2);
                 keyValueStrValues.Clear();
                 keyValueStrValues.Add(new TTKeyValueStr(separatorChar, relationChar, value));
                 BackFieldType = typeof(TTKeyValueStr);
