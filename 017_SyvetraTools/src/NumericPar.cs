@@ -16,7 +16,7 @@ namespace Syvetra.Tools
         /// building for each NumericPar-instances.
         /// </summary>
         [NonSerialized()]
-        private readonly Comparer<T> comparer = Comparer<T>.Default;
+        private static readonly Comparer<T> comparer = Comparer<T>.Default;
 
         /// <summary>
         /// Backing field is written directly by the constructor, so the default value is stored
