@@ -1052,8 +1052,8 @@ namespace CheckBox5_1_Workbench.Comm
 
                 // The lock is held for the whole request, so a multi-step exchange such as a
                 // protocol read or the user data download is never interleaved with another
-                // request. If the wait times out, nothing is sent and e is returned with neither a
-                // result nor HasError set.
+                // request. If the wait times out, nothing is sent and e is returned with HasError
+                // set.
                 if (commMutex.WaitOne(MutexTimeout, true))
                 {
                     try
@@ -1545,6 +1545,8 @@ namespace CheckBox5_1_Workbench.Comm
                         commMutex.ReleaseMutex();
                     }
                 }
+                else
+                    e.HasError = true;
             }
             catch (Exception ex)
             {
