@@ -2353,7 +2353,7 @@ namespace CheckBox5_1_Workbench.Data
                 }
                 else
                 {
-                    DbUserModel dbUser = GetUserList(false).Where(f => f.Tally.SerialNr == tallyNr).FirstOrDefault();
+                    DbUserModel dbUser = GetUserList(false).Where(f => f.Tally != null && f.Tally.SerialNr == tallyNr).FirstOrDefault();
                     if (dbUser != null)
                         return dbUser;
 

@@ -110,7 +110,7 @@ namespace CheckBox5_1_Workbench.Windows
             {
                 // A serial number with no matching user having HasAbility2 is dropped from the
                 // selection and reported to the user once, one number per line.
-                if (tallyList.FirstOrDefault(f => f.Tally.SerialNr == tallyNr) == null)
+                if (tallyList.FirstOrDefault(f => f.Tally != null && f.Tally.SerialNr == tallyNr) == null)
                 {
                     missingTallies +=  $"{tallyNr}\n";
                     _logKeeperTallyList.Remove(tallyNr);
