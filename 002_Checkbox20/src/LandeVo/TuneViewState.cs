@@ -65,7 +65,7 @@ namespace Checkbox20.LandeVo
                 showDrawbackTime = true;
             }
 
-            decimal currentPressure = troop.RemainingPressure;
+            decimal currentPressure = troopMember?.RemainingPressure ?? troop.RemainingPressure;
             
             // Rounds up to the next step so up and down land on whole steps, e.g. 183 with step 10
             // gives ceiling(18.3)=19, times 10 = 190.
