@@ -232,9 +232,9 @@ internal class CbBattery
             }
             catch (Exception excep)
             {
-                // The error is logged and the loop continues. A failing pass skips the wait, so
-                // the next pass starts at once.
+                // The error is logged and the loop continues after the same wait as a pass.
                 CbLogger.Error(typeof(CbBattery), excep);
+                measureThreadWaitHandle.WaitOne(BatteryMeasureInterval);
             }
         }
     }
