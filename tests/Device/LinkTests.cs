@@ -36,4 +36,10 @@ public class LinkTests(DaemonRun run)
         CbBattery.GetInstance().MeasureBatteryLevel();
         Assert.Equal(70, Checkbox20.DeviceControl.GetBatteryLevel());
     }
+
+    [DeviceFact]
+    public void BashReturnsAllOutputLinesAlsoAfterABlankLine()
+    {
+        Assert.Equal("a\n\nb\ne\n\nf\n", CbCommon.Bash("printf 'a\\n\\nb\\n'; printf 'e\\n\\nf\\n' >&2"));
+    }
 }

@@ -167,5 +167,19 @@ public class OperationTests
 
         var tune = device.Protocol()["TROOPS"].Array.Single()["EVENTS"].Array.Single(e => (string)e["TYPE"] == "6");
         Assert.Contains("MNAME~M1002", (string)tune["ARGS"]);
+
+        // The line chosen in a larger troop is kept within a smaller troop's members.
+        Register(device, 1, "2001", "2002", "2003");
+        device.WaitTroops(TroopStatus.Standby, TroopStatus.Standby);
+        device.Key("down", "ok");
+        device.Choose(Menu.ShowTroopDetailView);
+        device.WaitView(View.TroopDetail);
+        device.Key("down", "cancel");
+        device.WaitTroops(TroopStatus.Standby, TroopStatus.Standby);
+        device.Key("up", "ok");
+        device.Choose(Menu.ShowTroopDetailView);
+        device.WaitView(View.TroopDetail, s => s["NAME"] == "1");
+        device.Key("ok");
+        device.WaitView(View.MemberDetail);
     }
 }
