@@ -9,7 +9,7 @@ using static Tests.Troops.RegisterTroopTests;
 namespace Tests.Troops;
 
 /// <summary>
-/// J18-J21: alarms, signing a troop out, aborting, removing it; the operation ends with the last troop.
+/// Alarms, signing a troop out, aborting, removing it; the operation ends with the last troop.
 /// </summary>
 [Collection("TroopDevice")]
 public class AlarmAndSignOutTests

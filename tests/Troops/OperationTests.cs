@@ -9,7 +9,7 @@ using static Tests.Troops.RegisterTroopTests;
 namespace Tests.Troops;
 
 /// <summary>
-/// J10-J17: the operation overview and each troop's action menu.
+/// The operation overview and each troop's action menu.
 /// </summary>
 [Collection("TroopDevice")]
 public class OperationTests

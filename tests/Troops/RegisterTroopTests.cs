@@ -7,7 +7,7 @@ using Notice = Checkbox20.CbRemote.UiNotificationId;
 namespace Tests.Troops;
 
 /// <summary>
-/// J7-J9: a troop registered with the transponder key, from Idle or the overview.
+/// A troop registered with the transponder key, from Idle or the overview.
 /// </summary>
 [Collection("TroopDevice")]
 public class RegisterTroopTests
