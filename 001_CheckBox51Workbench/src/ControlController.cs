@@ -80,11 +80,11 @@ namespace CheckBox5_1_Workbench
                 }
                 // A fresh worker is started per load. Its handlers are detached in the completion
                 // handler.
-                System.ComponentModel.BackgroundWorker test = new BackgroundWorker();
-                test.DoWork += worker_DoWork;
-                test.RunWorkerCompleted += worker_RunWorkerCompleted;
+                System.ComponentModel.BackgroundWorker worker = new BackgroundWorker();
+                worker.DoWork += worker_DoWork;
+                worker.RunWorkerCompleted += worker_RunWorkerCompleted;
                 // ... then start the initialization
-                test.RunWorkerAsync(new WorkData(control));
+                worker.RunWorkerAsync(new WorkData(control));
                 
             }
             else if (syncInitializer != null)

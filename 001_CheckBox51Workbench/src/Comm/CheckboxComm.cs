@@ -1804,10 +1804,10 @@ namespace CheckBox5_1_Workbench.Comm
         private static Dictionary<string, int> ParseProtocolDefinitions(string line)
         {
             Dictionary<string, int> retVal = new Dictionary<string, int>();
-            var test = line.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
-            foreach (var vstring in test)
+            var definitions = line.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
+            foreach (var definition in definitions)
             {
-                var singleValue = vstring.Split(new char[] { ':' });
+                var singleValue = definition.Split(new char[] { ':' });
                 // Each definition entry is split on ':' and the third part is taken as the field
                 // width in characters; the first part is the field key. A repeated key throws from
                 // Dictionary.Add, and an entry with fewer than three parts throws IndexOutOfRange.

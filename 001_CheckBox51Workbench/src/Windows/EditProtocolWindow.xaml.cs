@@ -187,17 +187,17 @@ namespace CheckBox5_1_Workbench.Windows
 
             this.stackMembers.Children.Clear();
             this.stackMembers.Orientation = Orientation.Horizontal;
-            Dictionary<string, string> memberDick;
+            Dictionary<string, string> tallyNames;
             // Maps tally serial numbers to display names; a serial missing from this map throws
             // KeyNotFoundException in the loop below.
-            memberDick = DbInterface.GetTallyNamesFromProtocolSquad(editProtocolModel.Protocol);
+            tallyNames = DbInterface.GetTallyNamesFromProtocolSquad(editProtocolModel.Protocol);
             // One vertical stack per team, laid side by side in stackMembers.
             foreach (DbTeamModel team in editProtocolModel.Protocol.GetTeamMembers())
             {
                 StackPanel sp = new StackPanel();
                 foreach (string teamMember in team.TallyNrList) // als Tag wird die SerialNr übergeben
                 {
-                    sp.Children.Add(AddTallyButton(memberDick[teamMember], teamMember));
+                    sp.Children.Add(AddTallyButton(tallyNames[teamMember], teamMember));
                 }
                 this.stackMembers.Children.Add(sp);
             }

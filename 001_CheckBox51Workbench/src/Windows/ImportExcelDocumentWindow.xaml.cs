@@ -261,13 +261,13 @@ namespace CheckBox5_1_Workbench.Windows
                                                     continue;
                                                 }
 
-                                                double test;
-                                                if (!double.TryParse(cellValueObj.ToString(), out test))
+                                                double oaDate;
+                                                if (!double.TryParse(cellValueObj.ToString(), out oaDate))
                                                 {
                                                     continue;
                                                 }
 
-                                                currentUser.Tally.AddToUserTimeStamp = DateTime.FromOADate(test);
+                                                currentUser.Tally.AddToUserTimeStamp = DateTime.FromOADate(oaDate);
                                                 continue;
                                             case "TallyNr":
                                                 if (cellValueObj == null)

@@ -436,8 +436,8 @@ namespace Checkbox20Device
 
                 case REQ_DeviceControl.GET_BATTERY_SAFETY_OFF_FLAG:
                     {
-                        Boolean charging = CbBattery.GetInstance().IsWarnBattery();
-                        plRsp.Add("data", charging == true ? 1 : 0);
+                        Boolean warnBattery = CbBattery.GetInstance().IsWarnBattery();
+                        plRsp.Add("data", warnBattery == true ? 1 : 0);
                         return plRsp;
                     }
 

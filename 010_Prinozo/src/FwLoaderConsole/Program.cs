@@ -142,11 +142,11 @@ namespace FwLoaderConsole
             if(fileName.Contains("fw_"))
             {
                 FwFolderPath = fwFolderPath;
-                string[] test = fileName.Split('_');
-                if (test.Length == 4)
+                string[] parts = fileName.Split('_');
+                if (parts.Length == 4)
                 {
-                    DeviceName = test[1];
-                    VersionString = test[3];
+                    DeviceName = parts[1];
+                    VersionString = parts[3];
                 }
                 else
                 {
