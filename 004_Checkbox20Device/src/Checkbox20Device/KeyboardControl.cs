@@ -70,27 +70,27 @@ namespace Checkbox20Device
 				{
 					// Up to three attempts 25 ms apart, each on a new connection; after the third
 					// failure the event is lost.
-					int num = 3;
-					while (num > 0)
+					int triesLeft = 3;
+					while (triesLeft > 0)
 					{
 						try
 						{
 							CbLogger.Debug(typeof(KeyboardControl), $"Send KeyEvent (Key={key}({(uint)key}), Status{keyStatus})");
-							IPEndPoint remoteEP = ((!_isDebug) ? new IPEndPoint(CbCommon.LocalHostIpAddress, 5558) : new IPEndPoint(CbCommon.DebugDevelopmentPcIpAddress, 5558));
+							IPEndPoint remoteEP = ((!_isDebug) ? new IPEndPoint(CbCommon.LocalHostIpAddress, CbCommon.PortAppKeyboardListener) : new IPEndPoint(CbCommon.DebugDevelopmentPcIpAddress, CbCommon.PortAppKeyboardListener));
                             Socket socket = new Socket(remoteEP.AddressFamily, SocketType.Stream, ProtocolType.Tcp) { SendTimeout = 500, ReceiveTimeout = 500 };
                             socket.Connect(remoteEP);
-							TTKeyValueStr tTKeyValueStr = new TTKeyValueStr(';', '=');
-							tTKeyValueStr.Add("req", 1L);
-							tTKeyValueStr.Add("KEY", (uint)key);
-							tTKeyValueStr.Add("STATUS", (uint)keyStatus);
-							byte[] bytes = Encoding.ASCII.GetBytes(tTKeyValueStr.ToString());
+							TTKeyValueStr message = new TTKeyValueStr(';', '=');
+							message.Add("req", 1L);
+							message.Add("KEY", (uint)key);
+							message.Add("STATUS", (uint)keyStatus);
+							byte[] bytes = Encoding.ASCII.GetBytes(message.ToString());
 							socket.Send(bytes);
 							socket.Close();
 							return;
 						}
 						catch (Exception ex)
 						{
-							num--;
+							triesLeft--;
 							CbLogger.Error(typeof(KeyboardControl), ex);
 							Thread.Sleep(25);
 						}
@@ -122,18 +122,16 @@ namespace Checkbox20Device
 				key.Pressed = false;
 				return;
 			}
-			if (value == 2)
+			if (value == RepeatKeyValue)
 			{
 				if (gpioPin == CbCommon.GpioList.Up || gpioPin == CbCommon.GpioList.Down)
 				{
 					// Post-decrement: a repeat acts only when the counter was 0, then resets it to
 					// 2, so every third repeat beeps and resends Initial. A fresh press sets it to
 					// 0, so the first repeat acts at once.
-					int num = repeatIntervallCounter;
-					repeatIntervallCounter = num - 1;
-					if (num == 0)
+					if (repeatIntervallCounter-- == 0)
 					{
-						repeatIntervallCounter = 2;
+						repeatIntervallCounter = RepeatIntervallCount;
 						DeviceControl.GetInstance().StartPiepsSignal(222000, 150);
 						SendKeyEvent(gpioPin, CbCommon.KeyStatus.Initial);
 					}
@@ -166,8 +164,8 @@ namespace Checkbox20Device
 			while (stopwatch.ElapsedMilliseconds < timeout)
 			{
 				// Remaining time is recomputed, so a wrong key does not restart the full timeout.
-				int num = (int)((long)timeout - stopwatch.ElapsedMilliseconds);
-				if (num <= 0 || !autoResetEvent.WaitOne(num))
+				int remainingMs = (int)(timeout - stopwatch.ElapsedMilliseconds);
+				if (remainingMs <= 0 || !autoResetEvent.WaitOne(remainingMs))
 				{
 					break;
 				}
@@ -223,19 +221,19 @@ namespace Checkbox20Device
 				pauseStopWatch.Stop();
 				switch (e.Code)
 				{
-				case 103:
+				case KeyUpCode:
 					OperateKey(_keyboard.Up, CbCommon.GpioList.Up, e.Value);
 					break;
-				case 108:
+				case KeyDownCode:
 					OperateKey(_keyboard.Down, CbCommon.GpioList.Down, e.Value);
 					break;
-				case 352:
+				case KeyOkCode:
 					OperateKey(_keyboard.Yes, CbCommon.GpioList.Yes, e.Value);
 					break;
-				case 45:
+				case KeyNoCode:
 					OperateKey(_keyboard.No, CbCommon.GpioList.No, e.Value);
 					break;
-				case 20:
+				case KeyTransponderCode:
 					OperateKey(_keyboard.Tally, CbCommon.GpioList.Tally, e.Value);
 					break;
 				}
