@@ -54,11 +54,11 @@ namespace Checkbox20
                         {
                             if (CbCommon.Status == SystemStatus.systemstatus_development)
                             {
-                                _communicator = new Communicator($">tcp://{CbCommon.DebugDeviceIpAddress}:{5557}");
+                                _communicator = new Communicator($">tcp://{CbCommon.DebugDeviceIpAddress}:{CbCommon.PortDeviceListener}");
                             }
                             else
                             {
-                                _communicator = new Communicator($">tcp://{CbCommon.LocalHostIpAddress}:{5557}");
+                                _communicator = new Communicator($">tcp://{CbCommon.LocalHostIpAddress}:{CbCommon.PortDeviceListener}");
                             }
                         }
 

@@ -44,9 +44,9 @@ namespace Checkbox20
             // In development status the listener binds to the development PC address instead of
             // localhost, both on port 5558.
             if (CbCommon.Status == SystemStatus.systemstatus_development)
-                localEndPoint = new IPEndPoint(DebugDevelopmentPcIpAddress, 5558);
+                localEndPoint = new IPEndPoint(DebugDevelopmentPcIpAddress, PortAppKeyboardListener);
             else
-                localEndPoint = new IPEndPoint(LocalHostIpAddress, 5558);
+                localEndPoint = new IPEndPoint(LocalHostIpAddress, PortAppKeyboardListener);
 
             CbLogger.Info(typeof(KeyboardControl), $"Start Listener KeyBoard {localEndPoint}");
             
@@ -57,7 +57,7 @@ namespace Checkbox20
             // Bind the socket to the local endpoint and listen for incoming connections.  
             listener.Bind(localEndPoint);
             listener.Listen(10);
-            CbLogger.Debug(typeof(DeviceControl), String.Format("Keyboard Listener at: {0}:{1}", localEndPoint.Address, 5558));
+            CbLogger.Debug(typeof(DeviceControl), String.Format("Keyboard Listener at: {0}:{1}", localEndPoint.Address, PortAppKeyboardListener));
             // Start listening for connections.  
             while (true)
             {

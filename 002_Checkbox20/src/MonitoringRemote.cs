@@ -25,7 +25,7 @@ internal class MonitoringRemote
     /// </summary>
     private const int RemoteActivityBlinkInterval = 3000; //3 seconds
     private const int RemoteActivityTimeout = 5000; //5 seconds
-    private const int MonitoringPort = 5560;
+    private const int MonitoringPort = CbCommon.PortMonitoringRemoteListener;
 
     /// <summary>
     /// Written by the listener thread and read by the blink thread without locking.

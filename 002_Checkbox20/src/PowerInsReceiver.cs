@@ -90,9 +90,9 @@ namespace Checkbox20
             // Debug mode binds to the development PC address, otherwise only to localhost, both on
             // port 5561.
             if (CbCommon.Status == SystemStatus.DEBUG)  // nur zum Entwickeln
-                endPoint = new(DebugDevelopmentPcIpAddress, 5561);
+                endPoint = new(DebugDevelopmentPcIpAddress, PortAppPowerInsListener);
             else
-                endPoint = new(LocalHostIpAddress, 5561);
+                endPoint = new(LocalHostIpAddress, PortAppPowerInsListener);
 
             CbLogger.Info(typeof(PowerInsReceiver), $"Start PowerIns Listener {endPoint}");
 

@@ -55,7 +55,7 @@ namespace Checkbox20.LandeVo
                 // Round the operation time to the nearest whole second.
                 // Das Ts Intervall ist sekundengenau auf voller Sekunde
                 var currentDateTimeOffset = DateTimeOffset.Now;
-                currentDateTimeOffset = new DateTimeOffset((currentDateTimeOffset.Ticks + 5000000L + 1) / 10000000L * 10000000,
+                currentDateTimeOffset = new DateTimeOffset((currentDateTimeOffset.Ticks + 5000000L + 1) / SecondTicks * SecondTicks,
                                                            currentDateTimeOffset.Offset);
 
                 OperationContext.Instance.Operate(currentDateTimeOffset);

@@ -111,8 +111,8 @@ namespace Checkbox20Device
         {
             StringBuilder request = new StringBuilder();
 
-            request.Append((char)0x02);
-            request.Append(string.Format("{0:X2}", (int)reqNr));
+            request.Append((char)CbCommon.Remote.STX);
+            request.Append(string.Format("{0:X2}", reqNr));
             request.Append(";");
             if (!string.IsNullOrEmpty(data))
             {
@@ -121,7 +121,7 @@ namespace Checkbox20Device
             request.Append(";");
             byte cs = CbCommon.GetChecksum(request);
             request.Append(string.Format("{0:X2};", (int)cs));
-            request.Append((char)0x03);
+            request.Append((char)CbCommon.Remote.ETX);
 
             return request.ToString();
         }
@@ -160,7 +160,7 @@ namespace Checkbox20Device
                     char c = (char)next;
                     // Bytes before STX are skipped; the returned frame includes both STX and ETX.
                     // An ETX seen before any STX ends the loop with an empty response.
-                    if (c == 0x02)
+                    if (c == (char)CbCommon.Remote.STX)
                     {
                         startRecived = true;
                     }
@@ -168,7 +168,7 @@ namespace Checkbox20Device
                     {
                         response.Append(c);
                     }
-                    if (c == 0x03)
+                    if (c == (char)CbCommon.Remote.ETX)
                     {
                         break;
                     }

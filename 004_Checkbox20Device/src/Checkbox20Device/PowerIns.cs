@@ -262,11 +262,11 @@ namespace Checkbox20Device
                                 {
                                     // Debug mode sends to the development PC instead of localhost.
                                     // The port is the same.
-                                    serverEndPoint = new IPEndPoint(Checkbox20_CommonTypes.CbCommon.DebugDevelopmentPcIpAddress, 5561);
+                                    serverEndPoint = new IPEndPoint(Checkbox20_CommonTypes.CbCommon.DebugDevelopmentPcIpAddress, Checkbox20_CommonTypes.CbCommon.PortAppPowerInsListener);
                                 }
                                 else
                                 {
-                                    serverEndPoint = new IPEndPoint(Checkbox20_CommonTypes.CbCommon.LocalHostIpAddress, 5561);
+                                    serverEndPoint = new IPEndPoint(Checkbox20_CommonTypes.CbCommon.LocalHostIpAddress, Checkbox20_CommonTypes.CbCommon.PortAppPowerInsListener);
                                 }
 
                                 clientSocket = new Socket(serverEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);

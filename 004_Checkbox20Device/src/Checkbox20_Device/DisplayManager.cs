@@ -316,7 +316,7 @@ namespace Checkbox20_Device
                                                 // MaxBrightness 3500 and adc 1000, (2000 * 1000 /
                                                 // 2000) + 1500 = 2500. Values above 2000 give more
                                                 // than MaxBrightness, which the setter clamps.
-                                                int newAutoBrightness = (this.MaxBrightness - DisplayManager.MinAutoBrightness) * adcValue / 2000 + DisplayManager.MinAutoBrightness;
+                                                int newAutoBrightness = (this.MaxBrightness - DisplayManager.MinAutoBrightness) * adcValue / MaxSensorValue + DisplayManager.MinAutoBrightness;
                                             
                                                 CbLogger.Debug(typeof(DisplayManager), $"New auto-brightness: {newAutoBrightness}, old: {calculatedAutoBrightness}");
                                             
