@@ -71,9 +71,7 @@ namespace Checkbox20
                         // returned.
                         if (receivedFrame.IsChecksumValid)
                         {
-                            TTKeyValueStr recData = new TTKeyValueStr(receivedFrame.PayLoad);
-
-                                                return recData;
+                            return new TTKeyValueStr(receivedFrame.PayLoad);
 
                         }
 
@@ -382,9 +380,7 @@ namespace Checkbox20
 
             // No null check: if the reply is missing, this throws a NullReferenceException to the
             // caller.
-            var value = (string)receivedData["READY"] == "1";
-
-            return value;
+            return (string)receivedData["READY"] == "1";
         }
 
 

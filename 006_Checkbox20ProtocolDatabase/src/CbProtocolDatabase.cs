@@ -472,9 +472,7 @@ namespace Checkbox20_ProtocolDatabase
                 {
                     if (!reader.IsDBNull(0))
                     {
-                        string value = reader.GetString(0);
-
-                        return value;
+                        return reader.GetString(0);
                     }
                     else
                     {

@@ -626,8 +626,7 @@ namespace CheckBox5_1_Workbench.Data
             SqlCeConnectionStringBuilder builder = new SqlCeConnectionStringBuilder();
             builder.DataSource = fileName;
             builder.Password = CryptPw;
-            string connectionString = builder.ToString();
-            return connectionString;
+            return builder.ToString();
         }
 
         private static void UpdateDatabase(int actVersion, int newVersion, CheckBoxDb dbContext)

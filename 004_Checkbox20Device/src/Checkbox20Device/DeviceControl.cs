@@ -276,8 +276,7 @@ namespace Checkbox20Device
             {
                 throw new FileNotFoundException("Adc file not found! {0})", path);
             }
-            int adc = int.Parse(File.ReadAllText(path));
-            return adc;
+            return int.Parse(File.ReadAllText(path));
         }
 
         /// <summary>
