@@ -68,9 +68,9 @@ mkdir -p /opt/Checkbox20/audio /opt/Checkbox20/translations /opt/Checkbox20/mail
   /mnt/userdata/rtdata /mnt/userdata/logs /mnt/userdata/db /mnt/userdata/bluetooth
 # programs the image ships, from the repository's build output when built: FwLoaderConsole as the daemon starts it
 # and the daemon (Checkbox20_Device) that starts the app (Checkbox20) by name; the app's data ships with its build output
-for exe in "$here/../../010_Prinozo/bin/Debug/net10.0/FwLoaderConsole" "$here/../../004_Checkbox20Device/bin/Debug/net10.0/Checkbox20_Device" \
-  "$here/../../002_Checkbox20/bin/Debug/net10.0/Checkbox20"; do [ -x "$exe" ] && ln -sf "$(realpath "$exe")" /usr/bin/; done
-app=$here/../../002_Checkbox20/bin/Debug/net10.0; [ -f $app/Country-Info.xml ] && cp $app/Country-Info.xml /opt/Checkbox20/
+for exe in "$here/../../Prinozo/bin/Debug/net10.0/FwLoaderConsole" "$here/../../Checkbox20_Device/bin/Debug/net10.0/Checkbox20_Device" \
+  "$here/../../Checkbox20/bin/Debug/net10.0/Checkbox20"; do [ -x "$exe" ] && ln -sf "$(realpath "$exe")" /usr/bin/; done
+app=$here/../../Checkbox20/bin/Debug/net10.0; [ -f $app/Country-Info.xml ] && cp $app/Country-Info.xml /opt/Checkbox20/
 ln -sf "$here/checkbox-ui" /opt/Checkbox20/checkbox-ui  # stand-in of the native UI program
 for r in "$here/rootfs" ${DEVICE_ROOTFS:+$L/DEVICE_ROOTFS}; do
   [ -d "$r" ] && for d in etc opt mnt/userdata media; do [ -d "$r/$d" ] && cp -a "$r/$d/." /$d/; done

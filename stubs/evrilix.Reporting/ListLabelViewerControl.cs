@@ -1,5 +1,5 @@
 // Stand-in for the WPF preview viewer control of the reporting library, which the converters in
-// 007_evrilixReportingWpf bind to. The reporting stand-in makes no preview, so the viewer holds no
+// evrilix.Reporting.Wpf bind to. The reporting stand-in makes no preview, so the viewer holds no
 // pages and has no thumbnails.
 using System.Windows.Controls;
 using System.Windows.Media;
