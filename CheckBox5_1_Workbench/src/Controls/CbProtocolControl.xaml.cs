@@ -34,7 +34,7 @@ namespace CheckBox5_1_Workbench.Controls
         {
             InitializeComponent();
             // Merge, divide, print and the hide toggles stay disabled for user levels below 3.
-            if ((int)Context.RuntimeContext.Authorization.Userlevel >= 3)
+            if (Context.RuntimeContext.Authorization.Userlevel >= USERLEVEL.USER3)
             {
                 toolsPanel.IsEnabled = true;
             }

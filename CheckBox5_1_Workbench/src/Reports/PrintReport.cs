@@ -415,9 +415,9 @@ namespace CheckBox5_1_Workbench.Reports
                         case 1:
                             // Info 1 values are offset by 128 to build the text key. Example:
                             // InfoValue 130 gives the key "ReportInfo1_2".
-                            int tmp = action.InfoValue - 128;
+                            int infoIndex = action.InfoValue - 128;
                             repAction.Action = CbLanguage.CbLanguage.GetText(@"ReportInfo" + action.Info.ToString() 
-                                + @"_" + tmp.ToString());
+                                + @"_" + infoIndex.ToString());
                             break;
                         case 2:
                             repAction.Action = string.Format(CbLanguage.CbLanguage.GetText(@"ReportInfo" + action.Info.ToString()),
@@ -680,23 +680,23 @@ namespace CheckBox5_1_Workbench.Reports
                             break;
                         case Checkbox20EventType.Drawback:
                             TTKeyValueStr ttkvsDrawback = new TTKeyValueStr('|', '~', action.CustomReportText);
-                            string dRsn = string.Empty;
+                            string drawbackReason = string.Empty;
                             // A missing or unknown reason leaves empty parentheses after the text.
                             if (ttkvsDrawback.ContainsKey(@"reason"))
                             {
                                 switch ((DrawbackReason)(int)ttkvsDrawback["reason"].ToUInt())
                                 {
                                     case DrawbackReason.DrawbackWithoutReachingTarget:
-                                        dRsn = CbLanguage.CbLanguage.GetText(@"Cbx20AttrEndNotePrematureDrawback");
+                                        drawbackReason = CbLanguage.CbLanguage.GetText(@"Cbx20AttrEndNotePrematureDrawback");
                                         break;
                                     case DrawbackReason.DrawbackInjuredPerson:
-                                        dRsn = CbLanguage.CbLanguage.GetText(@"Cbx20AttrEndNoteSucIncuredPerson");
+                                        drawbackReason = CbLanguage.CbLanguage.GetText(@"Cbx20AttrEndNoteSucIncuredPerson");
                                         break;
                                     case DrawbackReason.DrawbackAfterReachingTarget:
-                                        dRsn = CbLanguage.CbLanguage.GetText(@"Cbx20AttrEndNoteSucOperation");
+                                        drawbackReason = CbLanguage.CbLanguage.GetText(@"Cbx20AttrEndNoteSucOperation");
                                         break;
                                     case DrawbackReason.DrawbackBecauseRequested:
-                                        dRsn = CbLanguage.CbLanguage.GetText(@"Cbx20AttrEndNoteReqDrawback");
+                                        drawbackReason = CbLanguage.CbLanguage.GetText(@"Cbx20AttrEndNoteReqDrawback");
                                         break;
                                     case DrawbackReason.None:
                                     default:
@@ -704,7 +704,7 @@ namespace CheckBox5_1_Workbench.Reports
                                 }
                             }
                             repAction.Action = CbLanguage.CbLanguage.GetText(@"ReportInfoCb20_8")
-                                + " (" + dRsn + ")";
+                                + " (" + drawbackReason + ")";
                             break;
                         case Checkbox20EventType.PressureStart:
                             TTKeyValueStr ttkvsPressureStart = new TTKeyValueStr('|', '~', action.CustomReportText);
@@ -738,10 +738,10 @@ namespace CheckBox5_1_Workbench.Reports
                             string attrVal = (string)ttkvsAttrAdd["VALUE"];
                             // When a protocol attribute carries the same timestamp, its stored
                             // value replaces the value in the event text.
-                            DbProtocolAttributesModel dpam = protocol.Attributes.FirstOrDefault(at => at.TimeStamp == action.Time);
-                            if (dpam != null && attrVal != dpam.Value)
+                            DbProtocolAttributesModel protocolAttribute = protocol.Attributes.FirstOrDefault(at => at.TimeStamp == action.Time);
+                            if (protocolAttribute != null && attrVal != protocolAttribute.Value)
                             {
-                                attrVal = dpam.Value;
+                                attrVal = protocolAttribute.Value;
                             }
                             repAction.Action = attrName + " " +
                                 CbLanguage.CbLanguage.GetText(@"ReportInfoCb20_12") +

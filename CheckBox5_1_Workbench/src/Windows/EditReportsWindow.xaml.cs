@@ -42,7 +42,7 @@ namespace CheckBox5_1_Workbench.Windows
                 this.logoImagePreview.Source = src;
             }
             this.reportTitleTextBox.Text = db[Appsettings.ReportTitle];
-            if ((int)Context.RuntimeContext.Authorization.Userlevel < 10)
+            if (Context.RuntimeContext.Authorization.Userlevel < USERLEVEL.TORVEDEX)
             {
                 this.ReportDesignTab.Visibility = Visibility.Hidden;
             }

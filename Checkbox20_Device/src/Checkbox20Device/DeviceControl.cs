@@ -120,7 +120,7 @@ namespace Checkbox20Device
             }
             request.Append(";");
             byte cs = CbCommon.GetChecksum(request);
-            request.Append(string.Format("{0:X2};", (int)cs));
+            request.Append(string.Format("{0:X2};", cs));
             request.Append((char)CbCommon.Remote.ETX);
 
             return request.ToString();
