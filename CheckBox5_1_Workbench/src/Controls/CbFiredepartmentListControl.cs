@@ -92,7 +92,7 @@ namespace CheckBox5_1_Workbench.Controls
 
             // Both the edit and the new window reload the whole list when closed, whether or not
             // anything was saved.
-            window.Closed += editFiredepartmentWindoe_Closed;
+            window.Closed += editFiredepartmentWindow_Closed;
             MainWindow._controller.OpenWindow(window);
         }
 
@@ -162,7 +162,7 @@ namespace CheckBox5_1_Workbench.Controls
             try
             {
                 var window = new EditFiredepartmentWindow();
-                window.Closed += editFiredepartmentWindoe_Closed;
+                window.Closed += editFiredepartmentWindow_Closed;
                 MainWindow._controller.OpenWindow(window);
             }
             catch (Exception ex)
@@ -172,7 +172,7 @@ namespace CheckBox5_1_Workbench.Controls
         }
 
 
-        private void editFiredepartmentWindoe_Closed(object sender, EventArgs e)
+        private void editFiredepartmentWindow_Closed(object sender, EventArgs e)
         {
             LoadFiredepartmentList();
         }
