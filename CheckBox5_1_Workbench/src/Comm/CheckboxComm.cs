@@ -1648,9 +1648,10 @@ namespace CheckBox5_1_Workbench.Comm
         private static void CalcTeamPressure(List<DbParameterModel> parameterList, ParsedProtocolRows row, DbTeamModel team)
         {
             // Each CBX_PRES action holds an elapsed value. It is scaled linearly from the start
-            // value up to the full team pressure over the selected duty time in seconds.
+            // value up to the full team pressure (100 in percent mode) over the selected duty time
+            // in seconds.
             var startPressureValue = 0;
-            decimal valueFraction = 0;
+            var fullPressureValue = team.Pressure;
             int selectedDutyTime = 0;
 
             selectedDutyTime = SelectedDutyTime(team, parameterList);
@@ -1665,17 +1666,8 @@ namespace CheckBox5_1_Workbench.Comm
                                                     FirstOrDefault();
                     startPressureValue = parameter.Value;
                     
-                    //summand one = parameter * value to reach 100%
-                    if (selectedDutyTime == 0)
-                    {
-                        action.InfoValue = 0;
-                        continue;
-                    }
-                    valueFraction = ((decimal)(100 - startPressureValue) * action.InfoValue) / selectedDutyTime;
-
-                    //Increase full pressure with startvalue to getv100%
-                    action.InfoValue = (int)(Math.Round(valueFraction) + startPressureValue);
-                    continue;
+                    // the full value is 100%
+                    fullPressureValue = 100;
                 }
                 else	//Bar und Psi
                 {
@@ -1717,7 +1709,7 @@ namespace CheckBox5_1_Workbench.Comm
                     action.InfoValue = 0;
                 else
                 {
-                    decimal summand = ((decimal)((team.Pressure - startPressureValue)) * action.InfoValue);
+                    decimal summand = ((decimal)((fullPressureValue - startPressureValue)) * action.InfoValue);
                     summand = summand / selectedDutyTime;
                     action.InfoValue = (int)(Math.Round(summand) + startPressureValue);
                 }
