@@ -247,17 +247,10 @@ namespace Util
             int val;
             if (ContainsSwitch(key))
             {
-                try
-                {
-                    // Text like "12abc", a missing value or an out-of-range number falls back to
-                    // the default.
-                    if (!Int32.TryParse(this[key], out val))
-                        val = defaultValue;
-                }
-                catch (FormatException)
-                {
+                // Text like "12abc", a missing value or an out-of-range number falls back to
+                // the default.
+                if (!Int32.TryParse(this[key], out val))
                     val = defaultValue;
-                }
             }
             else
                 return defaultValue;
