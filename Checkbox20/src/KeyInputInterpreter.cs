@@ -80,9 +80,10 @@ internal class KeyInputInterpreter
         }
         else
         {
-            // The transponder command fires after its tally tick only while cancel is not held.
-            // Clearing the flag keeps the later LongReleased from firing it a second time.
-            if (isTransponderKeyPressed && !isCancelKeyPressed)
+            // The transponder command fires after its tally tick only while cancel is not held and
+            // no abort combo was seen. Clearing the flag keeps the later LongReleased from firing it
+            // a second time.
+            if (isTransponderKeyPressed && !isCancelKeyPressed && !isKeyComboDetected)
             {
                 isTransponderKeyPressed = false;
                 OnCommandReceived(MainCommands.TransponderKeyPressed);
@@ -181,11 +182,15 @@ internal class KeyInputInterpreter
             switch (keyInput.Key)
             {
                 case CbCommon.GpioList.KEY_TRANSPONDER:
-                    // A set flag means the tally tick has not fired the transponder command yet.
+                    // A set flag means the tally tick has not fired the transponder command yet;
+                    // after the abort combo it is not fired at all.
                     if (isTransponderKeyPressed)
                     {
                         isTransponderKeyPressed = false;
-                        OnCommandReceived(MainCommands.TransponderKeyPressed);
+                        if (!isKeyComboDetected)
+                        {
+                            OnCommandReceived(MainCommands.TransponderKeyPressed);
+                        }
                     }
                     break;
                 case CbCommon.GpioList.KEY_UP:

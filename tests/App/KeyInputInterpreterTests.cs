@@ -69,13 +69,18 @@ namespace Tests.App
             }
         }
 
-        [Fact]
-        public void TransponderAndCancelHeldGiveTheAbortComboInsteadOfCancel()
+        [Theory]
+        [InlineData(CbCommon.GpioList.KEY_NO, CbCommon.GpioList.KEY_TALLY)]
+        [InlineData(CbCommon.GpioList.KEY_TALLY, CbCommon.GpioList.KEY_NO)]
+        public void TransponderAndCancelHeldGiveTheAbortComboInsteadOfCancelOrTransponder(CbCommon.GpioList firstReleased, CbCommon.GpioList lastReleased)
         {
             Press(CbCommon.GpioList.KEY_TALLY);
             Press(CbCommon.GpioList.KEY_NO);
             Thread.Sleep(3000);
-            Release(CbCommon.GpioList.KEY_NO);
+            Release(firstReleased);
+            Thread.Sleep(300);
+            Release(lastReleased);
+            Thread.Sleep(300);
 
             lock (commands)
             {
