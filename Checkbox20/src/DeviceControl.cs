@@ -378,8 +378,9 @@ namespace Checkbox20
         {
             var receivedData = SendRequest(REQ_DeviceControl.REQ_DEVICECONTROL_IS_BARCODE_READY);
 
-            // No null check: if the reply is missing, this throws a NullReferenceException to the
-            // caller.
+            if (receivedData == null)
+                return false;
+
             return (string)receivedData["READY"] == "1";
         }
 
@@ -388,7 +389,9 @@ namespace Checkbox20
         {
             var receivedData = SendRequest(REQ_DeviceControl.REQ_DEVICECONTROL_GET_BARCODE);
 
-            // This also throws when the reply is missing.
+            if (receivedData == null)
+                return string.Empty;
+
             return (string)receivedData["BARCODE"];
         }
 

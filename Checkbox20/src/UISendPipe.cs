@@ -128,7 +128,8 @@ namespace Checkbox20
 
         /// <summary>
         /// Wakes on each signal and empties the whole queue, so several requests queued before one
-        /// wake-up still all go out, in order.
+        /// wake-up still all go out, in order. After a failed send it goes on with what is still
+        /// queued without waiting for a new signal.
         /// </summary>
         private void SendThreadMethod()
         {
@@ -136,7 +137,7 @@ namespace Checkbox20
             {
                 try
                 {
-                    if (autoResetEvent.WaitOne())
+                    if (sendQueue.Count > 0 || autoResetEvent.WaitOne())
                     {
                         while (sendQueue.Count > 0)
                         {

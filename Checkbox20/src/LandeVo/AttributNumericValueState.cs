@@ -69,6 +69,10 @@ namespace Checkbox20.LandeVo
         this.memberName = member.Name;
         this.memberTransponderSerial = member.Transponder.Serial;
       }
+      else
+      {
+        this.memberNumber = -1;
+      }
 
       if(this.ExistsVar("attribute") == true)
       {
