@@ -4,7 +4,7 @@
 #   usage (as root, from anywhere):  bash stubs/device/sandbox.sh <command...>
 # Exit code = the command's; a `reboot` inside ends the run with 190, a `poweroff` with 191.
 # Inside: /mnt/userdata, /media, /dev/input, /tmp, /run are fresh tmpfs; /etc /opt /usr/bin /usr/sbin /var /home and the
-# sysfs trees /sys/{class,bus,devices,power} are overlays whose writes stay in memory; /bin/ash = dash; machine commands
+# sysfs trees /sys/{class,bus,devices,power} are overlays (or fresh tmpfs) whose writes stay in memory; /bin/ash = dash; machine commands
 # are shims (shim.sh); /dev/ttymxc1 is the simulated MCU (mcu.py). $DEVICE_SANDBOX (= /run/device-sandbox) holds
 # shims.log, mail/ (one file per sendmail message), state/ (shim state) and mcu/ (MCU control, see mcu.py).
 # More files of the device image go under stubs/device/rootfs/{etc,opt,mnt/userdata,media}/ (copied in at start).
@@ -32,7 +32,9 @@ overlay() {  # overlay <dir>: writes go to $L/<name>/u
 }
 # name resolution files that a container runtime mounts into /etc stay visible (read-only) above the overlay
 keep=""; for f in resolv.conf hosts; do mountpoint -q /etc/$f 2>/dev/null && { touch $L/$f; mount --bind /etc/$f $L/$f; keep="$keep $f"; }; done
-for d in /etc /opt /usr/bin /usr/sbin /var /home /sys/class /sys/bus /sys/devices /sys/power; do [ -d $d ] && overlay $d; done
+for d in /etc /opt /usr/bin /usr/sbin /var /home; do [ -d $d ] && overlay $d; done
+# a kernel that stacks no overlay on sysfs gets fresh tmpfs sysfs trees instead
+for d in /sys/class /sys/bus /sys/devices /sys/power; do [ -d $d ] && { overlay $d 2>/dev/null || mount -t tmpfs "sandbox$(echo $d | tr / _)" $d; }; done
 for f in $keep; do mount --bind $L/$f /etc/$f; mount -o remount,bind,ro /etc/$f; done
 # the repository stays reachable where it is, also when its clone lies under /tmp, /mnt or /media
 root=$(cd "$here/../.." && pwd); mkdir -p $L/repo && mount --bind "$root" $L/repo
