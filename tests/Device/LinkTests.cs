@@ -38,6 +38,40 @@ public class LinkTests(DaemonRun run)
     }
 
     [DeviceFact]
+    public void DangerAlarmSoundsBesideTheInactivityAlarm()
+    {
+        // The danger alarm sounds 250 ms tones, the inactivity alarm 100 ms tones.
+        static int LongestTone(int ms)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            long on = -1, longest = 0;
+            while (watch.ElapsedMilliseconds < ms)
+            {
+                bool high = File.ReadAllText($"/sys/class/gpio/gpio{(int)GpioList.BuzzerEnable}/value").Trim() == "1";
+                if (high && on < 0) on = watch.ElapsedMilliseconds;
+                if (!high && on >= 0) { longest = Math.Max(longest, watch.ElapsedMilliseconds - on); on = -1; }
+                Thread.Sleep(10);
+            }
+            return (int)longest;
+        }
+
+        Checkbox20.DeviceControl.EnableInactivityAlarm();
+        Thread.Sleep(500);
+        Checkbox20.DeviceControl.EnableAlarmSignal();
+        try
+        {
+            Assert.InRange(LongestTone(3000), 200, 1000);
+            Checkbox20.DeviceControl.DisableInactivityAlarm();
+            Assert.InRange(LongestTone(2000), 200, 1000);
+        }
+        finally
+        {
+            Checkbox20.DeviceControl.DisableInactivityAlarm();
+            Checkbox20.DeviceControl.DisableAlarmSignal();
+        }
+    }
+
+    [DeviceFact]
     public void BashReturnsAllOutputLinesAlsoAfterABlankLine()
     {
         Assert.Equal("a\n\nb\ne\n\nf\n", CbCommon.Bash("printf 'a\\n\\nb\\n'; printf 'e\\n\\nf\\n' >&2"));

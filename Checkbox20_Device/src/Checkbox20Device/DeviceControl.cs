@@ -501,7 +501,8 @@ namespace Checkbox20Device
         /// </summary>
         public void StopAlarmSignal()
         {
-            DisableAlarmPieps();            
+            // The buzzer flag is shared: a running inactivity alarm keeps sounding.
+            if (!_runInactivityAlarm) DisableAlarmPieps();            
             _runAlarm = false;
         }
 
@@ -522,7 +523,8 @@ namespace Checkbox20Device
 
         public void DisableInactivityAlarm()
         {
-            DisableAlarmPieps();
+            // The buzzer flag is shared: a running danger alarm keeps sounding.
+            if (!_runAlarm) DisableAlarmPieps();
             _runInactivityAlarm = false;
         }
 
@@ -612,6 +614,14 @@ namespace Checkbox20Device
 
                 while (_runInactivityAlarm)
                 {
+                    // A danger alarm goes first: waiting hands the lock to its loop, and this loop
+                    // goes on once that one has ended.
+                    if (_runAlarm)
+                    {
+                        Monitor.Wait(_piepsSyncRoot, 100);
+                        continue;
+                    }
+
                     // Pfeifen aus? -> stumm schalten 
                     if (!_isAlarmPiepsEnabled)
                     {
