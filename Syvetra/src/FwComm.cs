@@ -104,6 +104,7 @@ namespace Syvetra
         {
             byte byteCount = 0, type = 0;
             ushort actElement;
+            uint baseAddr = 0;
 
             ihexStream.Position = 0;
 
@@ -129,10 +130,9 @@ namespace Syvetra
                     byteCount = GetByte(ref reader);
 
                     actElement = GetShort(ref reader);
-                    // Keeps the upper 16 bits set by an earlier extended address record and
-                    // replaces only the lower 16 with this record's address.
-                    prgAddr &= 0xFFFF0000;
-                    prgAddr |= actElement;
+                    // This record's address is an offset from the base set by the last extended
+                    // address record.
+                    prgAddr = baseAddr + actElement;
 
                     type = GetByte(ref reader);
 
@@ -163,18 +163,15 @@ namespace Syvetra
                         case EXTEND_SEG_ADDRESS:
                             {
                                 actElement = GetShort(ref reader);
-                                // Segment address records set bits 4..19 from the value shifted
-                                // left by 4, keeping the low 12 bits of the current address.
-                                prgAddr &= 0xFFF00FFF;
-                                prgAddr |= (uint)actElement << 4;
+                                // A segment address record sets the base to the value times 16.
+                                baseAddr = (uint)actElement << 4;
                                 break;
                             }
 
                         case EXTEND_ADDRESS:
                             {
                                 actElement = GetShort(ref reader);
-                                prgAddr &= 0x0000FFFF;
-                                prgAddr |= (uint)actElement << 16;
+                                baseAddr = (uint)actElement << 16;
                                 break;
                             }
                         case START_SEG_ADDRESS:
@@ -783,12 +780,10 @@ namespace Syvetra
             {
                 int blockSize;
 
-                // The whole remaining length is compared, not the rest after 'block', so a length
-                // of 32 or more that is not a multiple of 32 makes the last Substring run past the
-                // end and throw.
-                if (rawData.Length < 32)
+                // The last block takes what is left after 'block'.
+                if (rawData.Length - block < 32)
                 {
-                    blockSize = rawData.Length;
+                    blockSize = rawData.Length - block;
                 }
                 else
                 {
@@ -800,8 +795,8 @@ namespace Syvetra
 
                 // The low 16 bits are zero exactly when startAddr sits on a 64 KiB boundary, so an
                 // extended linear address record (type 04) is emitted before the first data line
-                // of each 64 KiB segment, including the first line at address 0x00000000.
-                if (((startAddr & (uint)0xFFFF) % (uint)0x00010000) == 0)
+                // and before the first data line of each further 64 KiB segment.
+                if (output.Length == 0 || ((startAddr & (uint)0xFFFF) % (uint)0x00010000) == 0)
                 {
                     string eac = string.Format("02000004{0}", ((startAddr & 0xFFFF0000) >> 16).ToString("X4").ToUpper());
                     output.AppendFormat(string.Format(":{0}{1}\r\n", eac, GetChecksum(StringToByteArray(eac))));

@@ -20,6 +20,26 @@ public class FwLoaderConsoleTests
     }
 
     [Fact]
+    public void UserProgramWithASegmentAddressRecordIsFlashedAtSegmentTimesSixteenPlusOffset()
+    {
+        using var run = new LoaderRun();
+        run.StartMcu();
+        // segment 0x0100: base 0x1000, offsets from 0x1000
+        var user = LoaderRun.WriteHex(Path.Combine(run.FwFolder("fw_Checkbox_x_V1.2.3"), "Transponder_user_0.0.19.hex"), 0x2000, "version=V0.0.19,", 100, 0x0100);
+
+        Assert.Equal(0, run.RunLoader("--portName:" + run.Port));
+        Assert.Equal(user, run.Flash(0x2000, user.Length));
+    }
+
+    [Fact]
+    public void FlashDumpHexStartsWithItsUpperAddressAndEndsWithTheShortLastLine()
+    {
+        // 17 bytes from 0x00012000: the upper 16 bits first, then 16 bytes and 1 byte
+        Assert.Equal(":020000040001F9\r\n:10200000" + new string('0', 32) + "D0\r\n:0120100000CF\r\n:00000001FF\r\n",
+            Syvetra.FwComm.ConvertToIntexHexString(new string('0', 34), 0x00012000));
+    }
+
+    [Fact]
     public void BootloaderUpdateWritesBootBllAndUserProgramAgain()
     {
         using var run = new LoaderRun();

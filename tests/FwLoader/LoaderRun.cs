@@ -42,16 +42,22 @@ sealed class LoaderRun : IDisposable
         return path;
     }
 
-    /// <summary>Writes an Intel HEX file of data at start and returns the data.</summary>
-    public static byte[] WriteHex(string path, int start, string marker, int length)
+    /// <summary>Writes an Intel HEX file of data at start and returns the data; with a segment, the
+    /// addresses are offsets from it, after its extended segment address record.</summary>
+    public static byte[] WriteHex(string path, int start, string marker, int length, int segment = 0)
     {
         var data = new byte[length];
         Encoding.ASCII.GetBytes(marker).CopyTo(data, 0);
         for (int i = marker.Length; i < length; i++) data[i] = (byte)(i * 7 + start);
         var sb = new StringBuilder();
+        if (segment != 0)
+        {
+            var rec = new byte[] { 2, 0, 0, 2, (byte)(segment >> 8), (byte)segment };
+            sb.Append(':').Append(Convert.ToHexString(rec)).Append(((byte)-rec.Sum(b => b)).ToString("X2")).Append("\r\n");
+        }
         for (int i = 0; i < length; i += 16)
         {
-            int n = Math.Min(16, length - i), addr = start + i;
+            int n = Math.Min(16, length - i), addr = start - segment * 16 + i;
             var rec = new List<byte> { (byte)n, (byte)(addr >> 8), (byte)addr, 0 };
             rec.AddRange(data.Skip(i).Take(n));
             rec.Add((byte)-rec.Sum(b => b));
