@@ -1327,7 +1327,10 @@ namespace CheckBox5_1_Workbench.Comm
                                     }
 
                                     req5.Add("ATTRIBUTES", cbList);
-                                    this.SendRequest(ReqId.SetAttribut, req5);
+                                    if (this.SendRequest(ReqId.SetAttribut, req5) == null)
+                                    {
+                                        throw new Checkbox20CommException(CbLanguage.CbLanguage.GetText("InfoCommonTransferError"));
+                                    }
                                     break;
                                 }
                             case DC_REQ.READ_ATTRIBUTE:

@@ -125,12 +125,17 @@ namespace CheckBox5_1_Workbench.Controls
         }
 
         /// <summary>
-        /// Reports success whenever the callback fires, because the result is not checked. This may
-        /// run off the UI thread.
+        /// Reports success only when the transfer has no error; a failure has been shown by the comm
+        /// side. This may run off the UI thread.
         /// </summary>
         private void WriteAttributesCompleted(IAsyncResult ar)
         {
             Util.Progress.Instance?.Close();
+            var reply = ((System.Runtime.Remoting.Messaging.AsyncResult)ar).GetReplyMessage() as System.Runtime.Remoting.Messaging.IMethodReturnMessage;
+            if ((reply?.ReturnValue as Comm.ProcessDataComm_EventArgs)?.HasError != false)
+            {
+                return;
+            }
             System.Windows.Forms.MessageBox.Show(CbLanguage.CbLanguage.GetText("Cbx20AttrTransferSuccess"), string.Empty, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
         }
     }
