@@ -50,18 +50,18 @@ sealed class LoaderRun : IDisposable
         Encoding.ASCII.GetBytes(marker).CopyTo(data, 0);
         for (int i = marker.Length; i < length; i++) data[i] = (byte)(i * 7 + start);
         var sb = new StringBuilder();
-        if (segment != 0)
+        void Record(List<byte> rec)
         {
-            var rec = new byte[] { 2, 0, 0, 2, (byte)(segment >> 8), (byte)segment };
-            sb.Append(':').Append(Convert.ToHexString(rec)).Append(((byte)-rec.Sum(b => b)).ToString("X2")).Append("\r\n");
+            rec.Add((byte)-rec.Sum(b => b));
+            sb.Append(':').Append(Convert.ToHexString(rec.ToArray())).Append("\r\n");
         }
+        if (segment != 0) Record(new List<byte> { 2, 0, 0, 2, (byte)(segment >> 8), (byte)segment });
         for (int i = 0; i < length; i += 16)
         {
             int n = Math.Min(16, length - i), addr = start - segment * 16 + i;
             var rec = new List<byte> { (byte)n, (byte)(addr >> 8), (byte)addr, 0 };
             rec.AddRange(data.Skip(i).Take(n));
-            rec.Add((byte)-rec.Sum(b => b));
-            sb.Append(':').Append(Convert.ToHexString(rec.ToArray())).Append("\r\n");
+            Record(rec);
         }
         File.WriteAllText(path, sb.Append(":00000001FF\r\n").ToString());
         return data;

@@ -502,7 +502,7 @@ namespace Checkbox20Device
         public void StopAlarmSignal()
         {
             // The buzzer flag is shared: a running inactivity alarm keeps sounding.
-            if (!_runInactivityAlarm) DisableAlarmPieps();            
+            if (!_runInactivityAlarm) DisableAlarmPieps();
             _runAlarm = false;
         }
 
