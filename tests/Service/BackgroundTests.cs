@@ -14,7 +14,7 @@ public class BackgroundTests : IDisposable
     public void Dispose() => Directory.Delete(userData, true);
 
     /// <summary>Both battery cells' ADC reading (70 % at boot).</summary>
-    static void Battery(DeviceRun device, int raw)
+    internal static void Battery(DeviceRun device, int raw)
     {
         foreach (var cell in new[] { 0, 1 })
         {

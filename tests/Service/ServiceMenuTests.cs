@@ -169,6 +169,21 @@ public class ServiceMenuTests : IDisposable
     }
 
     [DeviceFact]
+    public void FirmwareUpdateErrorReturnsToScanningAndTheHeaderFollowsTheBatteryAgain()
+    {
+        using var device = ServiceDevice.BootToIdle(userData);
+        device.OpenSettingsEntry(5);
+        device.PlugStick(("Checkbox20_update_V2.1.0.rauc", Encoding.ASCII.GetBytes("bundle")));
+        device.WaitFor("UI view FirmwareUpdateMask  STATE=fwfound  VERSION=V1.0.0.0  FIRMWARE=V2.1.0");
+        device.Sh("rm /media/sda1/Checkbox20_update_V2.1.0.rauc");   // the bundle is gone when the update starts
+        device.Press("ok", () => device.Output.Contains("Error: Firmwarefile not found"), "update");
+        device.Keys("cancel", "cancel");
+        device.WaitFor("UI view Idle");
+        BackgroundTests.Battery(device, 1350);   // 3.40 V
+        device.WaitFor("UI status SignalsStatus  BATT_LEVEL=40", 20_000);
+    }
+
+    [DeviceFact]
     public void FirmwareUpdateStaysClosedWhileTheLockBitIsSet()
     {
         Directory.CreateDirectory(Path.Combine(userData, "rtdata"));

@@ -1269,8 +1269,8 @@ namespace CheckBox5_1_Workbench.Data
             DbCheckBoxModel checkBoxModel = GetCheckBoxList().FirstOrDefault(f => f.SerialNr == protocolList.First().SerialNr);
             if (checkDutyNr)
             {
-                int firstDutyNr = int.Parse(protocolList.OrderByDescending(f => f.DutyNr).FirstOrDefault().DutyNr);
-                dutyNrStop = int.Parse(protocolList.OrderByDescending(f => f.DutyNr).LastOrDefault().DutyNr);
+                int firstDutyNr = int.Parse(protocolList.OrderByDescending(f => int.Parse(f.DutyNr)).FirstOrDefault().DutyNr);
+                dutyNrStop = int.Parse(protocolList.OrderByDescending(f => int.Parse(f.DutyNr)).LastOrDefault().DutyNr);
 
                 int nextDutyNr = checkBoxModel.LastDutyNr + 1;
 
@@ -2311,7 +2311,8 @@ namespace CheckBox5_1_Workbench.Data
         }
 
         /// <summary>
-        /// Get a dictionary of all user ids by full user name
+        /// Get a dictionary of all user ids by full user name; of two users with the same name, the
+        /// one read last keeps it
         /// </summary>
         public static Dictionary<string, Guid> GetUserIdDict()
         {
@@ -2321,7 +2322,7 @@ namespace CheckBox5_1_Workbench.Data
             {
                 foreach (DbUserModel user in dbContext.DbUserModel)
                 {
-                    dict.Add(user.GetFullUserName(), user.Id);
+                    dict[user.GetFullUserName()] = user.Id;
                 }
 
                 return dict;

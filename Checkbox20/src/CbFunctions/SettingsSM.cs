@@ -1001,8 +1001,9 @@ namespace Checkbox20.CbFunctions
                                 case FwUpdateUpdating:
                                     firmwareUpdateInfo = DeviceControl.GetFirmwareProgress();
                                     // Completion and failure are recognised only by text in the
-                                    // progress string. "100%" leads to Reboot, "Error" returns to
-                                    // scanning, and anything else keeps polling.
+                                    // progress string. "100%" leads to Reboot, "Error" switches the
+                                    // settings' standby, the signal monitor and events back on and
+                                    // returns to scanning, and anything else keeps polling.
                                     if (firmwareUpdateInfo.Contains("100%"))
                                     {
                                         isFirmwareUpdateRefreshThreadActive = false;
@@ -1010,6 +1011,9 @@ namespace Checkbox20.CbFunctions
                                     }
                                     else if (firmwareUpdateInfo.Contains("Error"))
                                     {
+                                        CbSystem.GetInstance(SystemStatus.Functions).PowerManagement.ChangeStandbyMode(StandbyMode.Disabled);
+                                        SignalMonitor.Instance.Enable();
+                                        CbSystem.DisableEvents = false;
                                         isFirmwareUpdateSearchActive = FwUpdateScanning;
                                     }
                                     break;
